@@ -4,13 +4,6 @@ using System.Linq;
 
 namespace DraveVan.PhoneTile;
 
-public enum ObservedEffectsState
-{
-    Observed,
-    Empty,
-    Unavailable,
-}
-
 public sealed class ObservedEffect
 {
     public string Key = "";

@@ -2,18 +2,6 @@ using System.Text.Json;
 
 namespace DraveVan.BridgeContracts;
 
-public enum BridgeLayoutCaptureOutcome
-{
-    Captured,
-    CapturedPartial,
-    NothingBuilt,
-    TargetNotFound,
-    TargetUnowned,
-    TargetUnreadable,
-    SaveUnavailable,
-    NoSupportedObjects
-}
-
 public sealed class BridgeLayoutCaptureResult
 {
     public BridgeLayoutCaptureResult(
