@@ -13,6 +13,9 @@ using S1API.Leveling;
 using S1API.Lifecycle;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(DraveVan.PhoneTile.PhoneTileMod), "DraveVan Phone Tile", DraveVan.PhoneTile.PhoneTileMod.TileBuildIdentity, "DraveVan")]
+[assembly: MelonGame("TVGS", "Schedule I")]
+
 namespace DraveVan.PhoneTile;
 /// <summary>
 ///     Phone tile for the DraveVan bridge. Subscribes to S1API's

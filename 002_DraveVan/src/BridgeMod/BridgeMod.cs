@@ -11,6 +11,9 @@ using MelonLoader;
 using Il2CppInterop.Runtime;
 using DraveVan.BridgeContracts.Pairing;
 
+[assembly: MelonInfo(typeof(DraveVan.BridgeMod.DraveVanBridgeMod), "DraveVan Bridge", DraveVan.BridgeMod.BridgeConstants.ModVersion, "DraveVan")]
+[assembly: MelonGame("TVGS", "Schedule I")]
+
 namespace DraveVan.BridgeMod;
 
 public static class BridgeFeatureAdvertisement
