@@ -190,7 +190,7 @@ public sealed class AdvisorDispatchesReader
             var expired = retained.Count > 0 && messages.Count == 0;
             var state = expired
                 ? AdvisorDispatchesReadState.Expired
-                : AdvisorDispatchesReadState.Available;
+                : AdvisorDispatchesReadState.Fresh;
             var status = expired
                 ? "Dispatches expired. New dispatches unavailable."
                 : messages.Count == 0

@@ -172,11 +172,10 @@ public sealed class PhoneTileMod : MelonMod
         var persistentRoot = Application.persistentDataPath;
         _layoutStore = new DraveVan.PhoneTile.Layouts.LocalLayoutStore(Path.Combine(persistentRoot, "DraveVan", "layouts"));
         _layoutSync = new DraveVan.PhoneTile.Layouts.LayoutSyncManager(
-            new DraveVan.PhoneTile.Layouts.LayoutBackendClient("https://recipes-sync.example"),
-            new DraveVan.PhoneTile.Layouts.PhoneBridgeAuthReader(DraveVan.PhoneTile.Layouts.PhoneBridgeAuthReader.DefaultSeamPath),
+            new DraveVan.PhoneTile.Layouts.LayoutBackendClient(DraveVan.BridgeContracts.BackendEndpoints.Resolve("https://recipes-sync.example")),
+            new PhoneBridgeAuthReader(PhoneBridgeAuthReader.DefaultSeamPath),
             _layoutStore,
-            message: message => MelonLogger.Msg("[DraveVan] " + message),
-            attachDirectConfirmation: null);
+            log: message => MelonLogger.Msg("[DraveVan] " + message));
         _layoutRuntime = new DraveVan.PhoneTile.Layouts.Engine.S1ApiLayoutGameRuntime();
         // Initialize calls BindObservedLayoutJournals, which sets _layoutJournalStore. The
         // reconciler and the ports below read the store through lambdas, so they always use the
@@ -248,8 +247,16 @@ public sealed class PhoneTileMod : MelonMod
         GameLifecycle.OnLoadComplete += HandleLayoutLoadComplete;
         _phoneUiHostDecision = PhoneUiHostRuntime.Initialize(typeof(PhoneTileMod).Assembly, PhoneUiSafeMode.DefaultPath);
         // The layout runtime has to exist before OnUpdate runs, because OnUpdate dereferences
-        // _layoutEngine, _layouts, _layoutSync and _layoutCapture without null checks.
-        InitializeLayoutRuntime();
+        // _layoutEngine, _layouts, _layoutSync and _layoutCapture without null checks. If it fails,
+        // _layoutCapture stays null and the layout work is skipped; the other jobs still start.
+        try
+        {
+            InitializeLayoutRuntime();
+        }
+        catch (Exception exception)
+        {
+            LoggerInstance.Warning("DraveVan layout runtime failed to start: " + exception.Message);
+        }
         LoggerInstance.Msg($"DraveVan phone host selected: {_phoneUiHostDecision.Host} ({_phoneUiHostDecision.Reason}).");
         _liveContextRefreshPending = true;
         _liveContextRefreshScheduler = new LiveContextRefreshScheduler(TimeSpan.FromSeconds(15));
@@ -457,6 +464,10 @@ public sealed class PhoneTileMod : MelonMod
 
     private void HandleLayoutSaveComplete()
     {
+        if (_layoutCapture is null)
+        {
+            return;
+        }
         // The counter is checked so that an overflow throws instead of wrapping. Recovery ports
         // and capture read this value through delegates to tell one save completion from another.
         _layoutSaveCompleteGeneration = checked(_layoutSaveCompleteGeneration + 1L);
@@ -480,7 +491,7 @@ public sealed class PhoneTileMod : MelonMod
 
     private void HandleLayoutLoadComplete()
     {
-        if (_layoutRuntime is null)
+        if (_layoutCapture is null)
         {
             return;
         }
@@ -619,10 +630,9 @@ public sealed class PhoneTileMod : MelonMod
         return new DraveVan.PhoneTile.Layouts.Engine.LayoutApplyFrameDriver(
             port,
             new UnityFrameClock(() => Time.frameCount),
-            slowFrameThreshold: 30,
-            timeout: null,
-            diagnostic: message => MelonLogger.Warning("[DraveVan] " + message),
-            durableRecoveryFailureGrace: 300);
+            maxSettlementFrames: 30,
+            log: message => MelonLogger.Warning("[DraveVan] " + message),
+            maxAdmissionPauseFrames: 300);
     }
 
     private IReadOnlyList<DraveVan.PhoneTile.Layouts.OwnedProperty> ReadOwnedProperties()
@@ -658,38 +668,10 @@ public sealed class PhoneTileMod : MelonMod
     /// </summary>
     public override void OnUpdate()
     {
-        _layoutEngine.RecheckSessionAdmission();
-        var applyProgress = _layouts.TickApply();
-        if (applyProgress.Phase == "recovery_required")
+        if (_layoutCapture is not null)
         {
-            // The recovery warning is logged once for each layout and reason pair. The key is
-            // cleared when the phase reaches a settled state, so the same failure happening again
-            // later is logged again.
-            var diagnosticKey = applyProgress.LayoutId + "|" + applyProgress.FailureReason;
-            if (!string.Equals(_lastLoggedApplyRecovery, diagnosticKey, StringComparison.Ordinal))
-            {
-                _lastLoggedApplyRecovery = diagnosticKey;
-                MelonLogger.Warning("[DraveVan] layout apply recovery_required: " + _layouts.DescribeApplyDiagnostic());
-            }
+            TickLayouts();
         }
-        else if (applyProgress.Phase is "idle" or "succeeded" or "rolled_back" or "cancelled")
-        {
-            _lastLoggedApplyRecovery = null;
-        }
-        _layoutRecoveryDispatcher.DrainOne();
-        if (_layoutSync.DrainMainThread())
-        {
-            ProjectLayouts();
-        }
-        var captureResult = _layoutCapture.Tick(DateTimeOffset.UtcNow);
-        if (captureResult is not null)
-        {
-            _layouts.ReportCaptureResult(captureResult);
-            ProjectLayouts();
-        }
-        // This projection is unconditional, so the layouts screen reflects tick progress every
-        // frame even when neither branch above projected.
-        ProjectLayouts();
         var app = DraveVanApp.Instance;
         if (_phoneUiHostDecision.Host == PhoneUiHost.S1Api)
         {
@@ -821,6 +803,42 @@ public sealed class PhoneTileMod : MelonMod
             () => PollSaveTrackResults(_activeSaveFingerprint));
     }
 
+    private void TickLayouts()
+    {
+        _layoutEngine.RecheckSessionAdmission();
+        var applyProgress = _layouts.TickApply();
+        if (applyProgress.Phase == "recovery_required")
+        {
+            // The recovery warning is logged once for each layout and reason pair. The key is
+            // cleared when the phase reaches a settled state, so the same failure happening again
+            // later is logged again.
+            var diagnosticKey = applyProgress.LayoutId + "|" + applyProgress.FailureReason;
+            if (!string.Equals(_lastLoggedApplyRecovery, diagnosticKey, StringComparison.Ordinal))
+            {
+                _lastLoggedApplyRecovery = diagnosticKey;
+                MelonLogger.Warning("[DraveVan] layout apply recovery_required: " + _layouts.DescribeApplyDiagnostic());
+            }
+        }
+        else if (applyProgress.Phase is "idle" or "succeeded" or "rolled_back" or "cancelled")
+        {
+            _lastLoggedApplyRecovery = null;
+        }
+        _layoutRecoveryDispatcher.DrainOne();
+        if (_layoutSync.DrainMainThread())
+        {
+            ProjectLayouts();
+        }
+        var captureResult = _layoutCapture.Tick(DateTimeOffset.UtcNow);
+        if (captureResult is not null)
+        {
+            _layouts.ReportCaptureResult(captureResult);
+            ProjectLayouts();
+        }
+        // This projection is unconditional, so the layouts screen reflects tick progress every
+        // frame even when neither branch above projected.
+        ProjectLayouts();
+    }
+
     private long BeginCommunityLoad()
     {
         RecipeService.BeginFetch();
@@ -883,14 +901,9 @@ public sealed class PhoneTileMod : MelonMod
             {
                 case PhoneUiActionKind.ManualSync:
                 {
-                    var current = DraveVanApp.Instance;
-                    // A manual sync is dropped when there is no S1API app to render its state
-                    // into.
-                    if (current is null)
-                    {
-                        continue;
-                    }
-                    current.RenderManualSync(RequestManualSync(_phoneUiBridgeStatus?.Sequence ?? 0L));
+                    // The request runs for either host; only the S1API app renders it directly.
+                    var requested = RequestManualSync(_phoneUiBridgeStatus?.Sequence ?? 0L);
+                    DraveVanApp.Instance?.RenderManualSync(requested);
                     break;
                 }
                 case PhoneUiActionKind.Unlink:
@@ -911,7 +924,7 @@ public sealed class PhoneTileMod : MelonMod
                     ProjectCatalogOnOpen(PhoneUiRoute.PhoneRecipes, DateTimeOffset.UtcNow);
                     break;
                 case PhoneUiActionKind.RetryAdvisor:
-                    OpenAdvisorDispatches();
+                    _advisorDispatchesView = _advisorDispatchesHost?.Poll(DateTimeOffset.UtcNow) ?? _advisorDispatchesView;
                     break;
                 case PhoneUiActionKind.DismissLayoutLegacy:
                     var dismissed = PhoneUiLegacyDismissalAction.Execute(
@@ -966,7 +979,7 @@ public sealed class PhoneTileMod : MelonMod
             return;
         }
         _phoneUiState.ApplyRecipeAction(_phoneUiState.Current.SaveGeneration, outcome.RecipeId, outcome.ActionStatus,
-            clearReceipt: !RecipeCardPresentation.IsDeliveryInFlight(outcome.Delivery));
+            actionsEnabled: !RecipeCardPresentation.IsDeliveryInFlight(outcome.Delivery));
         DraveVanApp.Instance?.ApplyRecipeActionStatus(
             outcome.RecipeId,
             outcome.ActionStatus,
@@ -1371,6 +1384,11 @@ public sealed class PhoneTileMod : MelonMod
             ReturnFromPhoneUiRecipe,
             (source, query) =>
             {
+                // The community query lives in the controller, which every projection copies.
+                if (source == RecipeSource.Community)
+                {
+                    _communityScreen.SetQuery(query);
+                }
                 _phoneUiState.SetCatalogQuery(source, query);
                 var sources = QueryCatalogSource(source);
                 if (sources != PhoneUiCatalogSource.None)

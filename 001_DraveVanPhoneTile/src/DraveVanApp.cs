@@ -73,6 +73,8 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
     private Text? _manualSyncButtonText;
     private ManualSyncViewState _lastManualSyncState = ManualSyncViewState.Idle;
     private GameObject? _unlinkButton;
+    private GameObject? _pairingButton;
+    private string? _homeActionMessage;
     private Text? _listHeading;
     private Text? _listStatus;
     private Text? _advisorUnreadText;
@@ -464,6 +466,15 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
         // Replays the last known sync state because RenderManualSync may have been called before
         // this button existed.
         RenderManualSync(_lastManualSyncState);
+
+        var (pairingGo, pairingBtn, _) = UIFactory.RoundedButtonWithLabel(
+            "PairingButton", "Pair phone", panel.transform,
+            new Color(0.18f, 0.30f, 0.38f), 160, 32, fontSize: 14, textColor: Color.white);
+        ButtonUtils.AddListener(pairingBtn, () => Go(Screen.Pairing));
+        SetHeight(pairingGo, 34f);
+        // Hidden until a Home model says pairing can be opened.
+        pairingGo.SetActive(false);
+        _pairingButton = pairingGo;
 
         var (legacyRecoveryGo, legacyRecoveryBtn, _) = UIFactory.RoundedButtonWithLabel(
             "LayoutRecoveryButton", "Layout recovery", panel.transform,
@@ -1106,7 +1117,7 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
     {
         if (_listContainer is null)
             throw new InvalidOperationException("Recipe list is unavailable.");
-        var card = RecipeCardUiFactory.Create(_listContainer.transform, name, body, onDetails: onDetails);
+        var card = RecipeCardUiFactory.Create(_listContainer.transform, name, body, false, "", null, null, onDetails);
         card.RefreshHeight();
         _listRows.Add(card.Row);
         return card;
@@ -1307,7 +1318,7 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
     private void ApplyStatus(BridgeStatus? s)
     {
         if (s == null || _statusText == null) return;
-        _statusText.text = s.Status ?? "";
+        _statusText.text = _homeActionMessage ?? s.Status ?? "";
         if (_pairingText != null)
             _pairingText.text = string.IsNullOrEmpty(s.PairingCode) ? "" : "Pairing code:  " + s.PairingCode;
         if (_saveText != null)
@@ -1361,7 +1372,10 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
 
     void IPhoneUiRenderSink.ShowHome(HomeScreenViewModel model)
     {
+        // The action message stands in for the status line until the model drops it.
+        _homeActionMessage = model.ActionMessage;
         ShowHome();
+        _pairingButton?.SetActive(model.CanOpenPairing);
         _legacyRecoveryButton?.SetActive(model.LegacyRecoveryCount > 0);
         if (_advisorUnreadText != null)
         {
@@ -1468,9 +1482,9 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
         _screen = Screen.Community;
         ShowList("Community Recipes");
         SetFilterVisible(false);
+        // The mod starts the fetch when it opens the route, so the sink only draws the state.
         if (model.State == PhoneUiLoadState.Loading)
         {
-            RecipeService.BeginFetch();
             if (_listStatus != null) _listStatus.text = "Loading community recipes...";
         }
         else
@@ -1818,7 +1832,8 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
         foreach (List<LocalMixCard> list in _economicsCards.Values) cards.AddRange(list);
         (int start, int end) = EconomicsViewport.GetWindow(
             cards.Count,
-            _mixScroll?.verticalNormalizedPosition ?? 1f);
+            _mixScroll?.verticalNormalizedPosition ?? 1f,
+            EconomicsWindowSize);
         for (int i = start; i < end; i++)
         {
             EconomicsService.Enqueue(cards[i].Mix);
@@ -1955,6 +1970,8 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
     }
 
     private static readonly Color Bg = new(0.08f, 0.09f, 0.12f);
+    // Cards priced per scroll position: about two screens of cards.
+    private const int EconomicsWindowSize = 8;
 
     private enum Screen
     {

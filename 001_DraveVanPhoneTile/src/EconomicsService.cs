@@ -146,7 +146,7 @@ internal static class EconomicsService
                 ingredients = request.Ingredients,
                 effects = request.Effects
             });
-            using HttpRequestMessage httpRequest = new(HttpMethod.Post, Url)
+            using HttpRequestMessage httpRequest = new(HttpMethod.Post, DraveVan.BridgeContracts.BackendEndpoints.Resolve(Url))
             {
                 Content = new StringContent(requestBody, Encoding.UTF8, "application/json")
             };
@@ -156,7 +156,7 @@ internal static class EconomicsService
             // Reads at most MaxResponseBytes of the body so an oversized response cannot be
             // buffered whole.
             byte[] responseBody = await BoundedHttpResponse.ReadBytesAsync(
-                response, MaxResponseBytes).ConfigureAwait(false);
+                response, MaxResponseBytes, CancellationToken.None).ConfigureAwait(false);
             string body = Encoding.UTF8.GetString(responseBody);
             result = response.IsSuccessStatusCode ? ParseResult(request.Key, body) : Unavailable(request.Key);
             // A 2xx reply whose body cannot be parsed into a result is retried after the cooldown,

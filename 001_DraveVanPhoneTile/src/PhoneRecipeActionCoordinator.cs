@@ -98,7 +98,7 @@ internal sealed class PhoneRecipeActionCoordinator
         };
         return new PhoneRecipeActionOutcome(
             recipeId!,
-            RecipeCardPresentation.FormatSaveStatus(savedLocally: true, delivery),
+            RecipeCardPresentation.FormatSaveStatus(saved: true, delivery),
             delivery is RecipePhoneDeliveryState.Sent or
                 RecipePhoneDeliveryState.AlreadySent,
             true,
@@ -141,7 +141,7 @@ internal sealed class PhoneRecipeActionCoordinator
             return new PhoneRecipeActionOutcome(
                 recipeId,
                 RecipeCardPresentation.FormatSaveStatus(
-                    savedLocally: true,
+                    saved: true,
                     RecipePhoneDeliveryState.Pending),
                 true,
                 true,

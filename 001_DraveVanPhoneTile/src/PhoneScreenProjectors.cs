@@ -201,7 +201,7 @@ internal static class PhoneScreenProjectors
             return CatalogUnavailable(RecipeSource.Phone, requested, saveGeneration, "PHONE_RECIPES_EXPIRED", "Phone recipes expired. Open the app and send them again.");
         }
 
-        if (availability.State == PhoneRecipeAvailabilityState.Missing)
+        if (availability.State == PhoneRecipeAvailabilityState.Empty)
         {
             return CatalogUnavailable(RecipeSource.Phone, requested, saveGeneration, "PHONE_RECIPES_UNAVAILABLE", "No private phone recipes are available yet. Send an individual saved recipe from the app.");
         }
@@ -256,25 +256,25 @@ internal static class PhoneScreenProjectors
             new RecipeSummaryViewModel(
                 id: CommunityRecipeId(mix),
                 source: RecipeSource.Community,
-                title: SafeText(RecipeCardPresentation.FriendlyRecipeTitle(mix.Name, mix.Product), "Custom Mix"),
-                product: SafeText(GameDatasetIds.FriendlyName(mix.Product ?? ""), "Unknown product"),
+                name: SafeText(RecipeCardPresentation.FriendlyRecipeTitle(mix.Name, mix.Product), "Custom Mix"),
+                baseProduct: SafeText(GameDatasetIds.FriendlyName(mix.Product ?? ""), "Unknown product"),
                 effects: ProjectEffects(mix.Effects),
                 sellPrice: (decimal)mix.SellPrice,
                 cost: null,
                 profit: null,
-                marginPercent: addiction,
+                addictionPercent: addiction,
                 economics: EconomicsState.Unavailable),
             ProjectIngredients(mix.Ingredients),
             null,
             profitMargin,
             "Community recipe",
-            SaveAvailable: false,
-            StationProductionAvailable: false,
-            SaveDisabledReason: null,
+            canSave: false,
+            canSend: false,
+            actionStatus: null,
             new RecipeSourceMetadataViewModel(
                 Author: OptionalText(mix.Author),
                 Upvotes: mix.Upvotes,
-                ProfileModeUsed: null,
+                ProfileMode: null,
                 Source: null,
                 PublishedAt: null,
                 ExpiresAt: null));
@@ -302,7 +302,7 @@ internal static class PhoneScreenProjectors
             ProjectEconomics(mix, economics).MarginPercent,
             "Found in this game save",
             saveAvailable,
-            StationProductionAvailable: false,
+            canSend: false,
             saveAvailable ? null : SafeText(mix.SaveDisabledReason, "Saving is unavailable."));
     }
 
@@ -324,13 +324,13 @@ internal static class PhoneScreenProjectors
             null,
             ProjectEconomics(SavedRecipeAsMix(recipe), economics).MarginPercent,
             "Saved locally",
-            SaveAvailable: false,
-            StationProductionAvailable: true,
-            SaveDisabledReason: "Saved here");
+            canSave: false,
+            canSend: true,
+            actionStatus: "Saved here");
     }
 
     /// <summary>
-    /// The availability state must already be validated. Undefined values and Missing or Expired
+    /// The availability state must already be validated. Undefined values and Empty or Expired
     /// throw, because this method never builds a detail for a snapshot that can't be displayed.
     /// </summary>
     public static RecipeDetailViewModel PhoneDetail(BridgePhoneRecipe recipe, PhoneRecipeAvailabilityState availability)
@@ -345,7 +345,7 @@ internal static class PhoneScreenProjectors
             throw new ArgumentOutOfRangeException(nameof(availability));
         }
 
-        if (availability is PhoneRecipeAvailabilityState.Missing or PhoneRecipeAvailabilityState.Expired)
+        if (availability is PhoneRecipeAvailabilityState.Empty or PhoneRecipeAvailabilityState.Expired)
         {
             throw new ArgumentException("Phone recipe detail requires a validated displayable snapshot.", nameof(availability));
         }
@@ -365,13 +365,13 @@ internal static class PhoneScreenProjectors
             null,
             marginPercent,
             footnote,
-            SaveAvailable: false,
-            StationProductionAvailable: false,
-            SaveDisabledReason: null,
+            canSave: false,
+            canSend: false,
+            actionStatus: null,
             new RecipeSourceMetadataViewModel(
                 Author: null,
                 Upvotes: null,
-                ProfileModeUsed: OptionalText(recipe.ProfileMode),
+                ProfileMode: OptionalText(recipe.ProfileMode),
                 Source: OptionalText(recipe.Source),
                 PublishedAt: OptionalText(recipe.PublishedAt),
                 ExpiresAt: OptionalText(recipe.ExpiresAt)));
@@ -386,9 +386,9 @@ internal static class PhoneScreenProjectors
                 Error("PAIRING_UNAVAILABLE", "Phone pairing is unavailable right now.", true),
                 null,
                 null,
-                ManualLinkEnabled: true,
-                PairUrlQrImageName: null,
-                PairUrlQrDimension: null);
+                CanContinueWithoutPairing: true,
+                QrImageName: null,
+                QrDimension: null);
         }
 
         var trimmedCode = string.IsNullOrWhiteSpace(bridge.PairingCode) ? null : bridge.PairingCode.Trim();
@@ -403,9 +403,9 @@ internal static class PhoneScreenProjectors
             null,
             trimmedCode,
             qrVisible ? qrPngDataUri : null,
-            ManualLinkEnabled: true,
-            PairUrlQrImageName: qrVisible ? qrImageName : null,
-            PairUrlQrDimension: qrVisible ? qrDimension : null);
+            CanContinueWithoutPairing: true,
+            QrImageName: qrVisible ? qrImageName : null,
+            QrDimension: qrVisible ? qrDimension : null);
     }
 
     public static AdvisorScreenViewModel Advisor(AdvisorDispatchesViewState snapshot, AdvisorDeliveryCapability capability)
@@ -473,7 +473,7 @@ internal static class PhoneScreenProjectors
             return PhoneUiLoadState.Ready;
         }
 
-        if (input.ManualSync.State is ManualSyncState.Requesting or ManualSyncState.Pending)
+        if (input.ManualSync.State is ManualSyncState.Queued or ManualSyncState.Syncing)
         {
             return PhoneUiLoadState.Loading;
         }

@@ -11,7 +11,8 @@ internal sealed record PhoneUiQueuedAction(
     string? SaveGeneration)
 {
     /// <summary>
-    /// Set only for legacy dismissals; queue admission requires it to match the save generation.
+    /// Set only for legacy dismissals; its layout save fingerprint must match the loaded layout save
+    /// when the action runs, while SaveGeneration scopes the request to the bridge save.
     /// </summary>
     internal Layouts.Engine.LayoutLegacyDescription? LegacyDescription { get; init; }
     internal bool ConfirmationAcknowledged { get; init; }
@@ -23,8 +24,8 @@ internal sealed record PhoneUiQueuedAction(
 internal static class PhoneUiLegacyDismissalAction
 {
     /// <summary>
-    /// Returns null unless the user acknowledged, the description belongs to this save, and it is
-    /// still among the visible ones.
+    /// Returns null unless the user acknowledged and the description is still among the visible
+    /// ones, which are those of the loaded save.
     /// </summary>
     internal static PhoneUiQueuedAction? CreateConfirmed(
         Layouts.Engine.LayoutLegacyDescription displayed,
@@ -33,7 +34,6 @@ internal static class PhoneUiLegacyDismissalAction
         IReadOnlyList<Layouts.Engine.LayoutLegacyDescription> visible)
     {
         if (!acknowledged
-            || displayed.SaveFingerprint != saveGeneration
             || !visible.Contains(displayed))
             return null;
         return new PhoneUiQueuedAction(
@@ -54,7 +54,7 @@ internal static class PhoneUiLegacyDismissalAction
         // enqueueing; any failed check skips the confirmation.
         return action.Kind == PhoneUiActionKind.DismissLayoutLegacy
             && queued is not null
-            && action.SaveGeneration == loadedSave
+            && queued.SaveFingerprint == loadedSave
             && !activeJob(queued.JobId)
             && Layouts.Engine.LayoutLegacyDismissalConfirmation.Confirm(
                 store, queued, action.ConfirmationAcknowledged,
@@ -105,13 +105,12 @@ internal sealed class PhoneUiActionQueue
     {
         if (action is null)
             throw new ArgumentNullException(nameof(action));
-        // A dismissal lacking acknowledgement, description, or matching fingerprint is refused
-        // here as well as at creation.
+        // A dismissal lacking acknowledgement, description, or save generation is refused here as
+        // well as at creation.
         if (action.Kind == PhoneUiActionKind.DismissLayoutLegacy
             && (!action.ConfirmationAcknowledged
                 || action.LegacyDescription is null
-                || action.SaveGeneration is null
-                || action.LegacyDescription.SaveFingerprint != action.SaveGeneration))
+                || action.SaveGeneration is null))
             return false;
         // Requests for another save are refused, including when no generation is set yet.
         if (action.SaveGeneration is not null

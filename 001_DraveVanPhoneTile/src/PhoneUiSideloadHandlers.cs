@@ -227,25 +227,25 @@ internal sealed class PhoneUiSideloadHandlers
         PhoneUiQueuedAction action;
         if (argument == "manual-sync")
         {
-            action = new(PhoneUiActionKind.ManualSync);
+            action = new(PhoneUiActionKind.ManualSync, null, null);
         }
         else if (argument == "unlink")
         {
-            action = new(PhoneUiActionKind.Unlink);
+            action = new(PhoneUiActionKind.Unlink, null, null);
         }
         else if (TryParseRecipeAction(argument, "save-discovered:", out var recipeId))
         {
             action = new(
                 PhoneUiActionKind.SaveDiscovered,
-                recipeId: recipeId,
-                observedGeneration: generation);
+                RecipeId: recipeId,
+                SaveGeneration: generation);
         }
         else if (TryParseRecipeAction(argument, "send-saved:", out recipeId))
         {
             action = new(
                 PhoneUiActionKind.SendSaved,
-                recipeId: recipeId,
-                observedGeneration: generation);
+                RecipeId: recipeId,
+                SaveGeneration: generation);
         }
         else
         {
@@ -299,7 +299,7 @@ internal sealed class PhoneUiSideloadHandlers
             return Invalid();
         }
 
-        if (!_context.Actions.TryEnqueue(new(action.Value)))
+        if (!_context.Actions.TryEnqueue(new(action.Value, null, null)))
         {
             return Busy();
         }
@@ -524,9 +524,9 @@ internal sealed class PhoneUiSideloadHandlers
             }
             var action = PhoneUiLegacyDismissalAction.CreateConfirmed(
                 selected,
-                confirmed: true,
-                observedGeneration: _context.State.Current.SaveGeneration,
-                current: layouts.LegacyPending);
+                acknowledged: true,
+                saveGeneration: _context.State.Current.SaveGeneration,
+                visible: layouts.LegacyPending);
             // A null from CreateConfirmed and a full queue both return INVALID_ARGUMENT here,
             // unlike Action and Retry, which return Busy when the queue refuses.
             if (action is null || !_context.Actions.TryEnqueue(action))

@@ -23,5 +23,5 @@ internal sealed class PhoneUiSnapshotCache
         new PhoneUiError(
             "CATALOG_UNAVAILABLE",
             "Recipes are unavailable.",
-            retryable: true));
+            Retryable: true));
 }

@@ -205,7 +205,7 @@ internal sealed class PhoneUiStateCoordinator
             Phone = Idle(Current.Phone, generation),
             Advisor = new AdvisorScreenViewModel(
                 PhoneUiLoadState.Idle,
-                Error: null,
+                error: null,
                 Array.Empty<AdvisorDispatchViewModel>(),
                 0,
                 Current.Advisor.DeliveryCapability),
@@ -420,7 +420,7 @@ internal sealed class PhoneUiStateCoordinator
             detail.CanSend,
             actionStatus,
             detail.SourceMetadata,
-            ActionInFlight: !actionsEnabled);
+            actionInFlight: !actionsEnabled);
     }
 
     /// <summary>
@@ -762,7 +762,7 @@ internal sealed class PhoneUiStateCoordinator
     {
         return new RecipeCatalogViewModel(
             PhoneUiLoadState.Idle,
-            Error: null,
+            error: null,
             catalog.Source,
             catalog.Query,
             Array.Empty<RecipeDetailViewModel>(),

@@ -19,7 +19,7 @@ internal static class RecipeCatalogQueryApplier
         // Base and effect filters and the sort come from the normalized query, not the raw one.
         var normalized = RecipeCatalogQueryNormalizer.Normalize(query);
         IEnumerable<RecipeDetailViewModel> filtered = recipes;
-        if (normalized.Base != RecipeBaseFilter.None)
+        if (normalized.Base != RecipeBaseFilter.All)
         {
             filtered = filtered.Where(recipe =>
                 MatchesBase(normalized.Base, recipe.Summary.BaseProduct));

@@ -66,7 +66,7 @@ internal static class RecipeService
     {
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, Url);
+            using var request = new HttpRequestMessage(HttpMethod.Get, DraveVan.BridgeContracts.BackendEndpoints.Resolve(Url));
             // ResponseHeadersRead lets the body be read with a byte cap instead of being buffered
             // whole first.
             using var response = await Http.SendAsync(

@@ -11,7 +11,8 @@ public enum RecipePhoneDeliveryState
     Unavailable,
     Busy,
     AlreadySent,
-    Unauthorized
+    Unauthorized,
+    CommandWriteFailed
 }
 
 public enum ObservedEffectsState

@@ -350,8 +350,7 @@ internal sealed class S1ApiLiveMixSource : ILiveMixSource, IDisposable
         var member = LiveMixRuntimeExtraction.FindMember(
             type,
             memberName,
-            requireInstance: true,
-            requireStatic: false);
+            requireSetter: true);
         if (member is null)
             throw new MissingMemberException(type.FullName, memberName);
         return new RuntimeDelegateSlot(member);
@@ -431,8 +430,8 @@ internal sealed class S1ApiLiveMixSource : ILiveMixSource, IDisposable
         var member = LiveMixRuntimeExtraction.FindMember(
             type,
             name,
-            requireInstance: false,
-            requireStatic: true);
+            requireSetter: false,
+            staticOnly: true);
         if (member is null) return null;
         return LiveMixRuntimeExtraction.ReadMemberValue(member, null);
     }

@@ -37,23 +37,23 @@ internal static class ScopedSaveTrackCommand
             : mix.GameName;
         return new
         {
-            type = "saveMix",
-            activeSaveFingerprint,
+            command = "saveMix",
+            saveFingerprint = activeSaveFingerprint,
             requestId,
             mix = new
             {
-                resultProductId,
-                baseIngredients = mix.Ingredients,
-                displayProductName,
+                productId = resultProductId,
+                ingredientIds = mix.Ingredients,
+                name = displayProductName,
                 capturedAt = capturedAt.UtcDateTime.ToString(
                     "O",
                     CultureInfo.InvariantCulture),
-                capturedViaScreen = "inGameTile",
+                source = "inGameTile",
                 steps = mix.Steps.ConvertAll(step => new
                 {
                     ingredientId = step.IngredientId,
-                    productId = step.OutputProductId,
-                    effects = step.OutputEffects
+                    outputProductId = step.OutputProductId,
+                    outputEffects = step.OutputEffects
                 })
             }
         };

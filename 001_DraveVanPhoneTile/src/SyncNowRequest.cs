@@ -122,7 +122,7 @@ internal sealed class SaveCompleteSyncCoordinator
             var source = _pendingSource;
             var command = new
             {
-                type = "syncNow",
+                command = "syncNow",
                 version = 1,
                 saveFingerprint = _pendingSaveFingerprint,
                 requestId,

@@ -152,7 +152,7 @@ public sealed class TileChallengeHandshakeWriter
     /// protocolVersion, each once, both versions equal to 1 and a non-blank challenge of at most
     /// 128 characters.
     /// </summary>
-    private static bool TryReadChallenge(JsonElement root, out string challenge)
+    internal static bool TryReadChallenge(JsonElement root, out string challenge)
     {
         challenge = "";
         if (root.ValueKind != JsonValueKind.Object)

@@ -11,4 +11,6 @@ public enum TileChallengeSyncState
     Echoed,
     Unchanged,
     Withdrawn,
+    Unavailable,
+    Absent,
 }

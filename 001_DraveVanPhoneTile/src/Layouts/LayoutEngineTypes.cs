@@ -13,8 +13,8 @@ namespace DraveVan.PhoneTile.Layouts
         long AuthoritativeDebitCents,
         long BalanceCents,
         long BalanceAfterCents,
-        string Error,
-        string Instruction)
+        string Error = null,
+        string Instruction = null)
     {
         /// <summary>
         /// A preflight counts as passed only with no error and a non-blank token; a default

@@ -13,6 +13,8 @@ internal interface ILayoutApplyDriver
 
     /// <summary>HH-245: admission/timeout block, or null when apply admission may proceed.</summary>
     LayoutApplyExecutionResult? CheckAdmission() => null;
+
+    int Placed => 0;
 }
 
 /// <summary>
@@ -31,4 +33,5 @@ internal sealed class FrameLayoutApplyDriver : ILayoutApplyDriver
     public LayoutApplyExecutionResult Tick() => _inner.Tick();
     public LayoutApplyExecutionResult NotifySaveComplete() => _inner.NotifySaveComplete();
     public LayoutApplyExecutionResult? CheckAdmission() => _inner.CheckAdmission();
+    public int Placed => _inner.Placed;
 }

@@ -206,7 +206,7 @@ internal sealed class LiveLayoutEngineAdapter : ILayoutEngineAdapter
             recheck.Snapshot.PropertyCode, recheck.Snapshot.ContentSha256,
             recheck.Snapshot.CatalogRevision, recheck.Snapshot.LayoutRevision,
             receipt.BindingHash, pending.Plan.Operations,
-            operationCostsAreUnitOnly: false, expectedOperationCostsCents: expectedCosts);
+            confirmedPriceCents: expectedCosts);
         var admission = LayoutApplyInvariants.ValidateConfirmed(_runtime, job, receipt.BindingHash);
         if (!admission.Admitted) return RejectApply(admission.FailureCode ?? "ADMISSION_FAILED", layoutId, targetPropertyCode);
         var driver = _driverFactory(job);
@@ -258,7 +258,7 @@ internal sealed class LiveLayoutEngineAdapter : ILayoutEngineAdapter
         var document = _store.Get(layoutId);
         if (document is null) {
             onCompleted?.Invoke(new LayoutLibraryMutationCompletion(
-                layoutId, LayoutSyncOutcome.Rejected, "LAYOUT_NOT_FOUND", Visible: false, Mutated: false, RemoveVisible: false));
+                layoutId, LayoutSyncOutcome.Rejected, "LAYOUT_NOT_FOUND", Deleted: false, AlreadyAbsent: false));
             return;
         }
         // A layout with no backend id exists only on this PC and is renamed directly, with no sync
@@ -266,12 +266,12 @@ internal sealed class LiveLayoutEngineAdapter : ILayoutEngineAdapter
         if (string.IsNullOrWhiteSpace(document.BackendLayoutId)) {
             _store.Rename(layoutId, name);
             onCompleted?.Invoke(new LayoutLibraryMutationCompletion(
-                layoutId, LayoutSyncOutcome.Ok, null, Visible: false, Mutated: true, RemoveVisible: false));
+                layoutId, LayoutSyncOutcome.Ok, null, Deleted: false, AlreadyAbsent: false));
             return;
         }
         if (_syncManager is null) {
             onCompleted?.Invoke(new LayoutLibraryMutationCompletion(
-                layoutId, LayoutSyncOutcome.NotWired, "LAYOUT_MUTATION_NOT_WIRED", Visible: false, Mutated: false, RemoveVisible: false));
+                layoutId, LayoutSyncOutcome.NotWired, "LAYOUT_MUTATION_NOT_WIRED", Deleted: false, AlreadyAbsent: false));
             return;
         }
         _syncManager.RequestRename(layoutId, name, completion => {
@@ -289,19 +289,19 @@ internal sealed class LiveLayoutEngineAdapter : ILayoutEngineAdapter
         // mutated and asked to be removed from view.
         if (document is null) {
             onCompleted?.Invoke(new LayoutLibraryMutationCompletion(
-                layoutId, LayoutSyncOutcome.NotFound, "LAYOUT_NOT_FOUND", Visible: true, Mutated: true, RemoveVisible: true));
+                layoutId, LayoutSyncOutcome.NotFound, "LAYOUT_NOT_FOUND", Deleted: true, AlreadyAbsent: true));
             return;
         }
         if (string.IsNullOrWhiteSpace(document.BackendLayoutId)) {
             var deleted = _store.Delete(layoutId);
             onCompleted?.Invoke(new LayoutLibraryMutationCompletion(
                 layoutId, deleted ? LayoutSyncOutcome.Ok : LayoutSyncOutcome.NotFound,
-                deleted ? null : "LAYOUT_NOT_FOUND", Visible: deleted, Mutated: true, RemoveVisible: !deleted));
+                deleted ? null : "LAYOUT_NOT_FOUND", Deleted: deleted, AlreadyAbsent: !deleted));
             return;
         }
         if (_syncManager is null) {
             onCompleted?.Invoke(new LayoutLibraryMutationCompletion(
-                layoutId, LayoutSyncOutcome.NotWired, "LAYOUT_MUTATION_NOT_WIRED", Visible: false, Mutated: false, RemoveVisible: false));
+                layoutId, LayoutSyncOutcome.NotWired, "LAYOUT_MUTATION_NOT_WIRED", Deleted: false, AlreadyAbsent: false));
             return;
         }
         _syncManager.RequestDelete(layoutId, completion => {
@@ -507,9 +507,9 @@ internal sealed class LiveLayoutEngineAdapter : ILayoutEngineAdapter
 
     private static LayoutLibraryMutationCompletion ToMutationCompletion(LayoutMutationCompletion completion) => new(
         completion.LocalId, completion.Outcome, completion.Code,
-        Visible: completion.Deleted,
-        Mutated: false,
-        RemoveVisible: completion.Outcome == LayoutSyncOutcome.NotFound && completion.Deleted);
+        Deleted: completion.Deleted,
+        LocalOnly: completion.LocalRejected,
+        AlreadyAbsent: completion.Outcome == LayoutSyncOutcome.NotFound && completion.Deleted);
 
     /// <summary>
     /// Maps a session's latest driver result to the progress values the caller reads.
@@ -523,6 +523,8 @@ internal sealed class LiveLayoutEngineAdapter : ILayoutEngineAdapter
             LayoutApplyState.RolledBack => "rolled_back",
             LayoutApplyState.RecoveryRequired => "recovery_required",
             LayoutApplyState.Cancelled => "cancelled",
+            LayoutApplyState.RollingBack => "rolling_back",
+            LayoutApplyState.Saving => "saving",
             _ => "placing",
         };
         // These failure codes mean the job stopped before any placement began, so they are shown
@@ -530,8 +532,8 @@ internal sealed class LiveLayoutEngineAdapter : ILayoutEngineAdapter
         if (session.Result.ExecutionStopped && session.Result.FailureCode is
             "JOURNAL_ACTIVE" or "LOCK_UNAVAILABLE" or "REVALIDATION_FAILED")
             state = "not_started";
-        // The fourth argument is always 0, and the operation count is the job's planned total.
-        return new LayoutApplyProgress(session.LayoutId, session.TargetPropertyCode, state, 0,
+        // Placed is what the driver has placed and not yet removed; the total is the job's plan.
+        return new LayoutApplyProgress(session.LayoutId, session.TargetPropertyCode, state, session.Driver.Placed,
             session.Job.Operations.Count, session.DebitCents, session.BalanceAfterCents, session.Result.FailureCode)
         { ExecutionStopped = session.Result.ExecutionStopped };
     }

@@ -12,12 +12,13 @@ public enum LayoutSyncOutcome
     Rejected,
     NotFound,
     NotWired,
+    Synced = Ok,
  }
 /// <summary>
 /// Saving marks a capture in progress; Idle is the only other state.
 /// </summary>
 internal enum LayoutCaptureStatus { Idle, Saving }
-internal enum LayoutSource { Portal, Capture, Community }
+internal enum LayoutSource { Portal, Capture, Community, Local }
 /// <summary>
 /// Every call takes the auth token and a cancellation token; list calls page with an opaque cursor.
 /// </summary>

@@ -125,11 +125,11 @@ internal sealed class PhoneUiLayoutsCoordinator
             Mine: _library.Mine.Select(ToRow).ToArray(),
             Community: _library.Community.Select(ToRow).ToArray(),
             SyncState: _library.SyncState,
-            Properties: _properties.Select(ToProperty).ToArray(),
+            OwnedProperties: _properties.Select(ToProperty).ToArray(),
             TargetPropertyCode: _targetPropertyCode,
             SelectedLayoutId: _selectedLayoutId,
-            Detail: detail,
-            PropertyReadiness: readiness)
+            SelectedLayoutDetail: detail,
+            IndicativeReadiness: readiness)
         {
             ActiveApply = _activeApply,
             PendingConfirm = _pendingConfirm,
@@ -336,7 +336,7 @@ internal sealed class PhoneUiLayoutsCoordinator
         // When the apply is placing, waiting or in recovery, the call does nothing, so the pending
         // confirmation and error stay put.
         if (_activeApply is not null
-            && _activeApply.Phase is "placing"
+            && _activeApply.Phase is "placing" or "rolling_back" or "saving"
                 or "recovery_required" or "waiting")
             return;
         // Dropping the pending confirmation makes its token stale, so a later Confirm with it
@@ -464,7 +464,7 @@ internal sealed class PhoneUiLayoutsCoordinator
     private static LayoutRowViewModel ToRow(LayoutRow row) => new(
         Id: row.Id, Name: row.Name, Source: row.Source.ToString().ToLowerInvariant(),
         Summary: row.Summary, EstCostCents: row.EstCostCents, PropertyCode: row.PropertyCode,
-        LocalCopy: row.IsCloudBacked);
+        IsCloudBacked: row.IsCloudBacked);
 
     private static OwnedPropertyViewModel ToProperty(OwnedProperty property) => new(
         Code: property.Code, Name: property.Name, IsOwnedHost: property.IsOwnedHost,

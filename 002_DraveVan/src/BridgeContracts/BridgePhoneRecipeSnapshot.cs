@@ -102,3 +102,50 @@ public sealed class BridgeExchangeError
 {
     [JsonPropertyName("error")] public BridgeStructuredError Error { get; set; } = new();
 }
+
+public sealed class BridgePhoneRecipe
+{
+    [JsonPropertyName("recipeId")] public string RecipeId { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("productId")] public string ProductId { get; set; } = "";
+    [JsonPropertyName("ingredientIds")] public List<string> IngredientIds { get; set; } = [];
+    [JsonPropertyName("effectsAvailable")] public bool EffectsAvailable { get; set; }
+    [JsonPropertyName("effects")] public List<string>? Effects { get; set; }
+    [JsonPropertyName("sellPrice")] public double SellPrice { get; set; }
+    [JsonPropertyName("profit")] public double Profit { get; set; }
+    [JsonPropertyName("profitMargin")] public double ProfitMargin { get; set; }
+    [JsonPropertyName("profileMode")] public string ProfileMode { get; set; } = "";
+    [JsonPropertyName("source")] public string Source { get; set; } = "";
+    [JsonPropertyName("publishedAt")] public string PublishedAt { get; set; } = "";
+    [JsonPropertyName("expiresAt")] public string ExpiresAt { get; set; } = "";
+}
+
+/// <summary>
+/// The last applied revision of each downlink slice; null asks for the full slice.
+/// </summary>
+public sealed class BridgeExchangeRequestDownlink
+{
+    [JsonPropertyName("phoneRecipes")] public string? PhoneRecipes { get; set; }
+    [JsonPropertyName("advisorDispatches")] public string? AdvisorDispatches { get; set; }
+}
+
+public sealed class BridgeAdvisorDispatchRecord
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("createdAt")] public string CreatedAt { get; set; } = "";
+    [JsonPropertyName("headline")] public string Headline { get; set; } = "";
+    [JsonPropertyName("body")] public string Body { get; set; } = "";
+    [JsonPropertyName("personaId")] public string PersonaId { get; set; } = "";
+    [JsonPropertyName("voiceVersion")] public string VoiceVersion { get; set; } = "";
+    [JsonPropertyName("triggerId")] public string TriggerId { get; set; } = "";
+}
+
+/// <summary>
+/// Codes the bridge acts on: SAVE_SCOPE_MISMATCH and PAIRING_SCOPE_MISMATCH (re-pair).
+/// </summary>
+public sealed class BridgeStructuredError
+{
+    [JsonPropertyName("code")] public string? Code { get; set; }
+    [JsonPropertyName("message")] public string? Message { get; set; }
+    [JsonPropertyName("retryAfterSeconds")] public int? RetryAfterSeconds { get; set; }
+}

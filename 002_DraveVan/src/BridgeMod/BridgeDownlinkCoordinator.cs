@@ -218,6 +218,8 @@ internal sealed class BridgeDownlinkCoordinator
     {
         _phoneRecipes.Clear();
         _advisorDispatches?.Clear();
+        _settings.PhoneRecipesRevision = null;
+        _settings.AdvisorDispatchesRevision = null;
         PhoneRecipesRequireLegacyPoll = false;
         AdvisorDispatchesSupported = true;
     }

@@ -94,19 +94,21 @@ public sealed class DraveVanBridgeMod : MelonMod
 
     private CancellationTokenSource? _cts;
     private BridgeRunner? _runner;
+    // Captured on the game thread each frame; the runner's save detection reads only this value.
+    private volatile RuntimeActiveSave? _activeSave;
 
     public override void OnInitializeMelon()
     {
         try
         {
             _cts = new CancellationTokenSource();
-            var logger = new MelonBridgeLogger(LoggerInstance);
+            var logger = new MelonBridgeLogger(LoggerInstance, _overlay.SetStatus);
             var operationalCapabilities = new BridgeOperationalCapabilityState();
             // The method group is passed rather than a dictionary, so each call builds
             // capabilities from the state at that moment.
-            var gameAdapter = new GameAdapter(logger, operationalCapabilities.Current);
+            var gameAdapter = new GameAdapter(logger, operationalCapabilities.Current, () => _activeSave);
             var settings = BridgeSettingsStore.Create(logger);
-            var bridgeClient = new BridgeClient("https://bridge-backend.example", logger);
+            var bridgeClient = new BridgeClient(DraveVan.BridgeContracts.BackendEndpoints.Resolve("https://bridge-backend.example"), logger);
             _runner = new BridgeRunner(gameAdapter, bridgeClient, settings, _overlay, logger, operationalCapabilities);
             // Not awaited. The runner keeps going in the background until _cts is cancelled in
             // OnDeinitializeMelon.
@@ -130,6 +132,7 @@ public sealed class DraveVanBridgeMod : MelonMod
 
     public override void OnUpdate()
     {
+        _activeSave = RuntimeActiveSaveReader.TryRead();
         try
         {
             _overlay.ReadPairing(out var code, out var deadline);

@@ -7,6 +7,7 @@ internal enum DetectedSaveState
     Validated,
     RuntimeStarting,
     RuntimeUnavailable,
+    GenerationUnavailable,
     Stale,
     Invalid
 }

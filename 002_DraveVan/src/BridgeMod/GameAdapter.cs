@@ -38,9 +38,7 @@ internal sealed class GameAdapter : IBridgeGameAdapter
         Func<DateTimeOffset>? utcNow = null)
     {
         _logger = logger;
-        _featureProvider = featureProvider ?? (() => BridgeFeatureAdvertisement.Current(
-            sessionPresent: false,
-            verifyNetPresent: false));
+        _featureProvider = featureProvider ?? (() => BridgeFeatureAdvertisement.Current());
         _snapshotParser = new SaveSnapshotParser(logger, _featureProvider);
         _activeSaveReader = activeSaveReader ?? RuntimeActiveSaveReader.TryRead;
         _savesRootProvider = savesRootProvider ?? DefaultSavesRoot;

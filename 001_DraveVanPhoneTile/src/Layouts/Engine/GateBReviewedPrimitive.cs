@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace DraveVan.PhoneTile.Layouts.Engine;
+using DraveVan.PhoneTile.Layouts.Targeting;
 
 public static class GateBReviewedPrimitive
 {

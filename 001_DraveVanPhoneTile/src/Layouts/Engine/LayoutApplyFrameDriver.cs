@@ -41,6 +41,9 @@ public sealed class LayoutApplyFrameDriver
         _log = log;
     }
 
+    /// <summary>Objects this job has placed and not removed, as journaled.</summary>
+    public int Placed => _journal is null ? 0 : _journal.ObservedCreatedGuids.Count - _journal.RemovedCreatedGuids.Count;
+
     /// <summary>Logs a fault before recovery.</summary>
     private void LogFault(string phase, Exception error)
         => _log?.Invoke($"[Layouts] apply driver fault at {phase}: {error.GetType().Name}: {error.Message}\n{error.StackTrace}");

@@ -204,14 +204,14 @@ public static class LayoutCapturedScopeAdapter
         // Every grid shares this targetId; per-object identity rides on TargetKey, the object GUID
         // checked for duplicates above.
         target = new ReviewedPrimitiveTarget(
-            targetId: "capture-grid",
-            gameItemId: captured.ItemId!,
-            placementClass: LayoutPlacementClass.Grid,
-            parentTargetId: null,
-            gridCellX: captured.X.Value,
-            gridCellY: captured.Y.Value,
-            rotationDegrees: rotation,
-            transformFingerprintSha256: "hhl-v1:grid:" + layoutObjectId)
+            TargetId: "capture-grid",
+            GameItemId: captured.ItemId!,
+            PlacementClass: LayoutPlacementClass.Grid,
+            ParentTargetId: null,
+            NativeX: captured.X.Value,
+            NativeY: captured.Y.Value,
+            NativeRotation: rotation,
+            RequiredConfiguration: "hhl-v1:grid:" + layoutObjectId)
         {
             LayoutObjectId = layoutObjectId,
             GridId = captured.GridGuid!.ToLowerInvariant(),
@@ -248,14 +248,14 @@ public static class LayoutCapturedScopeAdapter
         // Cell coordinates are zero because placement comes from the parent grid and procedural
         // footprint instead.
         target = new ReviewedPrimitiveTarget(
-            targetId: "capture-dependent",
-            gameItemId: captured.ItemId!,
-            placementClass: LayoutPlacementClass.Dependent,
-            parentTargetId: parentTargetId,
-            gridCellX: 0,
-            gridCellY: 0,
-            rotationDegrees: rotation,
-            transformFingerprintSha256: "hhl-v1:dependent:" + layoutObjectId)
+            TargetId: "capture-dependent",
+            GameItemId: captured.ItemId!,
+            PlacementClass: LayoutPlacementClass.Dependent,
+            ParentTargetId: parentTargetId,
+            NativeX: 0,
+            NativeY: 0,
+            NativeRotation: rotation,
+            RequiredConfiguration: "hhl-v1:dependent:" + layoutObjectId)
         {
             LayoutObjectId = layoutObjectId,
             HostTileOwnerGuid = captured.HostTileOwnerGuid,

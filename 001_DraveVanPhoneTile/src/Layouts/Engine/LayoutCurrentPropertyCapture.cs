@@ -22,8 +22,8 @@ public enum LayoutCaptureOutcome
 public sealed record LayoutCurrentPropertyCaptureResult(
     LayoutCaptureOutcome Outcome,
     string Reason,
-    BridgeLayoutProperty? Property,
-    string? TargetPropertyCode)
+    BridgeLayoutProperty? Property = null,
+    string? TargetPropertyCode = null)
 {
     public bool Succeeded => Outcome is LayoutCaptureOutcome.Captured or LayoutCaptureOutcome.CapturedPartial;
 

@@ -4,6 +4,8 @@ using System.Linq;
 
 namespace DraveVan.PhoneTile.Layouts.Engine
 {
+    using DraveVan.PhoneTile.Layouts.Targeting;
+
     public sealed record LayoutPlacementPlan(
         string? FailureCode,
         IReadOnlyList<LayoutPrimitiveOperation> Operations)

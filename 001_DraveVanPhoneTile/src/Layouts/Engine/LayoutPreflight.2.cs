@@ -1,4 +1,5 @@
 namespace DraveVan.PhoneTile.Layouts.Engine;
+using DraveVan.PhoneTile.Layouts.Targeting;
 
 public static class LayoutPreflight
 {

@@ -275,7 +275,7 @@ public sealed record LayoutPrimitiveJob(string JobId, long DebitDeltaCents, IRea
 
     /// <summary>
     /// Produces a first journal entry, with sequence 1 and no removed GUIDs. A false debitApplied
-    /// is recorded as NoDebitCertain, which in StateConsistent matches Cancelled, not Journaled.
+    /// is recorded as NotObserved, the debit outcome StateConsistent requires of Journaled.
     /// </summary>
     public static LayoutApplyJournal ToJournal(
         LayoutPrimitiveJob job,
@@ -301,7 +301,7 @@ public sealed record LayoutPrimitiveJob(string JobId, long DebitDeltaCents, IRea
             ConfirmedPriceCents = job.ConfirmedPriceCents.ToArray(),
             DebitOutcome = debitApplied
                 ? LayoutDebitOutcome.Applied
-                : LayoutDebitOutcome.NoDebitCertain,
+                : LayoutDebitOutcome.NotObserved,
             DebitApplied = debitApplied,
             RefundApplied = refundApplied,
             RefundOutcome = refundApplied

@@ -116,12 +116,12 @@ public sealed class LayoutRecoveryCoordinator
     }
     /// <summary>
     /// Keeps the first recorded failure code, while the result carries the new one; the debit is
-    /// marked Unknown unless it was confirmed applied.
+    /// marked NotObserved unless it was confirmed applied.
     /// </summary>
     private LayoutApplyExecutionResult Quarantine(LayoutApplyJournal journal,string code)
     {
         code=LayoutFailureCode.Sanitize(code)??"UNEXPECTED_FAILURE";
-        var persisted=_port.Flush(journal with{State=LayoutApplyState.RecoveryRequired,DebitOutcome=journal.DebitApplied?LayoutDebitOutcome.Applied:LayoutDebitOutcome.Unknown,FailureCode=journal.FailureCode??code,Sequence=checked(journal.Sequence+1)},"recovery_required.journal.flush");
+        var persisted=_port.Flush(journal with{State=LayoutApplyState.RecoveryRequired,DebitOutcome=journal.DebitApplied?LayoutDebitOutcome.Applied:LayoutDebitOutcome.NotObserved,FailureCode=journal.FailureCode??code,Sequence=checked(journal.Sequence+1)},"recovery_required.journal.flush");
         return new LayoutApplyExecutionResult(persisted.State,code);
     }
     /// <summary>
@@ -147,7 +147,7 @@ public sealed class LayoutRecoveryCoordinator
                 var effect=_port.ObserveRemoval(guid,job.PropertyCode);
                 // An unknown removal outcome aborts into quarantine rather than guessing.
                 if(effect==LayoutEffectObservation.Unknown)throw new InvalidOperationException("REMOVAL_OUTCOME_UNKNOWN");
-                if(effect==LayoutEffectObservation.Absent)
+                if(effect==LayoutEffectObservation.Before)
                 {LayoutVerifier.Require(_port.Remove(guid,job.PropertyCode),"ROLLBACK_REMOVE_FAILED");_faults.ThrowIfInjected(LayoutFaultPoint.AfterRollbackRemoval);}
                 // Each removal is journaled on its own so a crash repeats at most the current
                 // object.
@@ -190,7 +190,7 @@ public sealed class LayoutRecoveryCoordinator
             return new LayoutApplyExecutionResult(saving.State,"SAVE_COMPLETE_REQUIRED");
         }
         catch(FaultInjector.ProcessStopException){throw;}
-        catch(Exception ex){var code=LayoutFailureCode.Sanitize(ex.Message)??"UNEXPECTED_FAILURE";var recovery=journal with{State=LayoutApplyState.RecoveryRequired,DebitOutcome=journal.DebitApplied?LayoutDebitOutcome.Applied:LayoutDebitOutcome.Unknown,FailureCode=journal.FailureCode??code};_port.Flush(recovery with{Sequence=checked(recovery.Sequence+1)},"recovery_required.journal.flush");return new LayoutApplyExecutionResult(LayoutApplyState.RecoveryRequired,code);}
+        catch(Exception ex){var code=LayoutFailureCode.Sanitize(ex.Message)??"UNEXPECTED_FAILURE";var recovery=journal with{State=LayoutApplyState.RecoveryRequired,DebitOutcome=journal.DebitApplied?LayoutDebitOutcome.Applied:LayoutDebitOutcome.NotObserved,FailureCode=journal.FailureCode??code};_port.Flush(recovery with{Sequence=checked(recovery.Sequence+1)},"recovery_required.journal.flush");return new LayoutApplyExecutionResult(LayoutApplyState.RecoveryRequired,code);}
     }
     /// <summary>
     /// Every journal write raises Sequence by one; overflow throws instead of wrapping.

@@ -125,7 +125,7 @@ public sealed class LayoutApplyCoordinator
             // The Journaled record is flushed before Debit so that any crash after charging leaves
             // durable history that recovery can refund from.
             LayoutApplyJournal record = _port.Flush(
-                LayoutPrimitiveJob.ToJournal(job, LayoutApplyState.Journaled), "journal.flush");
+                LayoutPrimitiveJob.ToJournal(job, LayoutApplyState.Journaled, false, false), "journal.flush");
             _faults.ThrowIfInjected(LayoutFaultPoint.AfterJournal);
             _port.Debit(job);
             _faults.ThrowIfInjected(LayoutFaultPoint.AfterDebitAccepted);

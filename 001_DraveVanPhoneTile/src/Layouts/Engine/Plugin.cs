@@ -48,35 +48,18 @@ public enum LayoutApplyState
 /// Unknown and NotObserved leave open whether money left the account; only NoDebitCertain rules a
 /// debit out.
 /// </summary>
-public enum LayoutDebitOutcome { Unknown, NotObserved, NoDebitCertain, Applied }
+public enum LayoutDebitOutcome { Unknown, NotObserved, NoDebitCertain, Applied, NotApplied = NotObserved, VerifyPending = NotObserved, ApplyOutcomeUnknown = Applied }
 
 /// <summary>
 /// IssuedPending means a refund was requested but its effect on the balance has not yet been seen.
 /// </summary>
-public enum LayoutRefundOutcome { NotIssued, IssuedPending, Applied }
+public enum LayoutRefundOutcome { NotIssued, IssuedPending, Applied, NotAttempted = NotIssued, NotApplied = NotIssued, NotRequired = NotIssued }
 
 public enum LayoutPlacementClass { Unknown, Grid, Surface, Dependent }
 
-public enum LayoutEffectObservation { Before, After, Unknown }
+public enum LayoutEffectObservation { Before, After, Unknown, Expected = After }
 
 public enum LayoutJournalState { None, Active, RecoveryRequired }
-
-public enum LayoutCaptureOutcome
-{
-    Captured,
-    CapturedPartial,
-    SaveUnavailable,
-    NoOwnedProperty,
-    TargetNotFound,
-    TargetUnowned,
-    TargetUnreadable,
-    NothingBuilt,
-    NoSupportedObjects,
-    ScopeLimitExceeded,
-    Unavailable,
-    Queued,
-    QueueFull,
-}
 
 public enum LayoutExecutionAdmission
 {
@@ -89,6 +72,8 @@ internal enum LayoutAdmissionFailure
 {
     RuntimeScopeDrift,
     ExecutionPolicyRejected,
+    MissingAuthority,
+    OutsideTrustedNamespace,
 }
 
 /// <summary>
@@ -107,6 +92,8 @@ public enum LayoutFaultPoint
     AfterSaveRequest,
     AfterRollbackRemoval,
     AfterRefundAccepted,
+    AfterItemPlacement,
+    AfterStructurePlacement,
 }
 
 public static class LayoutRecoveryCopy

@@ -1,0 +1,2 @@
+global using DraveVan.PhoneTile.Layouts.Catalog;
+global using DraveVan.PhoneTile.Layouts.Imports;

@@ -1,0 +1,369 @@
+extern alias bridge;
+
+using System.Diagnostics;
+using System.Text.Json;
+using DraveVan.BridgeMod;
+using DraveVan.PhoneTile;
+using Xunit;
+using B = bridge::DraveVan.BridgeMod;
+using BC = bridge::DraveVan.BridgeContracts;
+
+namespace DraveVan.Tests;
+
+/// <summary>
+/// The bridge's command reader and result writer take their folder from the user profile when they
+/// are built, so these tests point HOME at a folder of their own and run alone.
+/// </summary>
+[CollectionDefinition("UserProfileHome", DisableParallelization = true)]
+public sealed class UserProfileHomeCollection { }
+
+[Collection("UserProfileHome")]
+public sealed class TileFilesTests : IDisposable
+{
+    private static readonly string Fingerprint = "v2-" + new string('a', 64);
+    private static readonly string OtherFingerprint = "v2-" + new string('b', 64);
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "dv-tile-files-" + Guid.NewGuid().ToString("N"));
+    private readonly string _folder;
+
+    public TileFilesTests()
+    {
+        _folder = Path.Combine(_root, "AppData", "LocalLow", "TVGS", "Schedule I", "DraveVan");
+        Directory.CreateDirectory(_folder);
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, true); } catch { }
+    }
+
+    private T WithHome<T>(Func<T> create)
+    {
+        var previous = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", _root);
+        try { return create(); }
+        finally { Environment.SetEnvironmentVariable("HOME", previous); }
+    }
+
+    private static B.MelonBridgeLogger Logger() => new(new MelonLoader.MelonLogger.Instance("test"));
+
+    private string StatusPath => Path.Combine(_folder, "bridge-status.json");
+
+    // ── issue 8: bridge status ──────────────────────────────────────────────
+
+    [Fact]
+    public void Status_written_by_the_bridge_is_read_with_every_field_and_again_when_unchanged()
+    {
+        var writer = new B.BridgeStatusWriter(Logger(), StatusPath, "session-1");
+        writer.Write(new B.OverlaySnapshot(
+            "Paired. Synced.", "ABC123", "Save: Slot 1", "Latest: sold 3", 7,
+            new B.TileChallengeStatus(1, "challenge-1", 1), CanUnlink: true,
+            PairingExpiresAt: DateTimeOffset.UtcNow.AddMinutes(5), PairingQrDeadlineTick: 123456));
+        var reader = new BridgeStatusFileReader(StatusPath);
+
+        var first = reader.ReadIfDue(DateTimeOffset.UtcNow);
+        var second = reader.ReadIfDue(DateTimeOffset.UtcNow);
+
+        foreach (var read in new[] { first, second })
+        {
+            Assert.NotNull(read.Status);
+            Assert.Equal("Paired. Synced.", read.Status!.Status);
+            Assert.Equal("ABC123", read.Status.PairingCode);
+            Assert.Equal(123456, read.Status.PairingQrDeadlineTick);
+            Assert.Equal("Save: Slot 1", read.Status.SaveLine);
+            Assert.Equal("Latest: sold 3", read.Status.LatestLine);
+            Assert.Equal(7, read.Status.Sequence);
+            Assert.True(read.Status.CanUnlink);
+            Assert.Equal("session-1", read.RuntimeSession);
+            Assert.Equal("challenge-1", read.TileChallenge);
+            Assert.True(read.Signature.Exists);
+        }
+        Assert.True(first.Changed);
+        Assert.False(second.Changed);
+    }
+
+    [Fact]
+    public void Status_of_another_process_gives_no_runtime_session()
+    {
+        var json = B.BridgeStatusWriter.Build(new B.OverlaySnapshot("Paired", null, "", "", 1), "session-1")
+            .Replace("\"runtimeProcessId\":" + Environment.ProcessId, "\"runtimeProcessId\":" + (Environment.ProcessId + 1));
+        File.WriteAllText(StatusPath, json);
+
+        var read = new BridgeStatusFileReader(StatusPath).ReadIfDue(DateTimeOffset.UtcNow);
+
+        Assert.Equal("Paired", read.Status!.Status);
+        Assert.Null(read.RuntimeSession);
+    }
+
+    [Fact]
+    public void Unparsable_status_keeps_the_last_good_read_and_a_missing_file_clears_it()
+    {
+        File.WriteAllText(StatusPath, B.BridgeStatusWriter.Build(new B.OverlaySnapshot("Paired", null, "", "", 4)));
+        var reader = new BridgeStatusFileReader(StatusPath);
+        var now = DateTimeOffset.UtcNow;
+        Assert.Equal(4, reader.ReadIfDue(now).Status!.Sequence);
+
+        File.WriteAllText(StatusPath, "{\"status\":");
+        Assert.Equal(4, reader.ReadIfDue(now.AddSeconds(1)).Status!.Sequence);
+
+        File.Delete(StatusPath);
+        Assert.Null(reader.ReadIfDue(now.AddSeconds(2)).Status);
+    }
+
+    // ── issue 8: command results ────────────────────────────────────────────
+
+    [Fact]
+    public void Result_written_by_the_bridge_is_taken_once()
+    {
+        var writer = WithHome(() => new B.BridgeCommandResultWriter(Logger()));
+        writer.Write("req-1", "sent", Fingerprint);
+        var poller = new PendingBridgeCommandResultPoller(_folder);
+        poller.Track("req-1");
+
+        var first = poller.Take(Fingerprint, DateTimeOffset.UtcNow);
+        var second = poller.Take(Fingerprint, DateTimeOffset.UtcNow);
+
+        Assert.Equal(new BridgeCommandResult("req-1", "sent"), Assert.Single(first));
+        Assert.Empty(second);
+        Assert.False(File.Exists(Path.Combine(_folder, "bridge-command-result-req-1.json")));
+    }
+
+    [Theory]
+    [InlineData("{\"version\":1,\"requestId\":\"req-2\",\"status\":\"sent\",\"saveFingerprint\":\"OTHER\"}", true)]
+    [InlineData("{\"version\":2,\"requestId\":\"req-2\",\"status\":\"sent\",\"saveFingerprint\":\"ACTIVE\"}", false)]
+    [InlineData("{\"version\":1,\"requestId\":\"req-9\",\"status\":\"sent\",\"saveFingerprint\":\"ACTIVE\"}", false)]
+    [InlineData("not json", false)]
+    public void Result_not_for_the_active_save_is_not_taken(string json, bool kept)
+    {
+        var path = Path.Combine(_folder, "bridge-command-result-req-2.json");
+        File.WriteAllText(path, json.Replace("OTHER", OtherFingerprint).Replace("ACTIVE", Fingerprint));
+
+        var results = BridgeCommandResultReader.TakeKnown(_folder, new HashSet<string> { "req-2" }, Fingerprint);
+
+        Assert.Empty(results);
+        Assert.Equal(kept, File.Exists(path));
+    }
+
+    // ── issue 8: commands the bridge accepts ────────────────────────────────
+
+    [Fact]
+    public void Sync_now_written_by_the_tile_is_accepted_by_the_bridge()
+    {
+        var reader = WithHome(() => new B.BridgeCommandReader(Logger()));
+        var sync = new SaveCompleteSyncCoordinator(
+            new BridgeCommandFileWriter(Path.Combine(_folder, "bridge-command.json")),
+            () => DateTimeOffset.UtcNow,
+            TimeSpan.FromSeconds(2));
+        Assert.True(sync.TryRequestManual(Fingerprint, out var requestId));
+        Assert.True(sync.TryFlush(Fingerprint, out _));
+
+        Assert.False(reader.TakeUnlink());
+        var command = reader.TakeCommand();
+
+        Assert.NotNull(command);
+        Assert.Equal("syncNow", command!.Command);
+        Assert.Equal(requestId, command.RequestId);
+        Assert.Equal(Fingerprint, command.SaveFingerprint);
+    }
+
+    [Fact]
+    public void Save_mix_written_by_the_tile_is_accepted_by_the_bridge()
+    {
+        var reader = WithHome(() => new B.BridgeCommandReader(Logger()));
+        var commandWriter = new BridgeCommandFileWriter(Path.Combine(_folder, "bridge-command.json"));
+        var mix = new LocalMix
+        {
+            Name = "Green Wake",
+            ProductId = "green-wake",
+            GameName = "Green Wake",
+            Base = "ogkush",
+            Ingredients = ["cuke", "banana"],
+            Steps =
+            [
+                new LocalMixStep { IngredientId = "cuke", OutputProductId = "mix-1", OutputEffects = ["Energizing"], EffectsAvailable = true },
+                new LocalMixStep { IngredientId = "banana", OutputProductId = "green-wake", OutputEffects = ["Energizing", "Gingeritis"], EffectsAvailable = true },
+            ],
+        };
+        var actions = new PhoneRecipeActionCoordinator(new PhoneRecipeActionEnvironment(
+            _ => null, _ => mix, _ => true, () => Fingerprint, () => false,
+            commandWriter.TryWrite, () => "0123456789abcdef0123456789abcdef", () => DateTimeOffset.UtcNow));
+        actions.SetSaveGeneration(Fingerprint);
+
+        var outcome = actions.SendSaved("recipe-1", Fingerprint);
+        Assert.Equal(RecipePhoneDeliveryState.Pending, outcome!.Delivery);
+
+        Assert.False(reader.TakeUnlink());
+        var command = reader.TakeCommand();
+        Assert.NotNull(command);
+        Assert.Equal("saveMix", command!.Command);
+        Assert.Equal("0123456789abcdef0123456789abcdef", command.RequestId);
+        Assert.Equal("green-wake", command.Mix!.ProductId);
+        Assert.Equal(new[] { "cuke", "banana" }, command.Mix.IngredientIds);
+        Assert.Equal("green-wake", command.Mix.Steps![1].OutputProductId);
+        Assert.Equal(new[] { "Energizing", "Gingeritis" }, command.Mix.Steps[1].OutputEffects);
+    }
+
+    // ── issue 10: advisor dispatches ────────────────────────────────────────
+
+    private sealed class RecordingSink : IAdvisorDispatchNotificationSink
+    {
+        public List<string> Shown { get; } = [];
+        public bool TryShow(string text) { Shown.Add(text); return true; }
+    }
+
+    private string CachePath => Path.Combine(_folder, "advisor-dispatches-cache.json");
+    private string UiPath => Path.Combine(_folder, "advisor-dispatches-ui.json");
+
+    private void WriteCache(string fingerprint, DateTimeOffset createdAt)
+    {
+        var stamp = createdAt.ToString("O");
+        var dispatches = new[] { "d-1", "d-2" }.Select(id => new
+        {
+            id, createdAt = stamp, headline = "Headline " + id, body = "Body " + id,
+            personaId = "chemist", voiceVersion = "v1", triggerId = "t-" + id,
+        });
+        File.WriteAllText(CachePath, JsonSerializer.Serialize(new
+        {
+            version = 2, saveFingerprint = fingerprint, scopeGeneration = "scope-1",
+            revision = "r-1", capturedAt = stamp, dispatches,
+        }));
+    }
+
+    private (AdvisorDispatchesHostCoordinator Host, RecordingSink Sink) Host()
+    {
+        var sink = new RecordingSink();
+        var reader = new AdvisorDispatchesReader(CachePath);
+        var host = new AdvisorDispatchesHostCoordinator(
+            (now, save) => reader.Read(now, save),
+            new AdvisorDispatchesUiState(UiPath),
+            new AdvisorDispatchesNotificationCoordinator(sink));
+        host.ObserveSaveScope(Fingerprint);
+        return (host, sink);
+    }
+
+    private static AdvisorDispatchesViewState View(AdvisorDispatchesHostView view) =>
+        new(view.Cache.State, view.Cache.Messages, view.UiState, view.UnreadCount, view.Cache.StatusText, view.StorageAvailable);
+
+    [Fact]
+    public void Dispatches_count_unread_notify_once_and_stay_read_after_a_restart()
+    {
+        WriteCache(Fingerprint, DateTimeOffset.UtcNow.AddMinutes(-5));
+        var (host, sink) = Host();
+
+        var polled = host.Poll(DateTimeOffset.UtcNow);
+        host.Poll(DateTimeOffset.UtcNow);
+        Assert.Equal(2, polled.UnreadCount);
+        Assert.Equal(new[] { "Shady Chemist: Headline d-1", "Shady Chemist: Headline d-2" }, sink.Shown);
+        var screen = PhoneScreenProjectors.Advisor(View(polled), AdvisorDeliveryCapability.TileInboxOnly);
+        Assert.Equal(PhoneUiLoadState.Ready, screen.State);
+        Assert.Equal(2, screen.Dispatches.Count);
+
+        Assert.Equal(0, host.OpenInbox(DateTimeOffset.UtcNow).UnreadCount);
+
+        var (restarted, restartedSink) = Host();
+        var afterRestart = restarted.Poll(DateTimeOffset.UtcNow);
+        Assert.Equal(0, afterRestart.UnreadCount);
+        Assert.Equal(2, afterRestart.Cache.Messages.Count);
+        Assert.Empty(restartedSink.Shown);
+    }
+
+    [Theory]
+    [InlineData(false, -5, AdvisorDispatchesReadState.Malformed)]
+    [InlineData(true, -8 * 24 * 60, AdvisorDispatchesReadState.Expired)]
+    public void Dispatches_for_another_save_or_expired_show_nothing_unread(bool activeSave, int ageMinutes, AdvisorDispatchesReadState state)
+    {
+        WriteCache(activeSave ? Fingerprint : OtherFingerprint, DateTimeOffset.UtcNow.AddMinutes(ageMinutes));
+        var (host, sink) = Host();
+
+        var view = host.Poll(DateTimeOffset.UtcNow);
+
+        Assert.Equal(state, view.Cache.State);
+        Assert.Empty(view.Cache.Messages);
+        Assert.Equal(0, view.UnreadCount);
+        Assert.Empty(sink.Shown);
+    }
+
+    // ── issue 15: live mixes and live overlay ───────────────────────────────
+
+    private sealed class FixedMixSource(LiveMixSnapshot snapshot) : ILiveMixSource
+    {
+        public LiveMixSourceDiagnostic Diagnostic => LiveMixSourceDiagnostic.None;
+        public bool TryRead(out LiveMixSnapshot value) { value = snapshot; return true; }
+    }
+
+    [Fact]
+    public void Mix_the_game_reports_is_written_live_and_read_for_the_active_save()
+    {
+        var products = new Dictionary<string, MixProductRecord>
+        {
+            ["ogkush"] = new("ogkush", "OG Kush", [], true),
+            ["green-wake"] = new("green-wake", "Green Wake", ["Energizing"], true),
+        };
+        var writer = new LiveMixesWriter(
+            new FixedMixSource(new LiveMixSnapshot([new MixRecipeRow("ogkush", "cuke", "green-wake")], products)),
+            _folder);
+        writer.NotifyDirty();
+
+        Assert.Equal(LiveMixesWriteResult.Written, writer.Tick(Fingerprint));
+
+        var mix = Assert.Single(LocalMixesService.Read(Fingerprint, _folder));
+        Assert.Equal("green-wake", mix.ProductId);
+        Assert.Equal(new[] { "cuke" }, mix.Ingredients);
+        Assert.Empty(LocalMixesService.Read(OtherFingerprint, _folder));
+    }
+
+    private sealed class FixedFactSource : ILiveFactSource
+    {
+        public LiveRankReading ReadRank() => new("Hoodlum", 2, 150, 900);
+        public LiveMoneyReading ReadMoney() => new(120.5, 3000, 4500);
+        public LivePropertiesReading ReadProperties() => new(["barn"], []);
+        public int ReadElapsedDays() => 12;
+    }
+
+    private string OverlayPath => Path.Combine(_folder, "live-context-overlay.json");
+
+    private void WriteOverlay(DateTimeOffset observedAt)
+    {
+        var observer = new LiveFactObserver(new FixedFactSource());
+        observer.NotifyLoadComplete();
+        var writer = new LiveOverlayWriter(observer, () => "session-1", () => Fingerprint, "0.4.0", "2.0.0", OverlayPath);
+        writer.Tick(observedAt);
+        writer.Tick(observedAt + LiveOverlayWriter.CoalesceWindow);
+    }
+
+    [Fact]
+    public void Live_overlay_is_accepted_by_the_bridge_and_its_rank_merged()
+    {
+        var now = DateTimeOffset.UtcNow;
+        WriteOverlay(now);
+        var reader = new B.LiveOverlayReader(() => Fingerprint, () => "session-1", OverlayPath);
+
+        var read = reader.ReadIfDue(now + TimeSpan.FromSeconds(3), dirty: true);
+
+        Assert.Equal(B.LiveOverlayReadStatus.Accepted, read.Status);
+        Assert.True(reader.TryGetCurrent(now + TimeSpan.FromSeconds(3), out var document));
+        Assert.Equal("Hoodlum", document!.Facts.Rank!.RankName);
+        Assert.Equal(12, document.Facts.ElapsedDays!.Value);
+        Assert.Equal(new[] { "barn" }, document.Facts.Properties!.Codes);
+        var parsed = new B.ParsedSnapshot
+        {
+            Snapshot = new BC.BridgeSnapshot { Rank = new BC.BridgeRankSnapshot { Rank = "StreetRat", Tier = 1, Xp = 0, TotalXp = 0 } },
+        };
+        new B.LiveFactMerger(new B.LiveFactBaseline()).Merge(parsed, document);
+        Assert.Equal("Hoodlum", parsed.Snapshot.Rank!.Rank);
+        Assert.Equal(2, parsed.Snapshot.Rank.Tier);
+    }
+
+    [Theory]
+    [InlineData("session-1", 200)]
+    [InlineData("session-2", 3)]
+    public void Live_overlay_stale_or_of_another_session_is_refused(string bridgeSession, int readAfterSeconds)
+    {
+        var now = DateTimeOffset.UtcNow;
+        WriteOverlay(now);
+        var reader = new B.LiveOverlayReader(() => Fingerprint, () => bridgeSession, OverlayPath);
+
+        var read = reader.ReadIfDue(now + TimeSpan.FromSeconds(readAfterSeconds), dirty: true);
+
+        Assert.Equal(B.LiveOverlayReadStatus.Rejected, read.Status);
+    }
+}
