@@ -192,7 +192,7 @@ internal static class Program
             Console.WriteLine("  (no app on screen)");
             return;
         }
-        foreach (var (text, _) in Visible(container.transform)) Console.WriteLine("  " + text);
+        foreach (var (text, _) in Visible(container.transform)) Console.WriteLine("  " + text.Replace("\n", "\n    "));
     }
 
     /// <summary>The visible UI in tree order: each Text, each Button as [label], each image with a sprite.</summary>

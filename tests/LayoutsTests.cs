@@ -9,7 +9,17 @@ using DraveVan.PhoneTile;
 using DraveVan.PhoneTile.Layouts;
 using DraveVan.PhoneTile.Layouts.Catalog;
 using DraveVan.PhoneTile.Layouts.Engine;
+using Il2CppFishNet;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.Building;
+using Il2CppScheduleOne.EntityFramework;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.Tiles;
+using S1API.Money;
+using UnityEngine;
 using Xunit;
+using NativeProperty = Il2CppScheduleOne.Property.Property;
 using Geometry = DraveVan.PhoneTile.Layouts.Targeting.GeneratedLayoutApplyProperties;
 
 namespace DraveVan.Tests;
@@ -335,5 +345,282 @@ public sealed class LayoutsTests : IDisposable
         var (request, _) = Assert.Single(backend.Seen);
         Assert.Equal("/api/layouts/community", request.RequestUri!.AbsolutePath);
         Assert.Null(request.Headers.Authorization);
+    }
+}
+
+/// <summary>
+/// Capture, library and apply on the game stand-in's world, joined as PhoneTileMod joins them.
+/// </summary>
+[Collection("GameStatics")]
+public sealed class LayoutsGameTests : IDisposable
+{
+    private const string MotelGrid = "efc3aaed-d40e-4075-8fc5-79664c851628";
+    private const string GameVersion = "0.4.7f12";
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "dv-layouts-game-" + Guid.NewGuid().ToString("N"));
+    private readonly string _saveDirectory;
+    private readonly NativeProperty _motel;
+    private readonly S1ApiLayoutGameRuntime _runtime;
+    private readonly LocalLayoutStore _layouts;
+    private readonly Frames _clock = new();
+    private LayoutApplyJournalStore _journals = null!;
+    private long _loadGeneration;
+    private long _saveGeneration;
+    private string _session = "first-session";
+
+    private sealed class Frames : ILayoutFrameClock
+    {
+        public long Frame { get; set; }
+    }
+
+    public LayoutsGameTests()
+    {
+        InstanceFinder.IsServer = true;
+        Registry.Instance = new GameObject("Registry").AddComponent<Registry>();
+        Registry.Instance.Items["airpot"] = Buildable("airpot", 25f);
+        Registry.Instance.Items["mushroombed"] = Buildable("mushroombed", 40f);
+        BuildManager.Instance = new GameObject("BuildManager").AddComponent<BuildManager>();
+        _motel = new GameObject("Motel").AddComponent<NativeProperty>();
+        _motel.PropertyCode = "motelroom";
+        var grid = new GameObject("Grid").AddComponent<Grid>();
+        grid.GUID = Guid.Parse(MotelGrid);
+        grid.ParentProperty = _motel;
+        _motel.Grids.Add(grid);
+        NativeProperty.OwnedProperties.Clear();
+        NativeProperty.OwnedProperties.Add(_motel);
+        _saveDirectory = Path.Combine(_root, "Saves", "76561198000000001", "SaveGame_1");
+        Directory.CreateDirectory(_saveDirectory);
+        File.WriteAllText(Path.Combine(_saveDirectory, "Metadata.json"), JsonSerializer.Serialize(new
+        {
+            GameVersion,
+            CreationDate = new { Year = 2026, Month = 1, Day = 2, Hour = 3, Minute = 4, Second = 5 },
+        }));
+        File.WriteAllText(Path.Combine(_saveDirectory, "Game.json"), JsonSerializer.Serialize(new { GameVersion, Seed = 42 }));
+        LoadManager.Instance = new GameObject("LoadManager").AddComponent<LoadManager>();
+        LoadManager.Instance.ActiveSaveInfo = new SaveInfo(_saveDirectory);
+        SetBalance(100f);
+        _runtime = new S1ApiLayoutGameRuntime(null, new LayoutRuntimeIdentityReader(
+            () => GameVersion, () => typeof(MelonLoader.MelonMod).Assembly, () => typeof(S1API.Items.ItemManager).Assembly,
+            () => null!, () => Assembly.Load("DraveVan.BridgeMod"), () => typeof(PhoneTileMod).Assembly, () => null!));
+        _runtime.IdentitySession.Initialize(diagnostics =>
+        {
+            _journals = new LayoutApplyJournalStore(Path.Combine(_root, "DraveVan", "layout-journals"), diagnostics.RuntimeTuple,
+                journal => LayoutRuntimeSupportPolicy.AdmitsJournal(_runtime.RuntimeTuple, journal));
+            _runtime.BindJournalStore(_journals);
+        });
+        _layouts = new LocalLayoutStore(Path.Combine(_root, "DraveVan", "layouts"));
+    }
+
+    public void Dispose()
+    {
+        NativeProperty.OwnedProperties.Clear();
+        if (Directory.Exists(_root)) Directory.Delete(_root, true);
+    }
+
+    private static BuildableItemDefinition Buildable(string id, float price) => new()
+    {
+        ID = id, Name = id, BasePurchasePrice = price, BuiltItem = new GameObject(id).AddComponent<GridItem>(),
+    };
+
+    private static void SetBalance(float balance) =>
+        Money.CreateOnlineTransaction("test", balance - Money.GetOnlineBalance(), 1f, "test");
+
+    private IReadOnlyList<OwnedProperty> OwnedProperties() =>
+        S1API.Property.PropertyManager.GetOwnedProperties()
+            .Select(property => new OwnedProperty(property.PropertyCode, property.PropertyCode, _runtime.IsHost, true,
+                LayoutPreflight.TryToCents(_runtime.OnlineBalance, out var cents) ? cents : 0))
+            .ToArray();
+
+    private string GateRoot => Path.Combine(_root, "DraveVan");
+
+    private LiveLayoutEngineAdapter Adapter(LayoutFaultPoint? fault = null) => new(
+        _layouts, _runtime, code => _runtime.CaptureProperty(code),
+        scope => scope.Targets.Select(target => new LayoutRuntimeCatalogItem(target.GameItemId, target.PlacementClass,
+            target.PlacementClass == LayoutPlacementClass.Dependent ? "captured-host" : null)).ToArray(),
+        OwnedProperties,
+        job => new FrameLayoutApplyDriver(new LayoutApplyFrameDriver(
+            LayoutTransactionPortFactory.Create(_runtime, _journals, () => _loadGeneration, () => _saveGeneration, () => _session, GateRoot),
+            _clock, faults: fault is null ? null : new FaultInjector(fault))));
+
+    private ILayoutPrimitiveTransactionPort RecoveryPort(LayoutPrimitiveJob job) => LayoutTransactionPortFactory.CreateRecovery(
+        job, _runtime, _journals, () => _loadGeneration, () => _saveGeneration, () => _session, GateRoot);
+
+    private LocalLayoutDocument SaveLayout(params (string Item, int X, int Y)[] objects)
+    {
+        var property = new BridgeLayoutProperty
+        {
+            PropertyCode = "motelroom",
+            Objects = [.. objects.Select(o => new BridgeLayoutObject
+            {
+                DataType = "GridItemData", ItemId = o.Item, ObjectGuid = Guid.NewGuid().ToString(), GridGuid = MotelGrid,
+                X = o.X, Y = o.Y, Rotation = 0,
+            })],
+        };
+        var scope = LayoutCapturedScopeAdapter.Create(property, "motelroom").Scope!;
+        return _layouts.Save(new LocalLayoutDocument("motel-layout", "Motel", "motelroom", objects.Length, 6500, "hhl-v1",
+            DateTimeOffset.UtcNow, scope, null!));
+    }
+
+    private LayoutApplyProgress Run(LiveLayoutEngineAdapter adapter, LayoutApplyHandle handle, Func<LayoutApplyProgress, bool> until)
+    {
+        for (var frame = 0; frame < 100; frame++)
+        {
+            _clock.Frame++;
+            var progress = adapter.Progress(handle);
+            if (until(progress)) return progress;
+        }
+        throw new Xunit.Sdk.XunitException("The apply did not reach the expected phase.");
+    }
+
+    private LayoutApplyHandle Confirmed(LiveLayoutEngineAdapter adapter, string layoutId)
+    {
+        var preflight = adapter.Preflight(layoutId, "motelroom");
+        Assert.True(preflight.Succeeded, preflight.Error);
+        Assert.Equal(6500, preflight.AuthoritativeDebitCents);
+        var handle = adapter.Apply(layoutId, "motelroom");
+        Assert.Null(handle.Error);
+        return handle;
+    }
+
+    [Fact]
+    public void Apply_DebitsPlacesVerifiesAfterSaveAndSucceeds()
+    {
+        var adapter = Adapter();
+        var handle = Confirmed(adapter, SaveLayout(("airpot", 5, 3), ("mushroombed", 5, 0)).Id);
+
+        var saving = Run(adapter, handle, progress => progress.Phase == "saving");
+        Assert.Equal(2, saving.Placed);
+        Assert.Equal(35f, Money.GetOnlineBalance());
+        Assert.Equal(2, _motel.BuildableItems.Count);
+
+        _saveGeneration++;
+        adapter.NotifySaveComplete();
+        var done = adapter.Progress(handle);
+
+        Assert.Equal(("succeeded", 2, 2), (done.Phase, done.Placed, done.Total));
+        Assert.True(_journals.Load(handle.Id).ReceiptCompleted);
+        Assert.True(File.Exists(Path.Combine(GateRoot, "receipts", "primitive-transaction.json")));
+        Assert.Equal(LayoutJournalState.None, _runtime.GetJournalState("motelroom"));
+    }
+
+    [Fact]
+    public void Apply_PlacementFailureAfterDebitRollsBackRemovesAndRefunds()
+    {
+        var adapter = Adapter();
+        var handle = Confirmed(adapter, SaveLayout(("airpot", 5, 3), ("mushroombed", 5, 0)).Id);
+        Run(adapter, handle, progress => progress.Placed == 1);
+        Registry.Instance!.Items.Remove("mushroombed");
+
+        var saving = Run(adapter, handle, progress => progress.Phase == "saving");
+        Assert.Equal(100f, Money.GetOnlineBalance());
+        Assert.Empty(_motel.BuildableItems);
+
+        adapter.NotifySaveComplete();
+        var done = adapter.Progress(handle);
+
+        Assert.Equal(("rolled_back", 0, "PLACEMENT_FAILED"), (done.Phase, done.Placed, done.FailureReason));
+        Assert.Equal(0, saving.Placed);
+        Assert.True(_journals.Load(handle.Id).RefundApplied);
+    }
+
+    [Theory]
+    [InlineData(LayoutFaultPoint.AfterDebitAccepted)]
+    [InlineData(LayoutFaultPoint.AfterItemPlacement)]
+    public void Recovery_StoppedApplyIsRefundedRemovedAndRolledBackOnNextLoad(LayoutFaultPoint stop)
+    {
+        var layout = SaveLayout(("airpot", 5, 3), ("mushroombed", 5, 0));
+        var adapter = Adapter(stop);
+        Assert.True(adapter.Preflight(layout.Id, "motelroom").Succeeded);
+        Assert.Throws<FaultInjector.ProcessStopException>(() => Run(adapter, adapter.Apply(layout.Id, "motelroom"), _ => false));
+        Assert.Equal(35f, Money.GetOnlineBalance());
+        Assert.Equal(LayoutJournalState.Active, _runtime.GetJournalState("motelroom"));
+
+        // The next start's load, as HandleLayoutLoadComplete runs it.
+        _session = "next-session";
+        _loadGeneration++;
+        var save = _runtime.SaveFingerprint;
+        new LayoutLoadReconciler(s => _journals.LoadNonTerminal(s), RecoveryPort, j => _journals.TryAdmitRecovery(j, out _)).Reconcile(save);
+        var dispatcher = new LayoutRecoveryDispatcher(8, () => true, RecoveryPort);
+        var journal = Assert.Single(_journals.LoadRecoveryPending(save));
+        Assert.True(_journals.TryAdmitRecovery(journal, out _));
+        Assert.True(dispatcher.TryEnqueue(journal));
+        dispatcher.ObserveLoad(true, save, _loadGeneration, true, _session);
+
+        Assert.Equal("RECOVERY_RETRY_REQUIRED", dispatcher.DrainOne());
+        Assert.Equal(100f, Money.GetOnlineBalance());
+        Assert.Empty(_motel.BuildableItems);
+        Assert.Equal("SAVE_COMPLETE_RECORDED", dispatcher.ObserveSaveComplete(_session));
+        _loadGeneration++;
+        dispatcher.ObserveLoad(true, save, _loadGeneration, true, _session);
+
+        Assert.Equal("RECOVERY_ROLLED_BACK", dispatcher.DrainOne());
+        Assert.Equal(LayoutApplyState.RolledBack, _journals.Load(journal.JobId).State);
+        Assert.Equal(LayoutJournalState.None, _runtime.GetJournalState("motelroom"));
+    }
+
+    [Fact]
+    public void Apply_ConfirmationRefusedAfterBalanceChanged()
+    {
+        var adapter = Adapter();
+        var layout = SaveLayout(("airpot", 5, 3));
+        Assert.True(adapter.Preflight(layout.Id, "motelroom").Succeeded);
+        SetBalance(99f);
+
+        var handle = adapter.Apply(layout.Id, "motelroom");
+
+        Assert.Equal("CONFIRMATION_STALE", handle.Error);
+        Assert.Equal(99f, Money.GetOnlineBalance());
+        Assert.Empty(_motel.BuildableItems);
+        Assert.False(Directory.Exists(Path.Combine(GateRoot, "layout-journals")));
+    }
+
+    private void WriteSavedProperty(params (string Item, int X, int Y)[] objects) =>
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_saveDirectory, "Properties")).FullName, "Motel Room.json"),
+            JsonSerializer.Serialize(new
+            {
+                DataType = "PropertyData", GameVersion, PropertyCode = "motelroom", IsOwned = true,
+                Objects = objects.Select(o => new
+                {
+                    DataType = "GridItemData",
+                    BaseData = JsonSerializer.Serialize(new
+                    {
+                        GUID = Guid.NewGuid().ToString(), GridGUID = MotelGrid, Rotation = 0,
+                        OriginCoordinate = new { x = o.X, y = o.Y }, ItemString = JsonSerializer.Serialize(new { ID = o.Item }),
+                    }),
+                }),
+            }));
+
+    [Fact]
+    public void Capture_AfterSaveStoresTheSavedPropertyThenRenameAndDeleteComplete()
+    {
+        WriteSavedProperty(("airpot", 5, 3), ("mushroombed", 5, 0));
+        var coordinator = new PhoneUiLayoutsCoordinator(Adapter());
+        var capture = new LayoutCaptureCoordinator(() => { _runtime.RequestSave(); return _runtime.IsHost; },
+            code => coordinator.Capture(code), () => coordinator.HasActiveApply, TimeSpan.FromSeconds(15));
+
+        Assert.True(capture.BeginCapture("motelroom", _saveGeneration, DateTimeOffset.UtcNow).Saving);
+        Assert.Null(capture.OnSaveComplete(_saveGeneration));
+        var result = capture.OnSaveComplete(++_saveGeneration);
+
+        Assert.True(result!.Succeeded, result.Error);
+        var row = Assert.Single(coordinator.Project().Mine);
+        Assert.Equal(("local", "motelroom", 6500L), (row.Source, row.PropertyCode, row.EstCostCents));
+        Assert.Equal(["airpot", "mushroombed"], _layouts.Get(row.Id)!.Scope!.Targets.Select(t => t.GameItemId).Order());
+
+        coordinator.Rename(row.Id, "Motel copy");
+        Assert.Null(coordinator.Project().LayoutMutation);
+        Assert.Equal("Motel copy", Assert.Single(coordinator.Project().Mine).Name);
+        coordinator.Delete(row.Id);
+        Assert.Null(coordinator.Project().LayoutMutation);
+        Assert.Empty(coordinator.Project().Mine);
+    }
+
+    [Fact]
+    public void Capture_OfAPropertyNotOwnedOrNotSavedFails()
+    {
+        var adapter = Adapter();
+
+        Assert.Equal("property_not_owned", adapter.Capture("barn").Error);
+        Assert.Equal("target_not_found", adapter.Capture("motelroom").Error);
+        Assert.Empty(_layouts.List());
     }
 }

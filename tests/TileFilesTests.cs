@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Text.Json;
 using DraveVan.BridgeMod;
 using DraveVan.PhoneTile;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Product;
 using Xunit;
 using B = bridge::DraveVan.BridgeMod;
 using BC = bridge::DraveVan.BridgeContracts;
@@ -156,7 +158,6 @@ public sealed class TileFilesTests : IDisposable
         Assert.True(sync.TryRequestManual(Fingerprint, out var requestId));
         Assert.True(sync.TryFlush(Fingerprint, out _));
 
-        Assert.False(reader.TakeUnlink());
         var command = reader.TakeCommand();
 
         Assert.NotNull(command);
@@ -284,31 +285,40 @@ public sealed class TileFilesTests : IDisposable
 
     // ── issue 15: live mixes and live overlay ───────────────────────────────
 
-    private sealed class FixedMixSource(LiveMixSnapshot snapshot) : ILiveMixSource
-    {
-        public LiveMixSourceDiagnostic Diagnostic => LiveMixSourceDiagnostic.None;
-        public bool TryRead(out LiveMixSnapshot value) { value = snapshot; return true; }
-    }
-
     [Fact]
     public void Mix_the_game_reports_is_written_live_and_read_for_the_active_save()
     {
-        var products = new Dictionary<string, MixProductRecord>
+        var manager = new UnityEngine.GameObject("ProductManager").AddComponent<ProductManager>();
+        ProductManager.Instance = manager;
+        try
         {
-            ["ogkush"] = new("ogkush", "OG Kush", [], true),
-            ["green-wake"] = new("green-wake", "Green Wake", ["Energizing"], true),
-        };
-        var writer = new LiveMixesWriter(
-            new FixedMixSource(new LiveMixSnapshot([new MixRecipeRow("ogkush", "cuke", "green-wake")], products)),
-            _folder);
-        writer.NotifyDirty();
+            ProductDefinition Product(string id, string name, params string[] effects)
+            {
+                var product = new ProductDefinition { ID = id, Name = name };
+                foreach (var effect in effects) product.Properties.Add(effect);
+                manager.DiscoverProduct(product);
+                return product;
+            }
+            var ogKush = Product("ogkush", "OG Kush");
+            manager.AddMixRecipe(new MixRecipe(ogKush, new ItemDefinition { ID = "cuke", Name = "Cuke" }, Product("green-wake", "Green Wake", "Energizing")));
+            LiveMixesWriter? writer = null;
+            using var source = new S1ApiLiveMixSource(() => writer?.NotifyDirty());
+            writer = new LiveMixesWriter(source, _folder);
+            writer.NotifyDirty();
+            Assert.Equal(LiveMixesWriteResult.Written, writer.Tick(Fingerprint));
 
-        Assert.Equal(LiveMixesWriteResult.Written, writer.Tick(Fingerprint));
+            manager.AddMixRecipe(new MixRecipe(ogKush, new ItemDefinition { ID = "banana", Name = "Banana" }, Product("gold-rush", "Gold Rush", "Gingeritis")));
+            Assert.Equal(LiveMixesWriteResult.Written, writer.Tick(Fingerprint));
 
-        var mix = Assert.Single(LocalMixesService.Read(Fingerprint, _folder));
-        Assert.Equal("green-wake", mix.ProductId);
-        Assert.Equal(new[] { "cuke" }, mix.Ingredients);
-        Assert.Empty(LocalMixesService.Read(OtherFingerprint, _folder));
+            var mixes = LocalMixesService.Read(Fingerprint, _folder);
+            Assert.Equal(new[] { "gold-rush", "green-wake" }, mixes.Select(mix => mix.ProductId).Order());
+            Assert.Equal(new[] { "cuke" }, mixes.Single(mix => mix.ProductId == "green-wake").Ingredients);
+            Assert.Empty(LocalMixesService.Read(OtherFingerprint, _folder));
+        }
+        finally
+        {
+            ProductManager.Instance = null;
+        }
     }
 
     private sealed class FixedFactSource : ILiveFactSource

@@ -80,20 +80,20 @@ public sealed class TileHostTests
         Assert.Null(PhoneUiHostRuntime.SideloadBinding);
     }
 
-    public static TheoryData<string, PhoneUiHostReason> FailedProofs => new()
+    public static TheoryData<string, string> FailedProofs => new()
     {
-        { "safe-mode", PhoneUiHostReason.SafeMode },
-        { "missing", PhoneUiHostReason.SideloadMissing },
-        { "version-garbage", PhoneUiHostReason.VersionInvalid },
-        { "version-old", PhoneUiHostReason.VersionTooOld },
-        { "abi", PhoneUiHostReason.AbiUnsupported },
-        { "no-image-hook", PhoneUiHostReason.BridgeIncomplete },
-        { "no-page", PhoneUiHostReason.ResourcesInvalid },
+        { "safe-mode", "SafeMode" },
+        { "missing", "SideloadMissing" },
+        { "version-garbage", "VersionInvalid" },
+        { "version-old", "VersionTooOld" },
+        { "abi", "AbiUnsupported" },
+        { "no-image-hook", "BridgeIncomplete" },
+        { "no-page", "ResourcesInvalid" },
     };
 
     [Theory]
     [MemberData(nameof(FailedProofs))]
-    public void HostRuntime_FallsBackToS1ApiWithTheFirstFailedProof(string broken, PhoneUiHostReason expected)
+    public void HostRuntime_FallsBackToS1ApiWithTheFirstFailedProof(string broken, string expected)
     {
         var ready = Ready();
         var safeMode = Path.Combine(Path.GetTempPath(), "dv-tile-host-" + Guid.NewGuid().ToString("N") + ".txt");
@@ -113,7 +113,7 @@ public sealed class TileHostTests
             var decision = PhoneUiHostRuntime.Initialize(
                 broken == "no-page" ? typeof(object).Assembly : Tile, safeMode, binding);
 
-            Assert.Equal(new PhoneUiHostDecision(PhoneUiHost.S1Api, expected), decision);
+            Assert.Equal(new PhoneUiHostDecision(PhoneUiHost.S1Api, Enum.Parse<PhoneUiHostReason>(expected)), decision);
             Assert.Null(PhoneUiHostRuntime.SideloadBinding);
         }
         finally
@@ -139,19 +139,19 @@ public sealed class TileHostTests
     }
 
     [Theory]
-    [InlineData(PhoneUiRoute.Home, "home:3")]
-    [InlineData(PhoneUiRoute.Community, "community:Idle")]
-    [InlineData(PhoneUiRoute.DiscoveredMixes, "catalog:DiscoveredMixes:Discovered:3")]
-    [InlineData(PhoneUiRoute.PhoneRecipes, "catalog:PhoneRecipes:Phone:0")]
-    [InlineData(PhoneUiRoute.AdvisorDispatches, "advisor:3")]
-    [InlineData(PhoneUiRoute.Pairing, "pairing:ABC123")]
-    [InlineData(PhoneUiRoute.Layouts, "layouts:mine")]
-    public void Renderer_DrawsTheProjectedRouteOnItsSinkMethodOnce(PhoneUiRoute route, string expected)
+    [InlineData("Home", "home:3")]
+    [InlineData("Community", "community:Idle")]
+    [InlineData("DiscoveredMixes", "catalog:DiscoveredMixes:Discovered:3")]
+    [InlineData("PhoneRecipes", "catalog:PhoneRecipes:Phone:0")]
+    [InlineData("AdvisorDispatches", "advisor:3")]
+    [InlineData("Pairing", "pairing:ABC123")]
+    [InlineData("Layouts", "layouts:mine")]
+    public void Renderer_DrawsTheProjectedRouteOnItsSinkMethodOnce(string route, string expected)
     {
         var state = new PhoneUiStateCoordinator(InitialState());
         var sink = new RecordingSink();
         var session = new PhoneUiRenderSession(sink);
-        if (route != PhoneUiRoute.Home) state.Navigate(route);
+        if (route != "Home") state.Navigate(Enum.Parse<PhoneUiRoute>(route));
 
         Assert.True(session.Apply(state.Current));
         Assert.False(session.Apply(state.Current));
@@ -200,17 +200,17 @@ public sealed class TileHostTests
     }
 
     [Theory]
-    [InlineData(ManualSyncState.Queued, PhoneUiLoadState.Loading)]
-    [InlineData(ManualSyncState.Syncing, PhoneUiLoadState.Loading)]
-    [InlineData(ManualSyncState.Success, PhoneUiLoadState.Ready)]
-    public void Home_WhilePairedShowsLoadingDuringASync(ManualSyncState sync, PhoneUiLoadState expected)
+    [InlineData("Queued", "Loading")]
+    [InlineData("Syncing", "Loading")]
+    [InlineData("Success", "Ready")]
+    public void Home_WhilePairedShowsLoadingDuringASync(string sync, string expected)
     {
         var home = PhoneScreenProjectors.Home(new HomeProjectionInput(
             new BridgeStatus { Status = "Paired", CanUnlink = true, SaveLine = "Save: Slot 1" },
-            new ManualSyncViewState(sync, "Sync", false),
+            new ManualSyncViewState(Enum.Parse<ManualSyncState>(sync), "Sync", false),
             new LiveContextSnapshot(null, null, null, null), 0, 1, 0, 0, 0, "Unlinking..."));
 
-        Assert.Equal(expected, home.State);
+        Assert.Equal(Enum.Parse<PhoneUiLoadState>(expected), home.State);
         Assert.False(home.CanOpenPairing);
         Assert.Equal("Unlinking...", home.ActionMessage);
     }
@@ -372,7 +372,7 @@ public sealed class TileHostTests
     [InlineData("catalog.query", """{"source":"discovered","sort":"price"}""")]
     [InlineData("catalog.query", "{not json")]
     [InlineData("navigate", "settings")]
-    [InlineData("no.such.request", "")]
+    [InlineData("recipe.open", "not-listed")]
     public void Sideload_RejectedRequestsLeaveTheStateAsItWas(string name, string argument)
     {
         var host = new SideloadHost();

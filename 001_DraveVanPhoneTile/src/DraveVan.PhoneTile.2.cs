@@ -1539,6 +1539,13 @@ public sealed class PhoneTileMod : MelonMod
                         });
                         app.SetPhoneUiRoutePopulatedHandler(OnPhoneUiRoutePopulated);
                         app.SetPhoneUiRecipeNavigationHandlers(OpenPhoneUiRecipe, ReturnFromPhoneUiRecipe);
+                        // An app created after the polls began gets what they already pushed.
+                        app.SetSaveScope(_activeSaveFingerprint);
+                        app.RenderLiveContext(_phoneUiLiveContext);
+                        if (_phoneUiBridgeStatus is not null)
+                        {
+                            app.Render(_phoneUiBridgeStatus);
+                        }
                     }))
             {
                 _phoneUiAdapterApp = app;

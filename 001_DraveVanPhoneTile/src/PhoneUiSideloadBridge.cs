@@ -126,7 +126,7 @@ internal static class PhoneUiSideloadBridge
         }
     }
 
-    private static string? ReadVersion(Assembly sideload)
+    internal static string? ReadVersion(Assembly sideload)
     {
         try
         {

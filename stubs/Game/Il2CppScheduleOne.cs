@@ -43,7 +43,6 @@ namespace Il2CppScheduleOne.Property
 
         public string PropertyCode { get; set; } = "";
         public string PropertyName { get; set; } = "";
-        public bool IsOwned => OwnedProperties.Contains(this);
         public bool IsContentCulled { get; set; }
         public List<Tiles.Grid> Grids { get; } = new();
         public List<BuildableItem> BuildableItems { get; } = new();
@@ -145,12 +144,7 @@ namespace Il2CppScheduleOne.EntityFramework
         public int Rotation { get; set; }
     }
 
-    public class SurfaceItem : BuildableItem
-    {
-        public Building.Surface? ParentSurface { get; set; }
-        public UnityEngine.Vector3 RelativePosition { get; set; }
-        public UnityEngine.Quaternion RelativeRotation { get; set; }
-    }
+    public class SurfaceItem : BuildableItem { }
 
     public class ProceduralGridItem : BuildableItem
     {
@@ -174,7 +168,6 @@ namespace Il2CppScheduleOne.Building
 
     public class Surface : MonoBehaviour
     {
-        public Guid GUID { get; set; } = Guid.NewGuid();
         public Property.Property? ParentProperty { get; set; }
     }
 
@@ -193,9 +186,8 @@ namespace Il2CppScheduleOne.Building
         public SurfaceItem CreateSurfaceItem(ItemInstance item, Surface parentSurface, Vector3 relativePosition, Quaternion relativeRotation, string guid)
         {
             var built = Spawn<SurfaceItem>(item, guid, parentSurface.ParentProperty, parentSurface.transform);
-            built.ParentSurface = parentSurface;
-            built.RelativePosition = relativePosition;
-            built.RelativeRotation = relativeRotation;
+            built.transform.localPosition = relativePosition;
+            built.transform.localRotation = relativeRotation;
             return built;
         }
 

@@ -26,10 +26,8 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object? a, Object? b) => !(a == b);
-        public static implicit operator bool(Object? o) => o != null;
         public override bool Equals(object? other) => other is Object o ? this == o : other is null && Destroyed;
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object
@@ -69,7 +67,6 @@ namespace UnityEngine
         }
 
         public T? GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
-        public T? GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -110,10 +107,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour { }
 
@@ -123,9 +117,7 @@ namespace UnityEngine
         public Transform? parent { get => _parent; set => SetParent(value); }
         private Transform? _parent;
         public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
-        public int childCount => Children.Count;
+        public Quaternion localRotation { get; set; }
 
         public void SetParent(Transform? newParent, bool worldPositionStays = true)
         {
@@ -133,19 +125,6 @@ namespace UnityEngine
             _parent = newParent;
             newParent?.Children.Add(this);
         }
-
-        public Transform GetChild(int index) => Children[index];
-        public int GetSiblingIndex() => _parent?.Children.IndexOf(this) ?? 0;
-
-        public void SetSiblingIndex(int index)
-        {
-            if (_parent is null) return;
-            _parent.Children.Remove(this);
-            _parent.Children.Insert(Math.Clamp(index, 0, _parent.Children.Count), this);
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         /// <summary>Enumerates a copy of the children, so destroying them while enumerating is safe.</summary>
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
@@ -227,23 +206,18 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero => new(0f, 0f, 0f);
-        public static Vector3 one => new(1f, 1f, 1f);
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Quaternion
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public static Quaternion identity => new(0f, 0f, 0f, 1f);
     }
 
     public struct Color
@@ -252,7 +226,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1f, 1f, 1f, 1f);
         public static Color clear => new(0f, 0f, 0f, 0f);
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public struct Color32
@@ -265,7 +238,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
     public class RectOffset
@@ -278,9 +250,9 @@ namespace UnityEngine
         public int bottom { get; set; }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     public abstract class Texture : Object
     {
@@ -303,16 +275,12 @@ namespace UnityEngine
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive.");
             _width = width;
             _height = height;
-            format = textureFormat;
             _pixels = new Color32[width * height];
         }
 
         public override int width => _width;
         public override int height => _height;
-        public TextureFormat format { get; private set; }
-        public bool isReadable { get; private set; } = true;
-        /// <summary>True once Apply uploaded the current pixels.</summary>
-        public bool IsApplied { get; private set; }
+        private bool _readable = true;
 
         public void SetPixels32(Color32[] colors)
         {
@@ -320,7 +288,6 @@ namespace UnityEngine
             if (colors is null || colors.Length != _pixels.Length)
                 throw new ArgumentException($"SetPixels32 called with invalid number of pixels in the array ({colors?.Length ?? 0}, expected {_pixels.Length}).");
             Array.Copy(colors, _pixels, colors.Length);
-            IsApplied = false;
         }
 
         public Color32[] GetPixels32()
@@ -331,8 +298,7 @@ namespace UnityEngine
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
-            IsApplied = true;
-            if (makeNoLongerReadable) isReadable = false;
+            if (makeNoLongerReadable) _readable = false;
         }
 
         internal void Replace(int width, int height, Color32[] pixels)
@@ -340,13 +306,11 @@ namespace UnityEngine
             _width = width;
             _height = height;
             _pixels = pixels;
-            format = TextureFormat.RGBA32;
-            IsApplied = true;
         }
 
         private void RequireReadable()
         {
-            if (!isReadable) throw new InvalidOperationException($"Texture '{name}' is not readable.");
+            if (!_readable) throw new InvalidOperationException($"Texture '{name}' is not readable.");
         }
     }
 
@@ -569,7 +533,6 @@ namespace UnityEngine
     public struct TextGenerationSettings
     {
         public int fontSize;
-        public float lineSpacing;
         public Vector2 generationExtents;
         public HorizontalWrapMode horizontalOverflow;
         public VerticalWrapMode verticalOverflow;
@@ -580,16 +543,16 @@ namespace UnityEngine
     public sealed class TextGenerator
     {
         public float GetPreferredHeight(string str, TextGenerationSettings settings) =>
-            PreferredHeight(str, settings.fontSize, settings.horizontalOverflow == HorizontalWrapMode.Wrap ? settings.generationExtents.x : 0f, settings.lineSpacing)
+            PreferredHeight(str, settings.fontSize, settings.horizontalOverflow == HorizontalWrapMode.Wrap ? settings.generationExtents.x : 0f)
             * (settings.scaleFactor > 0 ? settings.scaleFactor : 1f);
 
-        internal static float PreferredHeight(string? text, int fontSize, float wrapWidth, float lineSpacing)
+        internal static float PreferredHeight(string? text, int fontSize, float wrapWidth)
         {
             if (string.IsNullOrEmpty(text)) return 0f;
             float glyph = fontSize * 0.5f;
             int perLine = wrapWidth > glyph ? (int)(wrapWidth / glyph) : int.MaxValue;
             int lines = text.Replace("\r", "").Split('\n').Sum(line => (int)Math.Max(1, ((long)line.Length + perLine - 1) / perLine));
-            return lines * fontSize * 1.15f * lineSpacing;
+            return lines * fontSize * 1.15f;
         }
     }
 }

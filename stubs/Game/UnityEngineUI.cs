@@ -8,9 +8,7 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> _listeners = new();
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
         public void RemoveAllListeners() => _listeners.Clear();
-        public int ListenerCount => _listeners.Count;
 
         public void Invoke()
         {
@@ -45,7 +43,6 @@ namespace UnityEngine.UI
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
         public FontStyle fontStyle { get; set; } = FontStyle.Normal;
         public bool supportRichText { get; set; } = true;
-        public float lineSpacing { get; set; } = 1f;
         public HorizontalWrapMode horizontalOverflow { get; set; } = HorizontalWrapMode.Wrap;
         public VerticalWrapMode verticalOverflow { get; set; } = VerticalWrapMode.Truncate;
         public float pixelsPerUnit => 1f;
@@ -54,12 +51,9 @@ namespace UnityEngine.UI
         /// <summary>Height of the text wrapped to this element's width (see TextGenerator).</summary>
         public float preferredHeight => _layoutGenerator.GetPreferredHeight(text, GetGenerationSettings(new Vector2(rectTransform.rect.width, 0f)));
 
-        public float preferredWidth => string.IsNullOrEmpty(text) ? 0f : text.Split('\n').Max(line => line.Length) * fontSize * 0.5f;
-
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new()
         {
             fontSize = fontSize,
-            lineSpacing = lineSpacing,
             generationExtents = extents,
             horizontalOverflow = horizontalOverflow,
             verticalOverflow = verticalOverflow,
@@ -93,7 +87,6 @@ namespace UnityEngine.UI
         public float scrollSensitivity { get; set; } = 1f;
         /// <summary>1 is the top, 0 the bottom; the host sets it to scroll.</summary>
         public float verticalNormalizedPosition { get; set; } = 1f;
-        public float horizontalNormalizedPosition { get; set; }
     }
 
     public class RectMask2D : MonoBehaviour { }
@@ -119,7 +112,6 @@ namespace UnityEngine.UI
         public float spacing { get; set; }
         public bool childForceExpandWidth { get; set; } = true;
         public bool childForceExpandHeight { get; set; } = true;
-        public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
     }
 
@@ -128,7 +120,7 @@ namespace UnityEngine.UI
 
     public class ContentSizeFitter : MonoBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
 
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }

@@ -48,20 +48,18 @@ public static class MelonLogger
 [AttributeUsage(AttributeTargets.Assembly)]
 public sealed class MelonInfoAttribute : Attribute
 {
-    public MelonInfoAttribute(Type type, string name, string version, string author, string? downloadLink = null)
+    public MelonInfoAttribute(Type type, string name, string version, string author)
     {
         SystemType = type;
         Name = name;
         Version = version;
         Author = author;
-        DownloadLink = downloadLink;
     }
 
     public Type SystemType { get; }
     public string Name { get; }
     public string Version { get; }
     public string Author { get; }
-    public string? DownloadLink { get; }
 }
 
 [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
