@@ -1606,8 +1606,8 @@ public sealed class PhoneTileMod : MelonMod
         {
             // This assumes the sideload adapter exists whenever Sideload was selected. When it is
             // null, this throws.
-            _phoneUiSideloadAdapter.Apply(_phoneUiState.Current);
             _phoneUiSideloadAdapter.PublishRevision(revision);
+            _phoneUiSideloadAdapter.Apply(_phoneUiState.Current);
             return;
         }
         ApplyS1ApiPhoneUiState();
