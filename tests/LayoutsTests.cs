@@ -225,7 +225,7 @@ public sealed class LayoutsTests : IDisposable
 
     [Theory]
     [InlineData(8, 0, MotelGrid)]
-    [InlineData(5, 3, "27613fab-59ab-4e85-8e4d-cde135efe9ef")]
+    [InlineData(5, 3, "6a1f2c55-0f5e-4a43-9f0e-2b8c4d7e1a03")]
     public void Planner_RefusesCellsAndGridsOutsideTheGeometry(int x, int y, string grid)
     {
         var scope = MotelScope(GridObject("airpot", x, y, grid));

@@ -86,15 +86,16 @@ internal static class PhoneUiRenderer
             case PhoneUiRoute.Pairing:
                 equal = left.Pairing == right.Pairing;
                 break;
-            // Layouts compares three fields instead of the whole record, so any other layout field
-            // changing does not trigger a redraw.
+            // Layouts compares the fields the S1API screen draws instead of the whole record, so any
+            // other layout field changing does not trigger a redraw.
             case PhoneUiRoute.Layouts:
                 equal = left.Layouts.TargetPropertyCode
                         == right.Layouts.TargetPropertyCode
                         && left.Layouts.LegacyIntegrityError
                         == right.Layouts.LegacyIntegrityError
                         && left.Layouts.LegacyPending.SequenceEqual(
-                            right.Layouts.LegacyPending);
+                            right.Layouts.LegacyPending)
+                        && left.Layouts.ActiveApply?.Phase == right.Layouts.ActiveApply?.Phase;
                 break;
             // An unknown route counts as changed so that Dispatch gets to reject it.
             default:
