@@ -119,10 +119,20 @@ internal static class Program
                     SideloadHost.Call(call[0], call.Length > 1 ? Unquote(call[1]) : "", Frame);
                 }
                 break;
+            case "mix":
+                Mix(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                break;
+            case "rankup":
+                var old = new S1API.Leveling.FullRank(S1API.Leveling.LevelManager.Rank, S1API.Leveling.LevelManager.Tier);
+                S1API.Leveling.LevelManager.Rank = old.Rank + 1;
+                S1API.Leveling.LevelManager.Tier = 1;
+                S1API.Leveling.LevelManager.RaiseRankUp(old, new(S1API.Leveling.LevelManager.Rank, 1));
+                Console.WriteLine($"  rank {old.Rank} {old.Tier} -> {S1API.Leveling.LevelManager.Rank} 1");
+                break;
             case "quit":
                 return false;
             default:
-                Console.WriteLine("  commands: wait S | frames N | phone | screen | tap LABEL | overlay | save | load | notifications | sideload NAME ARG | quit");
+                Console.WriteLine("  commands: wait S | frames N | phone | screen | tap LABEL | overlay | save | load | notifications | sideload NAME ARG | mix PRODUCT MIXER OUTPUT | rankup | quit");
                 break;
         }
         return true;
@@ -141,6 +151,17 @@ internal static class Program
             _saveRequested = false;
             Save();
         }
+    }
+
+    /// <summary>The game's mixing station: the output product is discovered and the recipe added, each raising its callback.</summary>
+    private static void Mix(string[] ids)
+    {
+        var products = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Product.ProductManager>.Instance!;
+        var product = products.AllProducts.First(p => p.ID == ids[0]);
+        var output = products.AllProducts.First(p => p.ID == ids[2]);
+        products.DiscoverProduct(output);
+        products.AddMixRecipe(new Il2CppScheduleOne.Product.MixRecipe(product, Il2CppScheduleOne.Registry.GetItem(ids[1])!, output));
+        Console.WriteLine($"  mixed {product.Name} + {ids[1]} -> {output.Name}");
     }
 
     private static void Save()
@@ -202,8 +223,9 @@ internal static class Program
         if (!go.activeSelf || go.GetComponent<CanvasGroup>() is { alpha: <= 0f }) yield break;
         if (go.GetComponent<Button>() is { } button)
         {
-            var label = go.GetComponentsInChildren<Text>().FirstOrDefault()?.text ?? go.name;
-            yield return ($"[{label}]" + (button.interactable ? "" : " (disabled)"), button);
+            var texts = go.GetComponentsInChildren<Text>().Select(t => t.text).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
+            yield return ($"[{texts.FirstOrDefault() ?? go.name}]" + (button.interactable ? "" : " (disabled)") +
+                string.Concat(texts.Skip(1).Select(t => " · " + t)), button);
             yield break;
         }
         if (go.GetComponent<Text>() is { } text && !string.IsNullOrWhiteSpace(text.text)) yield return (text.text, null);

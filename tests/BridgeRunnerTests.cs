@@ -245,6 +245,31 @@ public sealed class BridgeRunnerTests : IDisposable
         Assert.Equal(exchanges + 1, Count("POST /api/bridge/exchange"));
     }
 
+    [Theory]
+    [InlineData("phoneRecipes", true, true, true)]
+    [InlineData("advisorDispatches", true, true, true)]
+    [InlineData(null, true, true, false)]
+    [InlineData("phoneRecipes", false, true, false)] // adaptiveCadenceEnabled false
+    [InlineData("phoneRecipes", true, false, false)] // written for another runtime session
+    public async Task Server_poll_hint_paces_heartbeats_only_while_the_tile_shows_a_bridge_fed_screen(string? screen, bool adaptive, bool ourSession, bool hinted)
+    {
+        _backend.PollHint = 10;
+        await Pair();
+        await Tick(); // the heartbeat re-advertising the capabilities
+        var session = ourSession ? (string?)JsonNode.Parse(File.ReadAllText(PathOf("bridge-status.json")))!["runtimeSession"] : "other";
+        File.WriteAllText(PathOf("bridge-screen-activity.json"), JsonSerializer.Serialize(new
+        {
+            playthroughGeneration = _backend.Fingerprint, runtimeSession = session, tileInstanceId = "tile-1",
+            sequence = 1, updatedAt = _now.ToString("O"), visibleScreen = screen,
+        }));
+        if (!adaptive) File.WriteAllText(PathOf("bridge-preferences.json"), """{"schemaVersion":1,"adaptiveCadenceEnabled":false}""");
+        var exchanges = Count("POST /api/bridge/exchange");
+
+        await Advance(10);
+
+        Assert.Equal(exchanges + (hinted ? 1 : 0), Count("POST /api/bridge/exchange"));
+    }
+
     [Fact]
     public async Task An_expired_pairing_code_is_replaced_by_a_new_one()
     {
@@ -313,6 +338,7 @@ public sealed class BridgeRunnerTests : IDisposable
         public object AdvisorSlice { get; set; } = new { state = "notConsented" };
         public Func<string, (HttpStatusCode, object?, int?)?>? Override { get; set; }
         public string? RawBody { get; set; }
+        public int? PollHint { get; set; }
         public string Fingerprint => (string)_pairedSave!["fingerprint"]!;
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
@@ -342,6 +368,7 @@ public sealed class BridgeRunnerTests : IDisposable
                     {
                         ["ingest"] = Ingest(body!["envelope"]!),
                         ["downlink"] = JsonSerializer.SerializeToNode(new { phoneRecipes = PhoneSlice, advisorDispatches = AdvisorSlice }),
+                        ["pollHintSeconds"] = PollHint,
                     });
                 case "POST /api/bridge/envelopes":
                     return Ok(Ingest(body!));

@@ -28,4 +28,6 @@ public static class LevelManager
 
     /// <summary>Raised with the old and the new rank when the player ranks up.</summary>
     public static event Action<FullRank, FullRank>? OnRankUp;
+
+    internal static void RaiseRankUp(FullRank old, FullRank @new) => OnRankUp?.Invoke(old, @new);
 }

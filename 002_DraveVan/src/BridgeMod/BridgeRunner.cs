@@ -14,6 +14,7 @@ internal sealed class BridgeRunner : IDisposable
 {
     private static readonly TimeSpan TickInterval = TimeSpan.FromSeconds(1);
     private const long MaxHandshakeBytes = 4 * 1024;
+    private const long MaxScreenActivityBytes = 4 * 1024;
     private const int TileChallengeVersion = 1;
 
     private readonly GameAdapter _game;
@@ -37,6 +38,7 @@ internal sealed class BridgeRunner : IDisposable
     private readonly LiveFactMerger _merger;
     private readonly LiveOverlayReader _liveOverlay;
     private readonly string _handshakePath;
+    private readonly string _screenActivityPath;
     private readonly CancellationTokenSource _stop = new();
 
     private string _saveFingerprint = "";
@@ -48,10 +50,12 @@ internal sealed class BridgeRunner : IDisposable
     private bool _heartbeat;
     private bool _tileReady;
     private bool _liveOverlayEnabled;
+    private ScreenActivityScreen? _visibleScreen;
     private DateTimeOffset _nextPairingAt;
     private DateTimeOffset _nextAttemptAt;
     private DateTimeOffset _nextSnapshotAt;
     private DateTimeOffset _nextExchangeAt;
+    private DateTimeOffset _hintedExchangeAt;
     private DateTimeOffset _nextLatestPollAt;
     private DateTimeOffset _nextRecipePollAt;
 
@@ -80,6 +84,7 @@ internal sealed class BridgeRunner : IDisposable
         _merger = new LiveFactMerger(_baseline);
         _liveOverlay = new LiveOverlayReader(() => _saveFingerprint, () => _statusWriter.RuntimeSession);
         _handshakePath = Path.Combine(Path.GetDirectoryName(_statusWriter.StatusPath)!, "bridge-tile-handshake.json");
+        _screenActivityPath = Path.Combine(Path.GetDirectoryName(_statusWriter.StatusPath)!, "bridge-screen-activity.json");
         _game.SnapshotPostProcessor = MergeLiveFacts;
         _overlay.TileChallenge = new TileChallengeStatus(TileChallengeVersion, Guid.NewGuid().ToString("N"), TileChallengeVersion);
         if (settings.TryReadToken(_settings, out var token, out var scope))
@@ -142,6 +147,7 @@ internal sealed class BridgeRunner : IDisposable
         {
             _baseline.NotifyRotation();
         }
+        _visibleScreen = _preferences.ReadAdaptiveCadenceEnabled() ? ReadVisibleScreen() : null;
 
         if (_token is null)
         {
@@ -286,7 +292,10 @@ internal sealed class BridgeRunner : IDisposable
         var legacy = _exchange.Mode == BridgeExchangeMode.Legacy;
         var canSend = now >= _nextAttemptAt && (legacy || _exchange.CanAttemptExchange(now));
         var snapshot = _immediate || now >= _nextSnapshotAt;
-        if (canSend && (snapshot || _heartbeat || (_exchange.CanSendHeartbeat && now >= _nextExchangeAt)))
+        // Adaptive cadence: the server's poll hint applies only while the tile shows a screen the
+        // exchange feeds.
+        var exchangeDue = now >= (_visibleScreen is null ? _nextExchangeAt : _hintedExchangeAt);
+        if (canSend && (snapshot || _heartbeat || (_exchange.CanSendHeartbeat && exchangeDue)))
         {
             await SendAsync(save, snapshot, now, ct).ConfigureAwait(false);
         }
@@ -325,9 +334,10 @@ internal sealed class BridgeRunner : IDisposable
             _sequence = result.SequenceFloor;
             _overlay.Sequence = result.SequenceFloor;
             _heartbeat = false;
-            _nextExchangeAt = now + (pollHint is > 0 && pollHint.Value < BridgeConstants.SnapshotInterval.TotalSeconds
-                ? TimeSpan.FromSeconds(pollHint.Value)
-                : BridgeConstants.SnapshotInterval);
+            _nextExchangeAt = now + BridgeConstants.SnapshotInterval;
+            _hintedExchangeAt = pollHint is > 0 && pollHint.Value < BridgeConstants.SnapshotInterval.TotalSeconds
+                ? now + TimeSpan.FromSeconds(pollHint.Value)
+                : _nextExchangeAt;
             if (result.RequiresFullResynchronization || (!snapshot && ack.GameVersionChanged == true))
             {
                 _immediate = true;
@@ -389,7 +399,7 @@ internal sealed class BridgeRunner : IDisposable
                 _immediate = false;
                 _heartbeat = false;
                 _nextSnapshotAt = now + BridgeConstants.SnapshotInterval;
-                _nextExchangeAt = _nextSnapshotAt;
+                _nextExchangeAt = _hintedExchangeAt = _nextSnapshotAt;
                 break;
             default:
                 _nextAttemptAt = now + BridgeConstants.RetryBackoff;
@@ -515,5 +525,33 @@ internal sealed class BridgeRunner : IDisposable
         {
             return false;
         }
+    }
+
+    /// <summary>The bridge-fed screen bridge-screen-activity.json reports for this run and save, if any.</summary>
+    private ScreenActivityScreen? ReadVisibleScreen()
+    {
+        try
+        {
+            var info = new FileInfo(_screenActivityPath);
+            if (!info.Exists || info.Length is <= 0 or > MaxScreenActivityBytes) return null;
+            using var document = JsonDocument.Parse(File.ReadAllBytes(_screenActivityPath));
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object
+                || Text(root, "runtimeSession") != _statusWriter.RuntimeSession
+                || Text(root, "playthroughGeneration") != _saveFingerprint) return null;
+            return Text(root, "visibleScreen") switch
+            {
+                "phoneRecipes" => ScreenActivityScreen.PhoneRecipes,
+                "advisorDispatches" => ScreenActivityScreen.AdvisorDispatches,
+                _ => null,
+            };
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
+        }
+
+        static string? Text(JsonElement element, string name)
+            => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
     }
 }
