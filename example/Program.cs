@@ -123,16 +123,12 @@ internal static class Program
                 Mix(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries));
                 break;
             case "rankup":
-                var old = new S1API.Leveling.FullRank(S1API.Leveling.LevelManager.Rank, S1API.Leveling.LevelManager.Tier);
-                S1API.Leveling.LevelManager.Rank = old.Rank + 1;
-                S1API.Leveling.LevelManager.Tier = 1;
-                S1API.Leveling.LevelManager.RaiseRankUp(old, new(S1API.Leveling.LevelManager.Rank, 1));
-                Console.WriteLine($"  rank {old.Rank} {old.Tier} -> {S1API.Leveling.LevelManager.Rank} 1");
+                RankUp(rest.Length > 0 ? int.Parse(rest) : 100);
                 break;
             case "quit":
                 return false;
             default:
-                Console.WriteLine("  commands: wait S | frames N | phone | screen | tap LABEL | overlay | save | load | notifications | sideload NAME ARG | mix PRODUCT MIXER OUTPUT | rankup | quit");
+                Console.WriteLine("  commands: wait S | frames N | phone | screen | tap LABEL | overlay | save | load | notifications | sideload NAME ARG | mix PRODUCT MIXER OUTPUT | rankup [XP] | quit");
                 break;
         }
         return true;
@@ -162,6 +158,18 @@ internal static class Program
         products.DiscoverProduct(output);
         products.AddMixRecipe(new Il2CppScheduleOne.Product.MixRecipe(product, Il2CppScheduleOne.Registry.GetItem(ids[1])!, output));
         Console.WriteLine($"  mixed {product.Name} + {ids[1]} -> {output.Name}");
+    }
+
+    /// <summary>The player earns xp that takes them to the next tier (after tier 5, the next rank), and the game raises OnRankUp.</summary>
+    private static void RankUp(int xp)
+    {
+        var old = new S1API.Leveling.FullRank(S1API.Leveling.LevelManager.Rank, S1API.Leveling.LevelManager.Tier);
+        var next = old.Tier < 5 ? old with { Tier = old.Tier + 1 } : new S1API.Leveling.FullRank(old.Rank + 1, 1);
+        (S1API.Leveling.LevelManager.Rank, S1API.Leveling.LevelManager.Tier) = (next.Rank, next.Tier);
+        S1API.Leveling.LevelManager.XP = 0;
+        S1API.Leveling.LevelManager.TotalXP += xp;
+        S1API.Leveling.LevelManager.RaiseRankUp(old, next);
+        Console.WriteLine($"  rank {old.Rank} {old.Tier} -> {next.Rank} {next.Tier} (total xp {S1API.Leveling.LevelManager.TotalXP})");
     }
 
     private static void Save()

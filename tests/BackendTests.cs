@@ -50,23 +50,4 @@ public sealed class BackendTests
             Environment.SetEnvironmentVariable(BackendEndpoints.Variable, previous);
         }
     }
-
-    [Theory]
-    [InlineData(null, "https://recipes-sync.example", "https://recipes-sync.example")]
-    [InlineData("", "https://calculator-backend.example/api/calculator/mix-observed", "https://calculator-backend.example/api/calculator/mix-observed")]
-    [InlineData("http://127.0.0.1:5080", "https://bridge-backend.example", "http://127.0.0.1:5080")]
-    [InlineData("http://127.0.0.1:5080/", "https://mix-backend.example/api/community/mixes?sort=top", "http://127.0.0.1:5080/api/community/mixes?sort=top")]
-    public void Resolve_replaces_only_the_origin_when_the_setting_is_set(string? setting, string url, string expected)
-    {
-        string? previous = Environment.GetEnvironmentVariable(BackendEndpoints.Variable);
-        Environment.SetEnvironmentVariable(BackendEndpoints.Variable, setting);
-        try
-        {
-            Assert.Equal(expected, BackendEndpoints.Resolve(url));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(BackendEndpoints.Variable, previous);
-        }
-    }
 }

@@ -215,6 +215,7 @@ public sealed class BridgeRunnerTests : IDisposable
 
     [Theory]
     [InlineData(503, null, 7, 7)]   // transient: the server's Retry-After
+    [InlineData(429, null, 5, 5)]   // too many requests: the server's Retry-After
     [InlineData(409, null, 3, 3)]   // resynchronize after the server's delay
     [InlineData(403, null, null, 30)] // continue: keep the cadence
     [InlineData(400, null, null, 10)] // stop: back off by RetryBackoff
@@ -247,7 +248,6 @@ public sealed class BridgeRunnerTests : IDisposable
 
     [Theory]
     [InlineData("phoneRecipes", true, true, true)]
-    [InlineData("advisorDispatches", true, true, true)]
     [InlineData(null, true, true, false)]
     [InlineData("phoneRecipes", false, true, false)] // adaptiveCadenceEnabled false
     [InlineData("phoneRecipes", true, false, false)] // written for another runtime session

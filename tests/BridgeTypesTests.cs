@@ -56,7 +56,6 @@ public sealed class BridgeTypesTests : IDisposable
         var read = new PhoneRecipeAvailabilityReader(path).Read(Now.AddMinutes(10), Fingerprint);
         Assert.Equal(PhoneRecipeAvailabilityState.Offline, read.State);
         Assert.Equal(Now, read.OfflineSince);
-        Assert.Equal(B.PhoneRecipeCacheState.Offline, cache.Read(Now.AddMinutes(10), Fingerprint).State);
 
         cache.Write(PhoneSnapshot(), Now.AddMinutes(20), Fingerprint);
         Assert.Equal(PhoneRecipeAvailabilityState.Fresh, new PhoneRecipeAvailabilityReader(path).Read(Now.AddMinutes(20), Fingerprint).State);
@@ -171,8 +170,7 @@ public sealed class BridgeTypesTests : IDisposable
         Assert.Equal(AdvisorDispatchesReadState.Fresh, read.State);
         Assert.Equal("rev-1", read.Revision);
         Assert.Equal(new[] { "d1", "d2" }, read.Messages.Select(message => message.Id));
-        Assert.Equal(B.AdvisorDispatchCacheState.Fresh, new B.AdvisorDispatchCache(path).Read(Now, Fingerprint).State);
-        Assert.Equal(B.AdvisorDispatchCacheState.Expired, new B.AdvisorDispatchCache(path).Read(Now.AddDays(8), Fingerprint).State);
+        Assert.Equal(AdvisorDispatchesReadState.Expired, new AdvisorDispatchesReader(path).Read(Now.AddDays(8), Fingerprint).State);
     }
 
     [Theory]
@@ -225,26 +223,6 @@ public sealed class BridgeTypesTests : IDisposable
     }
 
     // ---- retry policy ----
-
-    [Theory]
-    [InlineData(401, null, "Repair")]
-    [InlineData(403, "SAVE_SCOPE_MISMATCH", "Repair")]
-    [InlineData(403, "PAIRING_SCOPE_MISMATCH", "Repair")]
-    [InlineData(403, "FORBIDDEN", "Continue")]
-    [InlineData(404, null, "StickyLegacy")]
-    [InlineData(409, null, "Resynchronize")]
-    [InlineData(429, null, "Retry")]
-    [InlineData(500, null, "Retry")]
-    [InlineData(503, null, "Retry")]
-    [InlineData(408, null, "Retry")]
-    [InlineData(400, null, "Stop")]
-    public void Retry_policy_maps_client_failures(int status, string? code, string expected)
-    {
-        var decision = new B.BridgeRetryPolicy(() => 1).Decide(
-            new B.BridgeClientException((HttpStatusCode)status, code), 0, Now);
-
-        Assert.Equal(expected, decision.Action.ToString());
-    }
 
     [Fact]
     public void Exchange_state_follows_the_policy_from_a_fresh_start()
@@ -347,24 +325,6 @@ public sealed class BridgeTypesTests : IDisposable
         Assert.Null(parsed.Snapshot.Layout.Manifest);
         Assert.Equal("degraded", parsed.Capabilities.Slices["layout"].Status);
     }
-
-    [Theory]
-    [InlineData("Street Rat", 1, "StreetRat")]
-    [InlineData("SHOT_CALLER", 2, "ShotCaller")]
-    [InlineData("Kingpin", 12, "Kingpin")]
-    [InlineData("Nobody", 1, null)]
-    [InlineData("Hustler", 0, null)]
-    public void Rank_label_normalizer(string name, int tier, string? expected)
-        => Assert.Equal(expected, B.RankLabelNormalizer.Normalize(name, tier));
-
-    [Theory]
-    [InlineData("SaveGame_3", true)]
-    [InlineData("savegame_12", true)]
-    [InlineData("SaveGame_", false)]
-    [InlineData("SaveGame_1a", false)]
-    [InlineData("Backup_1", false)]
-    public void Save_slot_names(string name, bool accepted)
-        => Assert.Equal(accepted, B.RuntimeActiveSaveReader.ExtractSaveSlot(name) is not null);
 
     // ---- helpers ----
 

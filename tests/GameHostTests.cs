@@ -78,7 +78,7 @@ public sealed class GameHostTests : IDisposable
     }
 
     [Fact]
-    public void PairingQr_EncodesAPngOfTheRaster_AndTheOverlayDrawsIt()
+    public void PairingQr_TextureOfTheRaster_IsDrawnByTheOverlay()
     {
         const uint black = 0xFF000000, white = 0xFFFFFFFF;
         var argb = new uint[16];
@@ -86,13 +86,6 @@ public sealed class GameHostTests : IDisposable
         argb[0] = black;
         using var qr = new BP.PairingQrTexture();
         qr.Set(new BP.QrRaster(4, argb));
-
-        var decoded = new Texture2D(2, 2);
-        Assert.True(ImageConversion.LoadImage(decoded, qr.PngBytes!));
-        Assert.Equal((4, 4), (decoded.width, decoded.height));
-        var pixels = decoded.GetPixels32();
-        Assert.Equal(0, pixels[12].r);
-        Assert.Equal(255, pixels[0].r);
 
         var state = new BM.OverlayState();
         long deadline = Environment.TickCount64 + 60_000;

@@ -49,7 +49,8 @@ app.MapPost("/api/bridge/exchange", (HttpRequest req, JsonObject body) => db.Loc
         ["downlink"] = new JsonObject
         {
             ["phoneRecipes"] = p.Recipes.Slice((string?)known?["phoneRecipes"]),
-            ["advisorDispatches"] = p.Advisor.Slice((string?)known?["advisorDispatches"]),
+            ["advisorDispatches"] = p.AdvisorEntitled ? p.Advisor.Slice((string?)known?["advisorDispatches"])
+                : new JsonObject { ["state"] = "entitlementUnavailable" },
         },
     });
 }));
@@ -200,6 +201,14 @@ op.MapPut("/pairings/{pairingId}/phone-recipes", (string pairingId, RecipePublis
     });
     return Results.Ok(new { revision = p.Recipes.Revision, changed });
 }));
+// Advisor dispatches are a paid feature: only this call entitles a pairing to them.
+op.MapPut("/pairings/{pairingId}/entitlement", (string pairingId, JsonObject body) => db.Locked(() =>
+{
+    if (db.Pairings.FirstOrDefault(x => x.Id == pairingId) is not { } p) return Error(404, "PAIRING_NOT_FOUND");
+    if (body["advisorDispatches"] is not JsonValue v || !v.TryGetValue(out bool entitled)) return Error(400, "INVALID_ENTITLEMENT");
+    p.AdvisorEntitled = entitled;
+    return Results.Ok(new { pairingId = p.Id, advisorDispatches = p.AdvisorEntitled });
+}));
 op.MapPost("/pairings/{pairingId}/advisor-dispatches", (string pairingId, DispatchPublish[] body) => db.Locked(() =>
 {
     if (db.Pairings.FirstOrDefault(x => x.Id == pairingId && x.Token is not null) is not { } p) return Error(404, "PAIRING_NOT_FOUND");
@@ -234,9 +243,9 @@ op.MapPost("/community/mixes", (JsonObject mix) => db.Locked(() =>
 }));
 op.MapPost("/economics", (PriceUpdate update) => db.Locked(() =>
 {
-    foreach (var (id, price) in update.Products ?? []) db.Prices.Products[Fold(id)] = price;
-    foreach (var (id, cost) in update.Ingredients ?? []) db.Prices.Ingredients[Fold(id)] = cost;
-    foreach (var (id, multiplier) in update.Effects ?? []) db.Prices.Effects[Fold(id)] = multiplier;
+    foreach (var (id, price) in update.Products ?? []) db.Prices.Products[Prices.Fold(id)] = price;
+    foreach (var (id, cost) in update.Ingredients ?? []) db.Prices.Ingredients[Prices.Fold(id)] = cost;
+    foreach (var (id, multiplier) in update.Effects ?? []) db.Prices.Effects[Prices.Fold(id)] = multiplier;
     return Results.Ok(db.Prices);
 }));
 op.MapGet("/economics", () => db.Locked(() => Results.Ok(db.Prices)));
@@ -273,7 +282,6 @@ static string Iso(DateTimeOffset t) => t.UtcDateTime.ToString("yyyy-MM-dd'T'HH:m
 static string NewId(string prefix) => prefix + "-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
 static string NewCode() => new(Enumerable.Range(0, 8).Select(_ => "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"[RandomNumberGenerator.GetInt32(32)]).ToArray());
 static string Hash(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
-static string Fold(string raw) => new(raw.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
 
 sealed class Store
 {
@@ -313,7 +321,7 @@ sealed class Pairing
     public string? Token, ProfileId, GameVersion;
     public DateTimeOffset ExpiresAt;
     public JsonObject SaveFingerprint = new();
-    public bool Revoked;
+    public bool Revoked, AdvisorEntitled;
     public long LastSequence;
     public readonly List<JsonObject> Envelopes = new();
     public readonly Dictionary<string, JsonObject> PendingMixes = new();
@@ -394,7 +402,7 @@ sealed class Prices
             sellPrice == 0 ? 0 : Math.Round(profit / sellPrice * 100, 1));
     }
 
-    static string Fold(string raw) => new(raw.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+    public static string Fold(string raw) => new(raw.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
 }
 
 sealed class Layout

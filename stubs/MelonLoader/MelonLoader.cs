@@ -8,7 +8,7 @@ public abstract class MelonBase
     private MelonLogger.Instance? _logger;
 
     /// <summary>The melon's MelonInfo, read from its assembly.</summary>
-    public MelonInfoAttribute? Info => GetType().Assembly.GetCustomAttribute<MelonInfoAttribute>();
+    private MelonInfoAttribute? Info => GetType().Assembly.GetCustomAttribute<MelonInfoAttribute>();
 
     public MelonLogger.Instance LoggerInstance => _logger ??= new MelonLogger.Instance(Info?.Name ?? GetType().Name);
 
@@ -26,7 +26,6 @@ public static class MelonLogger
 {
     public static void Msg(string message) => Write(null, null, message);
     public static void Warning(string message) => Write(null, "WARNING", message);
-    public static void Error(string message) => Write(null, "ERROR", message);
 
     internal static void Write(string? section, string? level, string message)
     {
@@ -41,7 +40,6 @@ public static class MelonLogger
         public string Name { get; }
         public void Msg(string message) => Write(Name, null, message);
         public void Warning(string message) => Write(Name, "WARNING", message);
-        public void Error(string message) => Write(Name, "ERROR", message);
     }
 }
 
@@ -65,12 +63,5 @@ public sealed class MelonInfoAttribute : Attribute
 [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
 public sealed class MelonGameAttribute : Attribute
 {
-    public MelonGameAttribute(string? developer = null, string? name = null)
-    {
-        Developer = developer;
-        Name = name;
-    }
-
-    public string? Developer { get; }
-    public string? Name { get; }
+    public MelonGameAttribute(string? developer = null, string? name = null) { }
 }

@@ -70,50 +70,6 @@ internal sealed class AdvisorDispatchCache
     public bool Restore(AdvisorDispatchCacheCheckpoint checkpoint)
         => CacheFile.Restore(_path, checkpoint.Exists, checkpoint.Bytes);
 
-    /// <summary>
-    /// Expired once every dispatch is seven days old; a cache of another save is Malformed.
-    /// </summary>
-    public AdvisorDispatchCacheRead Read(DateTimeOffset now, string saveFingerprint)
-    {
-        if (!File.Exists(_path)) return new AdvisorDispatchCacheRead { State = AdvisorDispatchCacheState.Missing };
-        CacheDocument? document;
-        try
-        {
-            var info = new FileInfo(_path);
-            document = info.Length is > 0 and <= MaxCacheBytes
-                ? JsonSerializer.Deserialize<CacheDocument>(File.ReadAllBytes(_path))
-                : null;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            return new AdvisorDispatchCacheRead { State = AdvisorDispatchCacheState.Unavailable };
-        }
-        catch (JsonException)
-        {
-            document = null;
-        }
-
-        if (document is null
-            || document.Version != CacheVersion
-            || !SaveGenerationIdentity.IsV2Fingerprint(saveFingerprint)
-            || !string.Equals(document.SaveFingerprint, saveFingerprint, StringComparison.Ordinal)
-            || !IsValid(document.ScopeGeneration, document.Revision, document.CapturedAt, document.Dispatches, out var capturedAt))
-        {
-            return new AdvisorDispatchCacheRead { State = AdvisorDispatchCacheState.Malformed };
-        }
-
-        var expired = document.Dispatches.Count > 0 && document.Dispatches.TrueForAll(
-            dispatch => now >= ParseTimestamp(dispatch.CreatedAt) + DispatchLifetime);
-        return new AdvisorDispatchCacheRead
-        {
-            State = expired ? AdvisorDispatchCacheState.Expired : AdvisorDispatchCacheState.Fresh,
-            ScopeGeneration = document.ScopeGeneration,
-            Revision = document.Revision,
-            CapturedAt = capturedAt,
-            Dispatches = document.Dispatches,
-        };
-    }
-
     private static bool TryBuild(
         BridgeAdvisorDispatchPayload payload,
         string revision,
@@ -183,9 +139,6 @@ internal sealed class AdvisorDispatchCache
         return PairingScope.IsBounded(value, MaxTimestampLength)
             && DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out timestamp);
     }
-
-    private static DateTimeOffset ParseTimestamp(string value)
-        => DateTimeOffset.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.None);
 
     private CacheDocument? Load()
     {

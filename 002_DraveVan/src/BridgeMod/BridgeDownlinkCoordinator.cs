@@ -211,8 +211,8 @@ internal sealed class BridgeDownlinkCoordinator
     }
 
     /// <summary>
-    /// Resets both caches and both capability flags to their defaults, which is the same state a
-    /// fresh coordinator starts in.
+    /// Resets both caches, both stored revisions and both capability flags to their defaults,
+    /// which is the same state a fresh coordinator starts in.
     /// </summary>
     public void ClearTokenScopedState()
     {

@@ -63,6 +63,5 @@ internal static class RuntimeActiveSaveReader
         }
         catch (IOException) { return null; }
         catch (UnauthorizedAccessException) { return null; }
-        catch (ArgumentException) { return null; }
     }
 }
