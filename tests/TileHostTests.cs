@@ -6,6 +6,7 @@ using Xunit;
 
 namespace DraveVan.Tests;
 
+[Collection("UserProfileHome")]
 public sealed class TileHostTests
 {
     private const string Save = "v2-tile-host-save";
@@ -398,6 +399,37 @@ public sealed class TileHostTests
         Assert.Equal("APPLICATION_ERROR", reply.GetProperty("error").GetProperty("code").GetString());
         Assert.True(reply.GetProperty("error").GetProperty("retryable").GetBoolean());
         Assert.Equal(1, host.Actions.Count);
+    }
+
+    [Fact]
+    public void Sideload_AStateChangeInTheModEmitsStateChangedWithTheNewRevision()
+    {
+        var previousHome = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(Path.GetTempPath(), "dv-tile-host-" + Guid.NewGuid().ToString("N")));
+        var mod = new PhoneTileMod();
+        try
+        {
+            mod.OnInitializeMelon();
+            SideloadBridge.AppOnScreen = PhoneUiSideloadAdapter.AppId;
+            mod.OnUpdate();
+            SideloadBridge.TakeEvents();
+
+            SideloadBridge.Call(PhoneUiSideloadAdapter.AppId, "navigate", "discovered");
+            mod.OnUpdate();
+
+            var changed = Assert.Single(SideloadBridge.TakeEvents(), e => e.Name == "state.changed");
+            var state = JsonDocument.Parse(SideloadBridge.Call(PhoneUiSideloadAdapter.AppId, "state.get", "")!).RootElement;
+            Assert.Equal("discoveredMixes", state.GetProperty("data").GetProperty("route").GetString());
+            Assert.Equal(state.GetProperty("revision").GetInt64(),
+                JsonDocument.Parse(changed.Payload).RootElement.GetProperty("revision").GetInt64());
+        }
+        finally
+        {
+            mod.OnDeinitializeMelon();
+            SideloadBridge.AppOnScreen = null;
+            PhoneUiHostRuntime.Initialize(Tile, "", PhoneUiSideloadBridge.TryBind([]));
+            Environment.SetEnvironmentVariable("HOME", previousHome);
+        }
     }
 
     [Fact]

@@ -677,6 +677,8 @@ public sealed class PhoneTileMod : MelonMod
         {
             EnsurePhoneUiAdapter(app);
         }
+        // Pushed every frame so a tap before the first poll after the app is created is not dropped.
+        app?.SetActionRequestHandler(_phoneUiActions.TryEnqueue);
         app?.TickVisibility();
         if (RecipeService.TryTakeResult(out var communityMixes, out var fetchError))
         {
@@ -766,7 +768,6 @@ public sealed class PhoneTileMod : MelonMod
             app.SetAdvisorDispatchesView(ToAppView(_advisorDispatchesView));
             app.SetAdvisorDispatchesOpenHandler(OpenAdvisorDispatches);
         }
-        app?.SetActionRequestHandler(_phoneUiActions.TryEnqueue);
         app?.RenderManualSync(_manualSyncViewState);
         // The live context is re-read on the scheduler's 15-second cadence, or sooner once a save
         // completes and marks it pending.
@@ -1563,10 +1564,10 @@ public sealed class PhoneTileMod : MelonMod
     {
         var visible = SelectedRendererIsVisible();
         // Sideload receives the state every drain even while hidden. Publication through the pump
-        // only happens while the page is visible.
-        _phoneUiSideloadAdapter?.Apply(_phoneUiState.Current);
+        // only happens while the page is visible; it applies after emitting state.changed.
         if (!visible)
         {
+            _phoneUiSideloadAdapter?.Apply(_phoneUiState.Current);
             return;
         }
         var result = _phoneUiUpdatePump.OnUpdate(_applyPhoneUiRevision);

@@ -431,16 +431,7 @@ public sealed class S1ApiLayoutGameRuntime : ILayoutGameRuntime
 
     private static bool TryReadLoadedSaveDirectory(out string directory)
     {
-        try
-        {
-            LoadManager loadManager = Singleton<LoadManager>.Instance;
-            // The choice between the active save path and the loaded folder path is left to
-            // TrySelect; any exception reports no directory.
-            return LayoutLoadedSaveDirectory.TrySelect(
-                loadManager?.ActiveSaveInfo?.SavePath,
-                loadManager?.LoadedGameFolderPath,
-                out directory);
-        }
-        catch { directory = null!; return false; }
+        directory = DraveVan.BridgeMod.RuntimeActiveSaveReader.TryRead()?.SavePath!;
+        return directory is not null;
     }
 }
