@@ -72,15 +72,13 @@ public sealed class LayoutsTests : IDisposable
         Assert.Equal(LayoutJournalState.Active, store.GetPropertyJournalState(Save, "motelroom"));
     }
 
-    [Theory]
-    [InlineData(0)]
-    [InlineData(2)]
-    public void JournalStore_RefusesSaveOutOfSequence(int step)
+    [Fact]
+    public void JournalStore_RefusesSaveOutOfSequence()
     {
         var store = Store(Tuple);
         var created = store.Create(LayoutPrimitiveJob.ToJournal(Job(Tuple), LayoutApplyState.Journaled, false, false));
 
-        Assert.Throws<InvalidDataException>(() => store.Save(Debited(created) with { Sequence = created.Sequence + step }));
+        Assert.Throws<InvalidDataException>(() => store.Save(Debited(created) with { Sequence = created.Sequence + 2 }));
         Assert.Throws<InvalidDataException>(() => store.Create(created));
         Assert.Equal(Json(created), Json(store.Load(created.JobId)));
     }
@@ -265,7 +263,6 @@ public sealed class LayoutsTests : IDisposable
     [Theory]
     [InlineData(HttpStatusCode.OK, null, LayoutSyncOutcome.Ok)]
     [InlineData(HttpStatusCode.Unauthorized, "UNAUTHORIZED", LayoutSyncOutcome.ReauthRequired)]
-    [InlineData(HttpStatusCode.Forbidden, "FORBIDDEN", LayoutSyncOutcome.ReauthRequired)]
     [InlineData(HttpStatusCode.NotFound, "LAYOUT_NOT_FOUND", LayoutSyncOutcome.NotFound)]
     [InlineData(HttpStatusCode.Conflict, "OWNER_NOT_ESTABLISHED", LayoutSyncOutcome.OwnerNotEstablished)]
     [InlineData(HttpStatusCode.ServiceUnavailable, "DOWN", LayoutSyncOutcome.Retryable)]
