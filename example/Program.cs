@@ -277,7 +277,7 @@ internal static class Program
             home = Path.Combine(Path.GetTempPath(), "dravevan-home-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
                 System.Text.Encoding.UTF8.GetBytes(save)))[..12].ToLowerInvariant());
             var name = Path.GetFileName(save);
-            slot = Path.Combine(home, "AppData", "LocalLow", "TVGS", "Schedule I", "Saves", "76561190000000001",
+            slot = Path.Combine(home, "AppData", "LocalLow", "TVGS", "Schedule I", "Saves", "account",
                 name.StartsWith("SaveGame_", StringComparison.OrdinalIgnoreCase) ? name : "SaveGame_1");
             if (!Directory.Exists(slot))
             {

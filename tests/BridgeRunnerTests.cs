@@ -29,7 +29,7 @@ public sealed class BridgeRunnerTests : IDisposable
     {
         Environment.SetEnvironmentVariable("HOME", _root);
         _folder = Path.Combine(_root, "AppData", "LocalLow", "TVGS", "Schedule I", "DraveVan");
-        var slot = Path.Combine(_root, "AppData", "LocalLow", "TVGS", "Schedule I", "Saves", "76561190000000000", "SaveGame_1");
+        var slot = Path.Combine(_root, "AppData", "LocalLow", "TVGS", "Schedule I", "Saves", "account", "SaveGame_1");
         Directory.CreateDirectory(slot);
         File.WriteAllText(Path.Combine(slot, "Metadata.json"),
             """{"DataType":"MetaData","DataVersion":0,"GameVersion":"0.4.7f12","CreationVersion":"0.4.7f12","CreationDate":{"DataType":"DateTimeData","DataVersion":0,"GameVersion":"0.4.7f12","Year":2025,"Month":1,"Day":2,"Hour":3,"Minute":4,"Second":5}}""");

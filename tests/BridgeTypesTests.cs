@@ -341,7 +341,7 @@ public sealed class BridgeTypesTests : IDisposable
 
     private string MakeSave()
     {
-        var slot = Path.Combine(_root, "Saves", "76561198000000000", "SaveGame_1");
+        var slot = Path.Combine(_root, "Saves", "account", "SaveGame_1");
         Directory.CreateDirectory(Path.Combine(slot, "Properties"));
         Directory.CreateDirectory(Path.Combine(slot, "Players", "p1"));
         Write(slot, "Metadata.json", new

@@ -384,7 +384,7 @@ public sealed class LayoutsGameTests : IDisposable
         _motel.Grids.Add(grid);
         NativeProperty.OwnedProperties.Clear();
         NativeProperty.OwnedProperties.Add(_motel);
-        _saveDirectory = Path.Combine(_root, "Saves", "76561198000000001", "SaveGame_1");
+        _saveDirectory = Path.Combine(_root, "Saves", "account", "SaveGame_1");
         Directory.CreateDirectory(_saveDirectory);
         File.WriteAllText(Path.Combine(_saveDirectory, "Metadata.json"), JsonSerializer.Serialize(new
         {

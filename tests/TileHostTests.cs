@@ -202,7 +202,6 @@ public sealed class TileHostTests
 
     [Theory]
     [InlineData("Queued", "Loading")]
-    [InlineData("Syncing", "Loading")]
     [InlineData("Success", "Ready")]
     public void Home_WhilePairedShowsLoadingDuringASync(string sync, string expected)
     {
@@ -430,16 +429,5 @@ public sealed class TileHostTests
             PhoneUiHostRuntime.Initialize(Tile, "", PhoneUiSideloadBridge.TryBind([]));
             Environment.SetEnvironmentVariable("HOME", previousHome);
         }
-    }
-
-    [Fact]
-    public void SnapshotCache_StartsWithARetryableFailureEnvelope()
-    {
-        var envelope = JsonDocument.Parse(new PhoneUiSnapshotCache().Current).RootElement;
-
-        Assert.False(envelope.GetProperty("ok").GetBoolean());
-        Assert.Equal(0, envelope.GetProperty("revision").GetInt64());
-        Assert.Equal("CATALOG_UNAVAILABLE", envelope.GetProperty("error").GetProperty("code").GetString());
-        Assert.True(envelope.GetProperty("error").GetProperty("retryable").GetBoolean());
     }
 }

@@ -1970,7 +1970,7 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
     }
 
     private static readonly Color Bg = new(0.08f, 0.09f, 0.12f);
-    // Cards priced per scroll position: about two screens of cards.
+    // Cards priced per scroll position.
     private const int EconomicsWindowSize = 8;
 
     private enum Screen
