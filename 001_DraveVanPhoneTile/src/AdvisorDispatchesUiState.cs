@@ -228,7 +228,7 @@ public sealed class AdvisorDispatchesUiState
         return false;
     }
 
-    private static LocalFileSignature ReadSignature(string path)
+    internal static LocalFileSignature ReadSignature(string path)
     {
         try
         {

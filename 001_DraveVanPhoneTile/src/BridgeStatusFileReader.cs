@@ -36,7 +36,7 @@ internal sealed class BridgeStatusFileReader
 
     internal BridgeStatusFileRead ReadIfDue(DateTimeOffset now)
     {
-        var signature = ReadSignature(_path);
+        var signature = AdvisorDispatchesUiState.ReadSignature(_path);
         if (_last is not null && !_gate.ShouldRefresh(signature, now, false, out _))
         {
             return _last with { Changed = false };
@@ -87,20 +87,5 @@ internal sealed class BridgeStatusFileReader
         return id == CurrentProcessId && ticks == CurrentProcessStartUtcTicks && !string.IsNullOrWhiteSpace(session.GetString())
             ? session.GetString()
             : null;
-    }
-
-    private static LocalFileSignature ReadSignature(string path)
-    {
-        try
-        {
-            var info = new FileInfo(path);
-            return info.Exists
-                ? new LocalFileSignature(true, info.Length, info.LastWriteTimeUtc.Ticks)
-                : LocalFileSignature.Missing;
-        }
-        catch
-        {
-            return LocalFileSignature.Missing;
-        }
     }
 }
