@@ -1,5 +1,6 @@
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Persistence;
+using DraveVan.PhoneTile.Layouts.Engine;
 
 namespace DraveVan.BridgeMod;
 
@@ -23,9 +24,10 @@ internal static class RuntimeActiveSaveReader
         {
             var loadManager = Singleton<LoadManager>.Instance;
             if (loadManager is null) return null;
-            var directory = ExistingDirectory(loadManager.ActiveSaveInfo?.SavePath)
-                ?? ExistingDirectory(loadManager.LoadedGameFolderPath);
-            return directory is null ? null : new RuntimeActiveSave(directory);
+            return LayoutLoadedSaveDirectory.TrySelect(
+                loadManager.ActiveSaveInfo?.SavePath, loadManager.LoadedGameFolderPath, out var directory)
+                ? new RuntimeActiveSave(directory!)
+                : null;
         }
         catch
         {
@@ -50,18 +52,5 @@ internal static class RuntimeActiveSaveReader
             if (fileName[index] is < '0' or > '9') return null;
         }
         return fileName;
-    }
-
-    private static string? ExistingDirectory(string? candidate)
-    {
-        if (string.IsNullOrWhiteSpace(candidate)) return null;
-        try
-        {
-            var full = Path.GetFullPath(candidate)
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            return Directory.Exists(full) ? full : null;
-        }
-        catch (IOException) { return null; }
-        catch (UnauthorizedAccessException) { return null; }
     }
 }
