@@ -45,9 +45,9 @@ internal static class Program
             Console.WriteLine($"[host] loading melon {info.Name} v{info.Version} by {info.Author}");
             Mods.Add((MelonMod)Activator.CreateInstance(info.SystemType)!);
         }
-        foreach (var mod in Mods) mod.OnInitializeMelon();
+        foreach (var mod in Mods) Guard("OnInitializeMelon", mod.OnInitializeMelon);
         Frame();
-        S1API.Lifecycle.GameLifecycle.RaiseLoadComplete();
+        Guard("OnLoadComplete", S1API.Lifecycle.GameLifecycle.RaiseLoadComplete);
 
         string? line;
         while ((line = Console.ReadLine()) is not null)
@@ -66,7 +66,7 @@ internal static class Program
             }
         }
         foreach (var app in Apps) app.Destroy();
-        foreach (var mod in Mods) mod.OnDeinitializeMelon();
+        foreach (var mod in Mods) Guard("OnDeinitializeMelon", mod.OnDeinitializeMelon);
         return 0;
     }
 
@@ -103,7 +103,7 @@ internal static class Program
                 Save();
                 break;
             case "load":
-                S1API.Lifecycle.GameLifecycle.RaiseLoadComplete();
+                Guard("OnLoadComplete", S1API.Lifecycle.GameLifecycle.RaiseLoadComplete);
                 Console.WriteLine("  OnLoadComplete raised");
                 break;
             case "notifications":
@@ -138,9 +138,9 @@ internal static class Program
     private static void Frame()
     {
         Time.Advance((float)Clock.Elapsed.TotalSeconds - Time.time);
-        foreach (var mod in Mods) mod.OnUpdate();
+        foreach (var mod in Mods) Guard("OnUpdate", mod.OnUpdate);
         GUI.DrawnThisFrame.Clear();
-        foreach (var mod in Mods) mod.OnGUI();
+        foreach (var mod in Mods) Guard("OnGUI", mod.OnGUI);
         _lastGui = GUI.DrawnThisFrame.ToList();
         if (_saveRequested)
         {
@@ -176,7 +176,7 @@ internal static class Program
     {
         var written = SaveWriter.Write(_slot, _world);
         Console.WriteLine($"  saved {_slot}: {string.Join(", ", written)}");
-        S1API.Lifecycle.GameLifecycle.RaiseSaveComplete();
+        Guard("OnSaveComplete", S1API.Lifecycle.GameLifecycle.RaiseSaveComplete);
     }
 
     /// <summary>Opens the phone: S1API creates the mods' PhoneApps the first time, then the DraveVan app is shown.</summary>
@@ -287,6 +287,19 @@ internal static class Program
         }
         Environment.SetEnvironmentVariable("HOME", home);
         return slot;
+    }
+
+    /// <summary>As MelonLoader and the game do, an exception from a mod's callback or an event handler is logged and the host goes on.</summary>
+    private static void Guard(string what, Action call)
+    {
+        try
+        {
+            call();
+        }
+        catch (Exception exception)
+        {
+            Console.WriteLine($"[host] {what} failed: {exception.Message}");
+        }
     }
 
     private static string? Option(string[] args, string name)

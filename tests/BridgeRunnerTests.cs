@@ -118,6 +118,7 @@ public sealed class BridgeRunnerTests : IDisposable
         Assert.Equal("Immediate snapshot synced.", (string?)status["status"]);
         Assert.Equal("Save: SaveGame_1", (string?)status["saveLine"]);
         Assert.Equal(_overlay.Sequence, (long)status["sequence"]!);
+        Assert.Equal($"Latest: sequence {first}", (string?)status["latestLine"]); // polled in exchange mode too
         Assert.True((bool)status["canUnlink"]!);
         Assert.False(string.IsNullOrEmpty((string?)status["runtimeSession"]));
         Assert.Equal(1, (int)status["tileChallenge"]!["version"]!);
@@ -223,6 +224,11 @@ public sealed class BridgeRunnerTests : IDisposable
     [InlineData(403, "SAVE_SCOPE_MISMATCH", null, -1)]
     public async Task Exchange_failures_retry_back_off_or_re_pair_as_the_policy_decides(int status, string? code, int? retryAfter, int waitSeconds)
     {
+        _backend.PhoneSlice = new
+        {
+            state = "changed", revision = "r1",
+            payload = new { schemaVersion = 1, snapshotId = "s1", publishedAt = _now.ToString("O"), expiresAt = _now.AddDays(1).ToString("O"), recipes = Array.Empty<object>(), omittedCount = 0 },
+        };
         await Pair();
         WriteCommand(SyncNow());
         _backend.Override = route => route == "POST /api/bridge/exchange"
@@ -239,6 +245,8 @@ public sealed class BridgeRunnerTests : IDisposable
             Assert.Equal(2, Count("POST /api/bridge/pairing"));
             return;
         }
+        // The phone recipes shown are marked offline, as a failed legacy poll marks them.
+        Assert.NotNull(JsonNode.Parse(File.ReadAllText(PathOf("phone-recipes-cache.json")))!["offlineSince"]);
 
         await Advance(waitSeconds - 1);
         Assert.Equal(exchanges, Count("POST /api/bridge/exchange"));

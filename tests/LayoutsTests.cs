@@ -223,7 +223,7 @@ public sealed class LayoutsTests : IDisposable
 
     [Theory]
     [InlineData(8, 0, MotelGrid)]
-    [InlineData(5, 3, "6a1f2c55-0f5e-4a43-9f0e-2b8c4d7e1a03")]
+    [InlineData(5, 3, "00000000-0000-0000-0000-000000000001")]
     public void Planner_RefusesCellsAndGridsOutsideTheGeometry(int x, int y, string grid)
     {
         var scope = MotelScope(GridObject("airpot", x, y, grid));

@@ -50,7 +50,7 @@ public sealed class TileFilesTests : IDisposable
 
     private string StatusPath => Path.Combine(_folder, "bridge-status.json");
 
-    // ── issue 8: bridge status ──────────────────────────────────────────────
+    // ── the bridge status the tile reads ────────────────────────────────────
 
     [Fact]
     public void Status_written_by_the_bridge_is_read_with_every_field_and_again_when_unchanged()
@@ -111,7 +111,7 @@ public sealed class TileFilesTests : IDisposable
         Assert.Null(reader.ReadIfDue(now.AddSeconds(2)).Status);
     }
 
-    // ── issue 8: command results ────────────────────────────────────────────
+    // ── command results the bridge writes for the tile ──────────────────────
 
     [Fact]
     public void Result_written_by_the_bridge_is_taken_once()
@@ -145,7 +145,7 @@ public sealed class TileFilesTests : IDisposable
         Assert.Equal(kept, File.Exists(path));
     }
 
-    // ── issue 8: commands the bridge accepts ────────────────────────────────
+    // ── commands the tile writes and the bridge accepts ─────────────────────
 
     [Fact]
     public void Sync_now_written_by_the_tile_is_accepted_by_the_bridge()
@@ -203,7 +203,7 @@ public sealed class TileFilesTests : IDisposable
         Assert.Equal(new[] { "Energizing", "Gingeritis" }, command.Mix.Steps[1].OutputEffects);
     }
 
-    // ── issue 10: advisor dispatches ────────────────────────────────────────
+    // ── advisor dispatches: inbox, unread badge, notifications ──────────────
 
     private sealed class RecordingSink : IAdvisorDispatchNotificationSink
     {
@@ -283,7 +283,7 @@ public sealed class TileFilesTests : IDisposable
         Assert.Empty(sink.Shown);
     }
 
-    // ── issue 15: live mixes and live overlay ───────────────────────────────
+    // ── live mixes and live overlay of a running game ───────────────────────
 
     [Fact]
     public void Mix_the_game_reports_is_written_live_and_read_for_the_active_save()

@@ -247,16 +247,8 @@ public sealed class PhoneTileMod : MelonMod
         GameLifecycle.OnLoadComplete += HandleLayoutLoadComplete;
         _phoneUiHostDecision = PhoneUiHostRuntime.Initialize(typeof(PhoneTileMod).Assembly, PhoneUiSafeMode.DefaultPath);
         // The layout runtime has to exist before OnUpdate runs, because OnUpdate dereferences
-        // _layoutEngine, _layouts, _layoutSync and _layoutCapture without null checks. If it fails,
-        // _layoutCapture stays null and the layout work is skipped; the other jobs still start.
-        try
-        {
-            InitializeLayoutRuntime();
-        }
-        catch (Exception exception)
-        {
-            LoggerInstance.Warning("DraveVan layout runtime failed to start: " + exception.Message);
-        }
+        // _layoutEngine, _layouts, _layoutSync and _layoutCapture without null checks.
+        InitializeLayoutRuntime();
         LoggerInstance.Msg($"DraveVan phone host selected: {_phoneUiHostDecision.Host} ({_phoneUiHostDecision.Reason}).");
         _liveContextRefreshPending = true;
         _liveContextRefreshScheduler = new LiveContextRefreshScheduler(TimeSpan.FromSeconds(15));
@@ -464,10 +456,6 @@ public sealed class PhoneTileMod : MelonMod
 
     private void HandleLayoutSaveComplete()
     {
-        if (_layoutCapture is null)
-        {
-            return;
-        }
         // The counter is checked so that an overflow throws instead of wrapping. Recovery ports
         // and capture read this value through delegates to tell one save completion from another.
         _layoutSaveCompleteGeneration = checked(_layoutSaveCompleteGeneration + 1L);
@@ -491,7 +479,7 @@ public sealed class PhoneTileMod : MelonMod
 
     private void HandleLayoutLoadComplete()
     {
-        if (_layoutCapture is null)
+        if (_layoutRuntime is null)
         {
             return;
         }
@@ -668,10 +656,38 @@ public sealed class PhoneTileMod : MelonMod
     /// </summary>
     public override void OnUpdate()
     {
-        if (_layoutCapture is not null)
+        _layoutEngine.RecheckSessionAdmission();
+        var applyProgress = _layouts.TickApply();
+        if (applyProgress.Phase == "recovery_required")
         {
-            TickLayouts();
+            // The recovery warning is logged once for each layout and reason pair. The key is
+            // cleared when the phase reaches a settled state, so the same failure happening again
+            // later is logged again.
+            var diagnosticKey = applyProgress.LayoutId + "|" + applyProgress.FailureReason;
+            if (!string.Equals(_lastLoggedApplyRecovery, diagnosticKey, StringComparison.Ordinal))
+            {
+                _lastLoggedApplyRecovery = diagnosticKey;
+                MelonLogger.Warning("[DraveVan] layout apply recovery_required: " + _layouts.DescribeApplyDiagnostic());
+            }
         }
+        else if (applyProgress.Phase is "idle" or "succeeded" or "rolled_back" or "cancelled")
+        {
+            _lastLoggedApplyRecovery = null;
+        }
+        _layoutRecoveryDispatcher.DrainOne();
+        if (_layoutSync.DrainMainThread())
+        {
+            ProjectLayouts();
+        }
+        var captureResult = _layoutCapture.Tick(DateTimeOffset.UtcNow);
+        if (captureResult is not null)
+        {
+            _layouts.ReportCaptureResult(captureResult);
+            ProjectLayouts();
+        }
+        // This projection is unconditional, so the layouts screen reflects tick progress every
+        // frame even when neither branch above projected.
+        ProjectLayouts();
         var app = DraveVanApp.Instance;
         if (_phoneUiHostDecision.Host == PhoneUiHost.S1Api)
         {
@@ -804,42 +820,6 @@ public sealed class PhoneTileMod : MelonMod
             () => PollSaveTrackResults(_activeSaveFingerprint));
     }
 
-    private void TickLayouts()
-    {
-        _layoutEngine.RecheckSessionAdmission();
-        var applyProgress = _layouts.TickApply();
-        if (applyProgress.Phase == "recovery_required")
-        {
-            // The recovery warning is logged once for each layout and reason pair. The key is
-            // cleared when the phase reaches a settled state, so the same failure happening again
-            // later is logged again.
-            var diagnosticKey = applyProgress.LayoutId + "|" + applyProgress.FailureReason;
-            if (!string.Equals(_lastLoggedApplyRecovery, diagnosticKey, StringComparison.Ordinal))
-            {
-                _lastLoggedApplyRecovery = diagnosticKey;
-                MelonLogger.Warning("[DraveVan] layout apply recovery_required: " + _layouts.DescribeApplyDiagnostic());
-            }
-        }
-        else if (applyProgress.Phase is "idle" or "succeeded" or "rolled_back" or "cancelled")
-        {
-            _lastLoggedApplyRecovery = null;
-        }
-        _layoutRecoveryDispatcher.DrainOne();
-        if (_layoutSync.DrainMainThread())
-        {
-            ProjectLayouts();
-        }
-        var captureResult = _layoutCapture.Tick(DateTimeOffset.UtcNow);
-        if (captureResult is not null)
-        {
-            _layouts.ReportCaptureResult(captureResult);
-            ProjectLayouts();
-        }
-        // This projection is unconditional, so the layouts screen reflects tick progress every
-        // frame even when neither branch above projected.
-        ProjectLayouts();
-    }
-
     private long BeginCommunityLoad()
     {
         RecipeService.BeginFetch();
@@ -925,7 +905,7 @@ public sealed class PhoneTileMod : MelonMod
                     ProjectCatalogOnOpen(PhoneUiRoute.PhoneRecipes, DateTimeOffset.UtcNow);
                     break;
                 case PhoneUiActionKind.RetryAdvisor:
-                    _advisorDispatchesView = _advisorDispatchesHost?.Poll(DateTimeOffset.UtcNow) ?? _advisorDispatchesView;
+                    OpenAdvisorDispatches();
                     break;
                 case PhoneUiActionKind.DismissLayoutLegacy:
                     var dismissed = PhoneUiLegacyDismissalAction.Execute(

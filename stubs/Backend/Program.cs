@@ -52,6 +52,7 @@ app.MapPost("/api/bridge/exchange", (HttpRequest req, JsonObject body) => db.Loc
             ["advisorDispatches"] = p.AdvisorEntitled ? p.Advisor.Slice((string?)known?["advisorDispatches"])
                 : new JsonObject { ["state"] = "entitlementUnavailable" },
         },
+        ["pollHintSeconds"] = p.PollHintSeconds,
     });
 }));
 
@@ -209,6 +210,14 @@ op.MapPut("/pairings/{pairingId}/entitlement", (string pairingId, JsonObject bod
     p.AdvisorEntitled = entitled;
     return Results.Ok(new { pairingId = p.Id, advisorDispatches = p.AdvisorEntitled });
 }));
+// The poll hint the pairing's exchange answers; none until set.
+op.MapPut("/pairings/{pairingId}/poll-hint", (string pairingId, JsonObject body) => db.Locked(() =>
+{
+    if (db.Pairings.FirstOrDefault(x => x.Id == pairingId) is not { } p) return Error(404, "PAIRING_NOT_FOUND");
+    if (body["pollHintSeconds"] is not JsonValue v || !v.TryGetValue(out int seconds)) return Error(400, "INVALID_POLL_HINT");
+    p.PollHintSeconds = seconds;
+    return Results.Ok(new { pairingId = p.Id, pollHintSeconds = p.PollHintSeconds });
+}));
 op.MapPost("/pairings/{pairingId}/advisor-dispatches", (string pairingId, DispatchPublish[] body) => db.Locked(() =>
 {
     if (db.Pairings.FirstOrDefault(x => x.Id == pairingId && x.Token is not null) is not { } p) return Error(404, "PAIRING_NOT_FOUND");
@@ -322,6 +331,7 @@ sealed class Pairing
     public DateTimeOffset ExpiresAt;
     public JsonObject SaveFingerprint = new();
     public bool Revoked, AdvisorEntitled;
+    public int? PollHintSeconds;
     public long LastSequence;
     public readonly List<JsonObject> Envelopes = new();
     public readonly Dictionary<string, JsonObject> PendingMixes = new();

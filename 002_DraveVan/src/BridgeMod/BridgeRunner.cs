@@ -378,6 +378,7 @@ internal sealed class BridgeRunner : IDisposable
     /// </summary>
     private void HandleSendFailure(Exception ex, DateTimeOffset now)
     {
+        _phoneRecipes.MarkOffline(now, _saveFingerprint);
         var wasLegacy = _exchange.Mode == BridgeExchangeMode.Legacy;
         var decision = _exchange.ApplyFailure(ex, _policy, now);
         switch (decision.Action)
@@ -409,13 +410,13 @@ internal sealed class BridgeRunner : IDisposable
     }
 
     /// <summary>
-    /// Legacy mode polls the latest stored state; phone recipes are polled in legacy mode and
-    /// while the exchange reports them unsupported.
+    /// The latest stored state is polled in either mode; phone recipes are polled in legacy mode
+    /// and while the exchange reports them unsupported.
     /// </summary>
     private async Task PollLegacyAsync(DateTimeOffset now, CancellationToken ct)
     {
         var legacy = _exchange.Mode == BridgeExchangeMode.Legacy;
-        if (legacy && now >= _nextLatestPollAt)
+        if (now >= _nextLatestPollAt)
         {
             _nextLatestPollAt = now + BridgeConstants.LatestPollInterval;
             try

@@ -4,9 +4,8 @@ namespace DraveVan.PhoneTile.Layouts.Targeting;
 
 /// <summary>
 /// The placement geometry of the properties a layout can be applied to: one floor with one grid
-/// each, every cell placeable, the four right-angle rotations. The motel room grid is the one the
-/// reviewed primitive names; the other grid GUIDs and sizes are placeholders (no geometry of theirs
-/// ships with the code), matched by the example's world.
+/// each, every cell placeable, the four right-angle rotations. It holds the motel room grid, the one
+/// the reviewed primitive names; no geometry of the other properties ships with the code.
 /// </summary>
 public static class GeneratedLayoutApplyProperties
 {
@@ -15,14 +14,6 @@ public static class GeneratedLayoutApplyProperties
     public static readonly GeneratedLayoutApplyProperty[] Properties = new[]
     {
         Property("motelroom", "motel_room", "efc3aaed-d40e-4075-8fc5-79664c851628", 8, 8),
-        Property("sweatshop", "sweatshop", "6a1f2c55-0f5e-4a43-9f0e-2b8c4d7e1a03", 10, 10),
-        Property("bungalow", "bungalow", "6a1f2c55-0f5e-4a43-9f0e-2b8c4d7e1a04", 12, 10),
-        Property("barn", "barn", "6a1f2c55-0f5e-4a43-9f0e-2b8c4d7e1a01", 16, 16),
-        Property("laundromat", "laundromat", "6a1f2c55-0f5e-4a43-9f0e-2b8c4d7e1a02", 10, 10),
-        Property("manor", "manor", "6a1f2c55-0f5e-4a43-9f0e-2b8c4d7e1a05", 16, 16),
-        Property("dockswarehouse", "docks_warehouse", "6a1f2c55-0f5e-4a43-9f0e-2b8c4d7e1a06", 20, 16),
-        Property("seweroffice", "sewer_office", "6a1f2c55-0f5e-4a43-9f0e-2b8c4d7e1a07", 10, 8),
-        Property("storageunit", "storage_unit", "6a1f2c55-0f5e-4a43-9f0e-2b8c4d7e1a08", 8, 6),
     };
 
     /// <summary>
