@@ -1082,7 +1082,7 @@ public sealed class PhoneTileMod : MelonMod
         // elsewhere. In that case a load id is allocated so the completion is accepted.
         if (_communityRequestId == 0)
         {
-            _communityRequestId = BeginCommunityLoad();
+            _communityRequestId = _communityScreen.BeginLoad();
         }
         if (error is not null)
         {
