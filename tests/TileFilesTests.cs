@@ -203,6 +203,25 @@ public sealed class TileFilesTests : IDisposable
         Assert.Equal(new[] { "Energizing", "Gingeritis" }, command.Mix.Steps[1].OutputEffects);
     }
 
+    [Fact]
+    public void Saved_recipes_are_kept_when_the_file_is_locked_during_a_save()
+    {
+        var path = Path.Combine(_folder, "saved-recipes.json");
+        var store = new LocalSavedRecipeStore(path);
+        LocalMix Mix(string ingredient) => new()
+        {
+            Name = ingredient, Base = "ogkush", Ingredients = [ingredient],
+            Steps = [new LocalMixStep { IngredientId = ingredient, OutputProductId = "mix-" + ingredient }],
+        };
+        Assert.True(store.Save(Mix("cuke")).Accepted);
+        Assert.True(store.Save(Mix("banana")).Accepted);
+
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.False(store.Save(Mix("donut")).Accepted);
+
+        Assert.Equal(2, store.Read().Count);
+    }
+
     // ── advisor dispatches: inbox, unread badge, notifications ──────────────
 
     private sealed class RecordingSink : IAdvisorDispatchNotificationSink

@@ -61,7 +61,9 @@ public sealed class LocalSavedRecipeStore
         _path = path;
     }
 
-    public List<LocalSavedRecipe> Read()
+    public List<LocalSavedRecipe> Read() => Read(throwOnIoError: false);
+
+    private List<LocalSavedRecipe> Read(bool throwOnIoError)
     {
         try
         {
@@ -75,7 +77,7 @@ public sealed class LocalSavedRecipeStore
                     .ToList()
                 : [];
         }
-        catch
+        catch (Exception ex) when (!throwOnIoError || ex is not (IOException or UnauthorizedAccessException))
         {
             // A corrupt file must not break the caller; start fresh rather than crash.
             return [];
@@ -91,7 +93,16 @@ public sealed class LocalSavedRecipeStore
             // stored.
             return new LocalSavedRecipeSaveResult(false, false, validationError, Read().Count);
         }
-        var entries = Read();
+        List<LocalSavedRecipe> entries;
+        try
+        {
+            entries = Read(throwOnIoError: true);
+        }
+        catch (Exception ex)
+        {
+            // An unreadable file is left untouched, since writing now would replace every stored entry.
+            return new LocalSavedRecipeSaveResult(false, false, ex.Message, Read().Count);
+        }
         // The identity comes only from base and ingredients, so saving the same combination again
         // under a new name replaces the old entry instead of adding a second one.
         var recipeId = BuildRecipeId(mix.Base, mix.Ingredients);
