@@ -1336,12 +1336,13 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
 
     /// <summary>
     /// Caches the result of the community-recipe fetch; the Community screen
-    /// renders it when it is shown.
+    /// renders it when it is shown, or at once if it is already open.
     /// </summary>
     public void PopulateRecipes(List<CommunityMix>? mixes, string error)
     {
         _communityMixes = mixes;
         _communityError = error;
+        if (_phoneUiNavigationHandler == null) PopulateCommunityRecipes();
     }
 
     private void PopulateCommunityRecipes()
