@@ -542,7 +542,14 @@ public sealed class LayoutApplyFrameDriver
         failureCode = LayoutFailureCode.Sanitize(failureCode) ?? "UNEXPECTED_FAILURE";
         _failureCode ??= failureCode;
         if (_job == null || _journal == null)
+        {
+            if (_job != null)
+            {
+                _phase = Phase.Terminal;
+                _port.Unlock(_job);
+            }
             return new(LayoutApplyState.RecoveryRequired, _failureCode);
+        }
         var debitApplied = _journal.DebitApplied;
         // Flush is called directly rather than through Persist, and the sequence is bumped inline.
         // The unconfirmed debit is recorded as NotApplied.
