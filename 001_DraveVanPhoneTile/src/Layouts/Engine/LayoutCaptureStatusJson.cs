@@ -33,7 +33,7 @@ public static class LayoutCaptureStatusJson
         return JsonSerializer.Serialize(new
         {
             state = "capture_failed",
-            outcome = attempt.Reason,
+            outcome = attempt.Outcome.ToString(),
             reason = attempt.Reason,
             propertyCode = attempt.PropertyCode,
             capturedObjectCount = attempt.CapturedObjectCount,
