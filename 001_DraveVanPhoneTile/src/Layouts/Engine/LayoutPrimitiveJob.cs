@@ -167,6 +167,7 @@ public sealed record LayoutPrimitiveJob(string JobId, long DebitDeltaCents, IRea
             journal.RemovedCreatedGuids.Distinct().Count() != journal.RemovedCreatedGuids.Count ||
             journal.ObservedCreatedGuids.Any(guid => !journal.PlannedGuids.Contains(guid)) ||
             journal.RemovedCreatedGuids.Any(guid => !journal.ObservedCreatedGuids.Contains(guid)) ||
+            !PricesBound(journal.ConfirmedPriceCents, journal.Operations.Count, journal.DebitDeltaCents) ||
             !StateConsistent(journal))
         {
             throw new InvalidDataException("Journal is not a complete bound primitive job.");
@@ -425,6 +426,33 @@ public sealed record LayoutPrimitiveJob(string JobId, long DebitDeltaCents, IRea
         return footprint is { Count: > 0 } &&
                footprint.All(static tile => tile is not null && tile.TileIndex >= 0) &&
                footprint.Select(static tile => tile.TileIndex).Distinct().Count() == footprint.Count;
+    }
+
+    /// <summary>
+    /// Recorded prices must be present; when non-empty there is one positive price per operation
+    /// and they sum to the debit amount.
+    /// </summary>
+    private static bool PricesBound(IReadOnlyList<long>? prices, int count, long debitDeltaCents)
+    {
+        if (prices is null)
+        {
+            return false;
+        }
+
+        if (prices.Count == 0)
+        {
+            return true;
+        }
+
+        try
+        {
+            return prices.Count == count && prices.All(static cents => cents > 0) &&
+                   prices.Sum() == checked(-debitDeltaCents);
+        }
+        catch (OverflowException)
+        {
+            return false;
+        }
     }
 
     /// <summary>
