@@ -104,7 +104,12 @@ public sealed class LayoutRecoveryCoordinator
     /// </summary>
     private LayoutApplyExecutionResult CompleteTerminalReceipt(LayoutPrimitiveJob job,LayoutApplyJournal journal)
     {
-        if(journal.ReceiptCompleted)return new LayoutApplyExecutionResult(journal.State,journal.FailureCode);
+        if(journal.ReceiptCompleted)
+        {
+            try{_port.Unlock(job);}
+            catch{return new LayoutApplyExecutionResult(journal.State,"RECEIPT_WRITE_FAILED");}
+            return new LayoutApplyExecutionResult(journal.State,journal.FailureCode);
+        }
         try
         {
             _port.FlushReceipt(job);
