@@ -175,9 +175,15 @@ internal sealed class LiveMixSubscriptionCoordinator<TManager> : System.IDisposa
     private void EnsureActiveCallbacks(TManager manager)
     {
         var pending = new PendingDetach(manager, _mixAttached, _productAttached);
-        EnsureCallbacks(manager, pending);
-        _mixAttached = pending.MixAttached;
-        _productAttached = pending.ProductAttached;
+        try
+        {
+            EnsureCallbacks(manager, pending);
+        }
+        finally
+        {
+            _mixAttached = pending.MixAttached;
+            _productAttached = pending.ProductAttached;
+        }
     }
 
     private void EnsureCallbacks(TManager manager, PendingDetach state)
