@@ -1,6 +1,7 @@
 extern alias bridge;
 
 using System.Diagnostics;
+using System.Globalization;
 using System.Text.Json;
 using DraveVan.BridgeMod;
 using DraveVan.PhoneTile;
@@ -359,11 +360,16 @@ public sealed class TileFilesTests : IDisposable
         writer.Tick(observedAt + LiveOverlayWriter.CoalesceWindow);
     }
 
-    [Fact]
-    public void Live_overlay_is_accepted_by_the_bridge_and_its_rank_merged()
+    [Theory]
+    [InlineData("")]
+    [InlineData("th-TH")]
+    public void Live_overlay_is_accepted_by_the_bridge_and_its_rank_merged(string userCulture)
     {
         var now = DateTimeOffset.UtcNow;
-        WriteOverlay(now);
+        var previousCulture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(userCulture);
+        try { WriteOverlay(now); }
+        finally { CultureInfo.CurrentCulture = previousCulture; }
         var reader = new B.LiveOverlayReader(() => Fingerprint, () => "session-1", OverlayPath);
 
         var read = reader.ReadIfDue(now + TimeSpan.FromSeconds(3), dirty: true);

@@ -47,6 +47,7 @@ internal sealed class LiveOverlayWriter
     private System.DateTimeOffset _lastSample = System.DateTimeOffset.MinValue;
     private System.DateTimeOffset? _pendingSince;
     private DraveVan.BridgeMod.LiveOverlayFacts _pendingFacts;
+    private long _pendingEpoch;
     private System.DateTimeOffset _lastWrite = System.DateTimeOffset.MinValue;
     private string _lastWrittenFactsJson;
     private bool _hasWritten;
@@ -92,9 +93,15 @@ internal sealed class LiveOverlayWriter
             Sample(now, identityChanged);
         }
 
+        if (_pendingSince.HasValue && _pendingEpoch != _observer.LoadEpoch)
+        {
+            _pendingSince = null;
+            _pendingFacts = null;
+        }
+
         if (_pendingSince.HasValue && now - _pendingSince.Value >= CoalesceWindow)
             TryWrite(now, _pendingFacts);
-        else if (!_pendingSince.HasValue && _hasWritten && now - _lastWrite >= KeepaliveInterval)
+        else if (!_pendingSince.HasValue && !identityChanged && _hasWritten && now - _lastWrite >= KeepaliveInterval)
             TryWrite(now, _pendingKeepaliveFacts());
     }
 
@@ -103,7 +110,7 @@ internal sealed class LiveOverlayWriter
 
     private void Sample(System.DateTimeOffset now, bool identityChanged = false)
     {
-        // The returned epoch is not used; TryWrite reads LoadEpoch again at write time.
+        // The returned epoch is kept with pending facts; pending facts from an older epoch are dropped.
         if (!_observer.TryObserve(out var epoch, out var facts))
             return;
 
@@ -125,6 +132,7 @@ internal sealed class LiveOverlayWriter
         }
 
         _pendingFacts = facts;
+        _pendingEpoch = epoch;
         // The coalesce window starts at the first change and is not extended by later changes, so
         // a steady stream of changes still writes every 2.5 s.
         if (!_pendingSince.HasValue)
@@ -171,7 +179,7 @@ internal sealed class LiveOverlayWriter
             TileInstanceId = _tileInstanceId,
             LoadEpoch = epoch,
             Sequence = _sequence + 1,
-            ObservedAt = now.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
+            ObservedAt = now.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture),
             TileVersion = _tileVersion,
             S1ApiVersion = _s1ApiVersion,
             Facts = facts
