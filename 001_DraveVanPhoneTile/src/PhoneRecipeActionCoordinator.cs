@@ -43,7 +43,16 @@ internal sealed class PhoneRecipeActionCoordinator
         // Add succeeds only the first time, so a recipe saved earlier in this generation skips the
         // local save and goes straight to sending; on a failed save the mark is removed so a retry
         // saves again.
-        if (_savedLocally.Add(recipeId) && !_environment.SaveLocally(mix))
+        bool saveFailed;
+        try
+        {
+            saveFailed = _savedLocally.Add(recipeId) && !_environment.SaveLocally(mix);
+        }
+        catch
+        {
+            saveFailed = true;
+        }
+        if (saveFailed)
         {
             _savedLocally.Remove(recipeId);
             return new PhoneRecipeActionOutcome(
