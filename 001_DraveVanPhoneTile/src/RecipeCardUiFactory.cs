@@ -99,12 +99,14 @@ internal static class RecipeCardUiFactory
         card.Status = UIFactory.Text(name + "Status", "", row.transform, 11, TextAnchor.UpperCenter);
         card.Status.raycastTarget = false;
         var statusRect = card.Status.GetComponent<RectTransform>();
-        statusRect.anchorMin = new Vector2(1f, 0f);
+        statusRect.anchorMin = new Vector2(1f, 1f);
         statusRect.anchorMax = new Vector2(1f, 1f);
-        statusRect.pivot = new Vector2(1f, 0.5f);
+        statusRect.pivot = new Vector2(1f, 1f);
         statusRect.sizeDelta = new Vector2(122f, 44f);
-        // The status sits below the top button, in the same right column.
-        statusRect.anchoredPosition = new Vector2(-14f, -40f);
+        // The status sits below the top buttons, in the same right column.
+        statusRect.anchoredPosition = new Vector2(
+            -14f,
+            -14f - 38f * ((showPrimary ? 1 : 0) + (onDetails != null ? 1 : 0)));
 
         if (showPrimary)
         {
