@@ -64,7 +64,7 @@ public static class LayoutSaveFingerprint
             // Out-of-range fields make DateTime throw ArgumentOutOfRangeException, which no catch
             // here handles.
             creation = new DateTime(y, m, d, h, min, s, DateTimeKind.Unspecified)
-                .ToString("yyyy-MM-dd'T'HH:mm:ss");
+                .ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             return true;
         }
     }
