@@ -3,7 +3,7 @@ using System.Linq;
 namespace DraveVan.PhoneTile.Layouts;
 
 /// <summary>
-/// HH-234 main-thread-oriented orchestrator: reads the paired identity from a
+/// Main-thread-oriented orchestrator: reads the paired identity from a
 /// LOCAL read-only file snapshot, runs pull/push off-thread, and reconciles
 /// results on the next Tick.
 /// </summary>
@@ -321,7 +321,7 @@ internal sealed class LayoutSyncManager
             // merely sat on unread pages.
             if (complete)
             {
-                // HH-270: the cloud summary set is the authority, so a layout
+                // The cloud summary set is the authority, so a layout
                 // deleted on another device disappears from this one too.
                 var removed = _store.PruneMissingSummaries(summaries.Select(summary => summary.Id).ToArray());
                 _log($"HH-234 sync: pulled {summaries.Count} layout(s); removed {removed} deleted from the cloud");
@@ -443,7 +443,7 @@ internal sealed class LayoutSyncManager
         var backendLayoutId = document.BackendLayoutId;
         var result = await _backend.DeleteLayoutAsync(
             token, backendLayoutId, CancellationToken.None).ConfigureAwait(false);
-        // HH-254: drop the local row as soon as the backend confirms the
+        // Drop the local row as soon as the backend confirms the
         // delete (or no longer knows the layout), before the follow-up pull.
         var removeLocal = (result.Outcome == LayoutSyncOutcome.Ok && result.Deleted)
                           || result.Outcome == LayoutSyncOutcome.NotFound;

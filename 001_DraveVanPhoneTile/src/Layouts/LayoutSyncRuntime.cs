@@ -11,7 +11,7 @@ internal interface ILayoutApplyDriver
     LayoutApplyExecutionResult Tick();
     LayoutApplyExecutionResult NotifySaveComplete();
 
-    /// <summary>HH-245: admission/timeout block, or null when apply admission may proceed.</summary>
+    /// <summary>Admission/timeout block, or null when apply admission may proceed.</summary>
     LayoutApplyExecutionResult? CheckAdmission() => null;
 
     int Placed => 0;

@@ -17,12 +17,11 @@ internal sealed record MixRecipeGraphMix(
     IReadOnlyList<MixRecipeGraphStep> Steps);
 
 /// <summary>
-/// Derives designed single-ingredient mix environments (mix-guide-design.md §
-/// Slice 1) from the game dataset's strict mix-recipe edges
-/// (inspect-price-mix.md § Mix recipe edges).
+/// Derives designed single-ingredient mix environments from the game dataset's
+/// strict mix-recipe edges.
 ///
-/// Environments are built by application order, not inferred from category
-/// (impact-findings.md #16): edges are grouped by output, each output is decoded
+/// Environments are built by application order, not inferred from category:
+/// edges are grouped by output, each output is decoded
 /// into its ordered step sequence, and a shared intermediate (one used as a
 /// product by one output and a mixer slot by another) stitches consecutive
 /// chains together — three-mix recipes reproduced in validation arose exactly
@@ -37,7 +36,7 @@ internal static class MixRecipeGraph
     /// Finds the designed chain an edge belongs to. Validation originally
     /// labelled the predecessor position alone, but intermediates appear in
     /// either slot: Sour Diesel from Gasoline, Cherry, Iodine is the reverse
-    /// suffix segment Iodine -> Cherry -> Gasoline (scripts/validate_mix_recipe_graph.py).
+    /// suffix segment Iodine -> Cherry -> Gasoline.
     /// Base products remain anchors in every orientation.
     /// </summary>
     private static ResolvedRow ResolveRow(IndexedRecipeRow row, IReadOnlyDictionary<string, IndexedRecipeRow> byOutput)

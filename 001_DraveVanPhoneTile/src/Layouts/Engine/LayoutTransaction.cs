@@ -7,7 +7,7 @@ using System.Text.Json;
 
 namespace DraveVan.PhoneTile.Layouts.Engine;
 
-/// <summary>User-visible preconditions of the S1-05 primitive executor.</summary>
+/// <summary>Result of an apply, rollback or recovery pass: the state reached and its failure code.</summary>
 public sealed record LayoutApplyExecutionResult(LayoutApplyState State, string FailureCode)
 {
     public bool ExecutionStopped { get; init; }

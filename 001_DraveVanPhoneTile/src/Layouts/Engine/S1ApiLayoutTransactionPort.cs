@@ -502,7 +502,7 @@ public sealed class S1ApiLayoutTransactionPort : ILayoutPrimitiveTransactionPort
     /// </summary>
     public bool WaitForSaveComplete(TimeSpan timeout)
     {
-        // The runtime can request a save, but this MVP has no reviewed blocking
+        // The runtime can request a save, but there is no reviewed blocking
         // barrier for a fully materialized save. Never fabricate success.
         return false;
     }
