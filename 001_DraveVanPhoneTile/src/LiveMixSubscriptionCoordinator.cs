@@ -156,14 +156,7 @@ internal sealed class LiveMixSubscriptionCoordinator<TManager> : System.IDisposa
 
     private void ArmPending(TManager manager, PendingDetach pending)
     {
-        try
-        {
-            EnsureCallbacks(manager, pending);
-        }
-        catch
-        {
-            throw;
-        }
+        EnsureCallbacks(manager, pending);
         // The entry leaves the pending list only after both callbacks are confirmed attached,
         // which hands ownership to the active fields.
         _pendingDetachManagers.Remove(pending);

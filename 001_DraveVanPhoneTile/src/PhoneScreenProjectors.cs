@@ -259,7 +259,7 @@ internal static class PhoneScreenProjectors
                 name: SafeText(RecipeCardPresentation.FriendlyRecipeTitle(mix.Name, mix.Product), "Custom Mix"),
                 baseProduct: SafeText(GameDatasetIds.FriendlyName(mix.Product ?? ""), "Unknown product"),
                 effects: ProjectEffects(mix.Effects),
-                sellPrice: (decimal)mix.SellPrice,
+                sellPrice: mix.SellPrice,
                 cost: null,
                 profit: null,
                 addictionPercent: addiction,
@@ -399,7 +399,7 @@ internal static class PhoneScreenProjectors
             && bridge.PairingQrDeadlineTick is long deadline
             && nowTick < deadline;
         return new PairingScreenViewModel(
-            trimmedCode is null ? default(PhoneUiLoadState) : PhoneUiLoadState.Ready,
+            trimmedCode is null ? PhoneUiLoadState.Idle : PhoneUiLoadState.Ready,
             null,
             trimmedCode,
             qrVisible ? qrPngDataUri : null,
@@ -571,9 +571,9 @@ internal static class PhoneScreenProjectors
             SafeText(RecipeCardPresentation.FriendlyRecipeTitle(recipe.Name, recipe.ProductId), "Custom Mix"),
             SafeText(GameDatasetIds.FriendlyName(recipe.ProductId ?? ""), "Unknown product"),
             recipe.EffectsAvailable ? ProjectEffects(recipe.Effects) : Array.Empty<string>(),
-            hasSellPrice ? (decimal?)sellPrice : null,
-            hasSellPrice && hasProfit ? (decimal?)(sellPrice - profit) : null,
-            hasProfit ? (decimal?)profit : null,
+            hasSellPrice ? sellPrice : null,
+            hasSellPrice && hasProfit ? sellPrice - profit : null,
+            hasProfit ? profit : null,
             null,
             complete ? EconomicsState.Ready : EconomicsState.Unavailable);
     }
@@ -686,7 +686,7 @@ internal static class PhoneScreenProjectors
         => (string.IsNullOrWhiteSpace(value) ? fallback : value)
             .Replace("…", "...", StringComparison.Ordinal)
             .Replace(" · ", " - ", StringComparison.Ordinal)
-            .Replace("·", " - ".Trim(), StringComparison.Ordinal)
+            .Replace("·", "-", StringComparison.Ordinal)
             .Replace("✓", "[OK]", StringComparison.Ordinal);
 
     private static string? OptionalText(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;

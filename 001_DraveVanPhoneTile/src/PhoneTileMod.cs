@@ -942,8 +942,7 @@ public sealed class PhoneTileMod : MelonMod
                 ReportActionMessage("Finish sending your mix first.");
                 return;
             }
-            var wrote = CommandWriter.TryWrite(new { command = "unlink" });
-            if (wrote)
+            if (CommandWriter.TryWrite(new { command = "unlink" }))
             {
                 ReportActionMessage("Unlinking...");
             }
@@ -1338,8 +1337,7 @@ public sealed class PhoneTileMod : MelonMod
         {
             return;
         }
-        var signature = ProbeSignature(PhoneRecipeAvailabilityReader.DefaultPath);
-        _phoneRecipesRefresh.Invalidate(signature);
+        _phoneRecipesRefresh.Invalidate(ProbeSignature(PhoneRecipeAvailabilityReader.DefaultPath));
     }
 
     private void OnPhoneUiRoutePopulated(PhoneUiRoute route)

@@ -347,7 +347,7 @@ internal sealed class LiveLayoutEngineAdapter : ILayoutEngineAdapter
     {
         if (!session.Result.ExecutionStopped) return;
         _stoppedProgress[session.Job.JobId] = ToProgress(session);
-        _ = _sessions.Remove(session.Job.JobId);
+        _sessions.Remove(session.Job.JobId);
         _onSessionStopped?.Invoke();
     }
 

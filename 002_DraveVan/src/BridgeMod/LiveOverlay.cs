@@ -315,13 +315,13 @@ internal static class LiveOverlaySerializer
             !CheckExactKeys(element, RankKeys, true, out reason))
         { reason = "rank"; return false; }
         if (!IsScope(element, "shared")) { reason = "rank.scope"; return false; }
-        if (!TryBoundedString(element, "rankName", 1, 32, out var rankName, out var inner))
+        if (!TryBoundedString(element, "rankName", 1, 32, out var rankName, out _))
         { reason = "rank.rankName"; return false; }
-        if (!TryInt(element, "tier", 1, 99_999, out var tier, out inner))
+        if (!TryInt(element, "tier", 1, 99_999, out var tier, out _))
         { reason = "rank.tier"; return false; }
-        if (!TryInt(element, "xp", 0, 999_999_999, out var xp, out inner))
+        if (!TryInt(element, "xp", 0, 999_999_999, out var xp, out _))
         { reason = "rank.xp"; return false; }
-        if (!TryInt(element, "totalXp", 0, 999_999_999, out var total, out inner))
+        if (!TryInt(element, "totalXp", 0, 999_999_999, out var total, out _))
         { reason = "rank.totalXp"; return false; }
         fact = new LiveRankFact { RankName = rankName, Tier = tier, Xp = xp, TotalXp = total };
         reason = "ok"; return true;
@@ -335,7 +335,7 @@ internal static class LiveOverlaySerializer
             !CheckExactKeys(element, ValueFactKeys, true, out reason))
         { reason = "elapsedDays"; return false; }
         if (!IsScope(element, "shared")) { reason = "elapsedDays.scope"; return false; }
-        if (!TryInt(element, "value", 0, 99_999, out var value, out var inner))
+        if (!TryInt(element, "value", 0, 99_999, out var value, out _))
         { reason = "elapsedDays.value"; return false; }
         fact = new LiveElapsedDaysFact { Value = value };
         reason = "ok"; return true;

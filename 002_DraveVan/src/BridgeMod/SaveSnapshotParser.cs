@@ -212,9 +212,8 @@ internal sealed class SaveSnapshotParser
                 MissingContainers = inventory is null ? ["playerInventory"] : [],
             },
         };
-        var missing = Missing(("onlineBalance", online), ("networth", networth), ("lifetimeEarnings", lifetime),
-            ("cashOnHandTotal", inventory?.CashOnHandTotal));
-        return Slice(root, missing);
+        return Slice(root, Missing(("onlineBalance", online), ("networth", networth), ("lifetimeEarnings", lifetime),
+            ("cashOnHandTotal", inventory?.CashOnHandTotal)));
     }
 
     /// <summary>

@@ -154,8 +154,7 @@ public static class HhlV1Canonical
         var normalizedScope = NormalizeCapturedScope(scope);
         ValidateScope(normalizedScope);
         var wireTargets = normalizedScope.Targets.Select(ToWireTarget).ToArray();
-        var document = new HhlV1Document(Revision, normalizedScope.PropertyCode, wireTargets, ComputeContentSha256(normalizedScope.PropertyCode, wireTargets));
-        return document;
+        return new HhlV1Document(Revision, normalizedScope.PropertyCode, wireTargets, ComputeContentSha256(normalizedScope.PropertyCode, wireTargets));
     }
 
     public static ReviewedPrimitivePlacementScope ToScope(HhlV1Document document)

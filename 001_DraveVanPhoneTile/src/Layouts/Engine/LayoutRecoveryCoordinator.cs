@@ -189,10 +189,9 @@ public sealed class LayoutRecoveryCoordinator
             var preSaveGeneration=_port.CurrentLoadGeneration;
             // A fresh intent token and a cleared completion record tie the coming save
             // confirmation to this request only.
-            var saving=Persist(journal with{State=LayoutApplyState.Saving,PreSaveLoadGeneration=preSaveGeneration,SaveCompleted=false,SaveRequestSessionId=_port.CurrentSessionId,SaveIntentToken=Guid.NewGuid().ToString("N"),SaveCompletedSessionId="",SaveCompletedLoadGeneration=0,FailureCode=journal.FailureCode??failureCode},"rollback.save.journal.flush");
-            journal=saving;
+            journal=Persist(journal with{State=LayoutApplyState.Saving,PreSaveLoadGeneration=preSaveGeneration,SaveCompleted=false,SaveRequestSessionId=_port.CurrentSessionId,SaveIntentToken=Guid.NewGuid().ToString("N"),SaveCompletedSessionId="",SaveCompletedLoadGeneration=0,FailureCode=journal.FailureCode??failureCode},"rollback.save.journal.flush");
             LayoutVerifier.Require(_port.RequestSave(),"ROLLBACK_SAVE_REQUEST_FAILED");
-            return new LayoutApplyExecutionResult(saving.State,"SAVE_COMPLETE_REQUIRED");
+            return new LayoutApplyExecutionResult(journal.State,"SAVE_COMPLETE_REQUIRED");
         }
         catch(FaultInjector.ProcessStopException){throw;}
         catch(Exception ex){var code=LayoutFailureCode.Sanitize(ex.Message)??"UNEXPECTED_FAILURE";var recovery=journal with{State=LayoutApplyState.RecoveryRequired,DebitOutcome=journal.DebitApplied?LayoutDebitOutcome.Applied:LayoutDebitOutcome.NotObserved,FailureCode=journal.FailureCode??code};_port.Flush(recovery with{Sequence=checked(recovery.Sequence+1)},"recovery_required.journal.flush");return new LayoutApplyExecutionResult(LayoutApplyState.RecoveryRequired,code);}

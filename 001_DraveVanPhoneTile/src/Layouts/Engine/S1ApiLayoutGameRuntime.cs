@@ -283,7 +283,7 @@ public sealed class S1ApiLayoutGameRuntime : ILayoutGameRuntime
             placed?.SetProceduralGridData(operation.NativeRotation, pairs);
         }
         finally { if (wasCulled) property.IsContentCulled = true; }
-        return placed is not null && Guid.TryParse(((BuildableItem)placed).GUID.ToString(), out Guid guid) ? guid : null;
+        return placed is not null && Guid.TryParse(placed.GUID.ToString(), out Guid guid) ? guid : null;
     }
 
     public bool TryReadPlacedGuids(string propertyCode, out IReadOnlyList<Guid> guids)
