@@ -50,9 +50,9 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
     private readonly List<(DiscoveredMixBaseFilter Filter, Image Image)> _filterButtons = new();
     private readonly List<GameObject> _filterButtonObjects = new();
     private readonly DiscoveredMixFilterState _filterState = new();
-    private DiscoveredMixBaseFilter _baseFilter => _filterState.SelectedBase;
-    private string _effectFilter => _filterState.SelectedEffect;
-    private bool _pricedOnly => _filterState.PricedOnly;
+    private DiscoveredMixBaseFilter SelectedBaseFilter => _filterState.SelectedBase;
+    private string SelectedEffectFilter => _filterState.SelectedEffect;
+    private bool PricedOnly => _filterState.PricedOnly;
     private Screen _screen = Screen.Home;
     // Track whether we were on-screen so we can reset to Home when the
     // player reopens the tile (like other apps on the phone).
@@ -837,23 +837,23 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
         {
             // Empty-result messages are checked in order effect, base, priced, so the most
             // specific active filter is the one blamed.
-            if (visible.Count == 0 && _effectFilter != "")
+            if (visible.Count == 0 && SelectedEffectFilter != "")
             {
-                _listStatus.text = "No mixes match \"" + ObservedEffects.FilterLabel(_effectFilter) + "\".\nClear the effect filter to see all observed mixes.";
+                _listStatus.text = "No mixes match \"" + ObservedEffects.FilterLabel(SelectedEffectFilter) + "\".\nClear the effect filter to see all observed mixes.";
             }
-            else if (visible.Count == 0 && _baseFilter != DiscoveredMixBaseFilter.All)
+            else if (visible.Count == 0 && SelectedBaseFilter != DiscoveredMixBaseFilter.All)
             {
                 _listStatus.text = "No mixes match this base filter.";
             }
-            else if (visible.Count == 0 && _pricedOnly)
+            else if (visible.Count == 0 && PricedOnly)
             {
                 _listStatus.text = "No priced mixes are available yet.";
             }
-            else if (_pricedOnly)
+            else if (PricedOnly)
             {
                 _listStatus.text = $"{visible.Count} priced of {mixes.Count} mixes";
             }
-            else if (_baseFilter == DiscoveredMixBaseFilter.All)
+            else if (SelectedBaseFilter == DiscoveredMixBaseFilter.All)
             {
                 _listStatus.text = $"{visible.Count} mixes from your save";
             }
@@ -1026,7 +1026,7 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
             82, 32, fontSize: 14, textColor: Color.white);
         ButtonUtils.AddListener(button, () =>
         {
-            _filterState.SetPricedOnly(!_pricedOnly);
+            _filterState.SetPricedOnly(!PricedOnly);
             UpdatePriceFilterStyle();
             if (_screen == Screen.DiscoveredMixes) PopulateDiscoveredMixes();
         });
@@ -1038,7 +1038,7 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
     private void UpdatePriceFilterStyle()
     {
         if (_priceFilterImage == null) return;
-        _priceFilterImage.color = _pricedOnly
+        _priceFilterImage.color = PricedOnly
             ? new Color(0.22f, 0.48f, 0.34f)
             : new Color(0.23f, 0.28f, 0.36f);
     }
@@ -1064,7 +1064,7 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
     {
         foreach ((DiscoveredMixBaseFilter filter, Image image) in _filterButtons)
         {
-            image.color = filter == _baseFilter
+            image.color = filter == SelectedBaseFilter
                 ? new Color(0.22f, 0.48f, 0.34f)
                 : new Color(0.23f, 0.28f, 0.36f);
         }
@@ -1081,7 +1081,7 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
     {
         foreach ((string key, Image image) in _effectFilterButtons)
         {
-            image.color = key == _effectFilter
+            image.color = key == SelectedEffectFilter
                 ? new Color(0.22f, 0.48f, 0.34f)
                 : new Color(0.23f, 0.28f, 0.36f);
         }
@@ -1818,7 +1818,7 @@ public sealed class DraveVanApp : PhoneApp, IPhoneUiS1ApiRenderSink, IPhoneUiRen
         }
 
         // With Priced on, a newly available price can add a mix to the list, so it is repopulated.
-        if (result.Available && _pricedOnly && _screen == Screen.DiscoveredMixes)
+        if (result.Available && PricedOnly && _screen == Screen.DiscoveredMixes)
         {
             PopulateDiscoveredMixes();
         }

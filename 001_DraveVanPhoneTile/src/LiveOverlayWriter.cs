@@ -102,11 +102,11 @@ internal sealed class LiveOverlayWriter
         if (_pendingSince.HasValue && now - _pendingSince.Value >= CoalesceWindow)
             TryWrite(now, _pendingFacts);
         else if (!_pendingSince.HasValue && !identityChanged && _hasWritten && now - _lastWrite >= KeepaliveInterval)
-            TryWrite(now, _pendingKeepaliveFacts());
+            TryWrite(now, KeepaliveFacts());
     }
 
     /// <summary>Keepalive rewrites the last known coherent live snapshot.</summary>
-    private LiveOverlayFacts _pendingKeepaliveFacts() => _lastFacts;
+    private LiveOverlayFacts KeepaliveFacts() => _lastFacts;
 
     private void Sample(System.DateTimeOffset now, bool identityChanged = false)
     {

@@ -153,9 +153,9 @@ namespace DraveVan.PhoneTile
                         }
                     // Mixes over 64 ingredients or steps are still returned, but they are flagged
                     // with a reason so that saving them can be disabled.
-                    var filterCount = Math.Max(mix.Ingredients.Count, mix.Steps.Count);
-                    if (filterCount > 64)
-                        mix.SaveDisabledReason = PendingMixLimits.OverLimitReason(filterCount);
+                    var stepCount = Math.Max(mix.Ingredients.Count, mix.Steps.Count);
+                    if (stepCount > 64)
+                        mix.SaveDisabledReason = PendingMixLimits.OverLimitReason(stepCount);
                     result.Add(mix);
                 }
             }

@@ -110,7 +110,7 @@ internal static class RecipeCardUiFactory
 
         if (showPrimary)
         {
-            var (button, primaryButton, label) = UIFactory.RoundedButtonWithLabel(
+            var (primaryRoot, primaryButton, label) = UIFactory.RoundedButtonWithLabel(
                 name + "Primary",
                 primaryLabel,
                 row.transform,
@@ -119,10 +119,10 @@ internal static class RecipeCardUiFactory
                 32f,
                 12,
                 Color.white);
-            card.PrimaryRoot = button;
+            card.PrimaryRoot = primaryRoot;
             card.PrimaryButton = primaryButton;
             card.PrimaryLabel = label;
-            var rect = button.GetComponent<RectTransform>();
+            var rect = primaryRoot.GetComponent<RectTransform>();
             rect.anchorMin = new Vector2(1f, 1f);
             rect.anchorMax = new Vector2(1f, 1f);
             rect.pivot = new Vector2(1f, 1f);

@@ -24,13 +24,13 @@ internal static class RecipeDestinationCardUi
         button.targetGraphic = image;
         ButtonUtils.AddListener(button, onClick);
 
-        var title_text = UIFactory.Text(
+        var titleText = UIFactory.Text(
             name + "Title",
             title,
             root.transform,
             17,
             TextAnchor.UpperLeft);
-        var titleRect = title_text.GetComponent<RectTransform>();
+        var titleRect = titleText.GetComponent<RectTransform>();
         titleRect.anchorMin = Vector2.zero;
         titleRect.anchorMax = Vector2.one;
         // Title and subtitle share the full rect: the title keeps the top with 19 units clear at
@@ -38,14 +38,14 @@ internal static class RecipeDestinationCardUi
         titleRect.offsetMin = new Vector2(18f, 19f);
         titleRect.offsetMax = new Vector2(-18f, -5f);
 
-        var subtitle_text = UIFactory.Text(
+        var subtitleText = UIFactory.Text(
             name + "Subtitle",
             subtitle,
             root.transform,
             11,
             TextAnchor.LowerLeft);
-        subtitle_text.color = new Color(0.68f, 0.72f, 0.79f);
-        var subtitleRect = subtitle_text.GetComponent<RectTransform>();
+        subtitleText.color = new Color(0.68f, 0.72f, 0.79f);
+        var subtitleRect = subtitleText.GetComponent<RectTransform>();
         subtitleRect.anchorMin = Vector2.zero;
         subtitleRect.anchorMax = Vector2.one;
         subtitleRect.offsetMin = new Vector2(18f, 5f);

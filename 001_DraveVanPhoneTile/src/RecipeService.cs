@@ -176,19 +176,19 @@ internal static class RecipeService
         if (string.IsNullOrWhiteSpace(value)) return fallback;
         var normalized = new StringBuilder(Math.Min(value.Length, maxLength));
         bool previousSpace = false;
-        foreach (var rune in value)
+        foreach (var character in value)
         {
             // The limit is in UTF-16 chars, so a surrogate pair can be cut in half at the
             // boundary.
             if (normalized.Length >= maxLength) break;
-            if (char.IsControl(rune) || char.IsWhiteSpace(rune))
+            if (char.IsControl(character) || char.IsWhiteSpace(character))
             {
                 if (normalized.Length == 0 || previousSpace) continue;
                 normalized.Append(' ');
                 previousSpace = true;
                 continue;
             }
-            normalized.Append(rune);
+            normalized.Append(character);
             previousSpace = false;
         }
         var text = normalized.ToString().Trim();

@@ -256,11 +256,11 @@ internal sealed class S1ApiLiveMixSource : ILiveMixSource, IDisposable
         object? current,
         object owned)
     {
-        var operator_ = LiveMixRuntimeDelegateOperations.FindBinaryOperator(
+        var binaryOperator = LiveMixRuntimeDelegateOperations.FindBinaryOperator(
             runtimeDelegateType,
             name);
-        if (operator_ != null)
-            return operator_.Invoke(null, [current, owned]);
+        if (binaryOperator != null)
+            return binaryOperator.Invoke(null, [current, owned]);
 
         // Fall back to the public static Combine / Remove overload on
         // Il2CppSystem.Delegate that takes exactly two delegates.
