@@ -109,12 +109,12 @@ internal sealed class LayoutSyncManager
 
     public void RequestPush(string localId)
     {
-        if (!TryReadToken(out var _token))
+        if (!TryReadToken(out var token))
         {
             return;
         }
         SetStatus("Syncing");
-        Schedule(() => PushAsync(_token, localId));
+        Schedule(() => PushAsync(token, localId));
     }
 
     public IReadOnlyList<LayoutSummary> CommunityLayouts

@@ -210,7 +210,7 @@ internal sealed class GameAdapter : IBridgeGameAdapter
     {
         // The save tag wins whenever it is non-blank; the runtime reader is consulted only when no
         // usable tag was found.
-        var source = TryReadSaveGameVersion(slotDirectory, out var saveTag) && !string.IsNullOrWhiteSpace(saveTag)
+        var gameVersion = TryReadSaveGameVersion(slotDirectory, out var saveTag) && !string.IsNullOrWhiteSpace(saveTag)
             ? saveTag!
             : _runtimeGameVersionReader();
         // Logged once per adapter so repeated detections do not flood the log; the runtime value
@@ -218,11 +218,11 @@ internal sealed class GameAdapter : IBridgeGameAdapter
         if (!_loggedGameVersionDiagnostic)
         {
             _loggedGameVersionDiagnostic = true;
-            _logger.Info($"Game version of record: '{source}' (save tag '{saveTag ?? "<none>"}', " +
+            _logger.Info($"Game version of record: '{gameVersion}' (save tag '{saveTag ?? "<none>"}', " +
                 $"runtime Application.version '{SafeRuntimeGameVersion()}').");
         }
 
-        return source;
+        return gameVersion;
     }
 
     private string SafeRuntimeGameVersion()

@@ -172,7 +172,7 @@ internal sealed class LiveOverlayReader
             _acceptedPairs.Clear();
         }
 
-        bool firstInNewInstance;
+        bool isRotation;
         if (string.Equals(document.TileInstanceId, _currentInstance, StringComparison.Ordinal))
         {
             // Within the current instance, a lower epoch is a replay, a higher epoch starts fresh
@@ -187,11 +187,11 @@ internal sealed class LiveOverlayReader
                 {
                     return Reject("sequenceReplay");
                 }
-                firstInNewInstance = false;
+                isRotation = false;
             }
             else
             {
-                firstInNewInstance = true;
+                isRotation = true;
             }
         }
         else
@@ -203,7 +203,7 @@ internal sealed class LiveOverlayReader
             {
                 return Reject("instanceReplay");
             }
-            firstInNewInstance = true;
+            isRotation = true;
         }
 
         // Replay state is updated only after every check passes, so rejected documents never
@@ -214,7 +214,7 @@ internal sealed class LiveOverlayReader
         Remember(document.TileInstanceId, document.LoadEpoch);
         _current = document;
         _acceptedAt = now;
-        return new LiveOverlayReadResult(LiveOverlayReadStatus.Accepted, firstInNewInstance, document, null);
+        return new LiveOverlayReadResult(LiveOverlayReadStatus.Accepted, isRotation, document, null);
     }
 
     private static LiveOverlayReadResult Reject(string reason) =>

@@ -63,13 +63,13 @@ internal static class MixRecipeGraph
         {
             // When both sides are outputs of other edges, the one produced
             // earlier in the dump than this edge is the predecessor.
-            var productIsDownstream = byOutput[row.Product].Index < row.Index;
-            var mixerIsDownstream = byOutput[row.Mixer].Index < row.Index;
+            var productProducedEarlier = byOutput[row.Product].Index < row.Index;
+            var mixerProducedEarlier = byOutput[row.Mixer].Index < row.Index;
             // If both sides were produced earlier, or both later, position gives no answer and the
             // slot order stands.
-            if (productIsDownstream != mixerIsDownstream)
+            if (productProducedEarlier != mixerProducedEarlier)
             {
-                return productIsDownstream ? new(row.Mixer, row.Product, row.Output) : new(row.Product, row.Mixer, row.Output);
+                return productProducedEarlier ? new(row.Mixer, row.Product, row.Output) : new(row.Product, row.Mixer, row.Output);
             }
         }
 
@@ -164,24 +164,23 @@ internal static class MixRecipeGraph
             {
                 // Outputs missing from the product table still yield a step, flagged as having no
                 // effects and carrying an empty effect list.
-                productsById.TryGetValue(row.OutputProductId, out var output);
+                productsById.TryGetValue(row.OutputProductId, out var outputRecord);
                 return new MixRecipeGraphStep(
                     GameDatasetIds.Canonicalize(row.Ingredient),
                     row.OutputProductId,
-                    output?.EffectsAvailable == true,
-                    output?.Effects is null ? [] : output.Effects.ToArray());
+                    outputRecord?.EffectsAvailable == true,
+                    outputRecord?.Effects is null ? [] : outputRecord.Effects.ToArray());
             })
             .ToArray();
         productsById.TryGetValue(finalProduct, out var finalRecord);
         // After the walk, output holds the root the chain started from: an id with no producing
         // edge, or the id where a cycle was cut.
-        var baseId = output;
-        var base0 = GameDatasetIds.Canonicalize(baseId);
+        var baseId = GameDatasetIds.Canonicalize(output);
         return new MixRecipeGraphMix(
             finalProduct,
             GameDatasetIds.Canonicalize(finalProduct),
             finalRecord?.Name,
-            base0,
+            baseId,
             [.. steps.Select(step => step.IngredientId)],
             steps);
     }

@@ -141,10 +141,10 @@ public static class LayoutPreflight
 
         // One runtime lookup per distinct item id. The same item appearing in many operations is
         // resolved once and reused below.
-        Dictionary<string, LayoutLiveItem> definitions = new(StringComparer.Ordinal);
+        Dictionary<string, LayoutLiveItem> liveItems = new(StringComparer.Ordinal);
         foreach (string gameItemId in request.Operations.Select(operation => operation.GameItemId).Distinct(StringComparer.Ordinal))
         {
-            if (!GeneratedLayoutApplyCatalog.PhysicalObjects.Any(catalog => string.Equals(catalog.GameItemId, gameItemId, StringComparison.Ordinal)))
+            if (!GeneratedLayoutApplyCatalog.PhysicalObjects.Any(definition => string.Equals(definition.GameItemId, gameItemId, StringComparison.Ordinal)))
             {
                 return LayoutPreflightResult.Failed("CATALOG_INCOMPATIBLE");
             }
@@ -164,7 +164,7 @@ public static class LayoutPreflight
                 return LayoutPreflightResult.Failed("CATALOG_INCOMPATIBLE");
             }
 
-            definitions[gameItemId] = live;
+            liveItems[gameItemId] = live;
         }
 
         long totalPriceCents = 0;
@@ -172,10 +172,10 @@ public static class LayoutPreflight
         for (int index = 0; index < request.Operations.Count; index++)
         {
             LayoutPlannedOperation operation = request.Operations[index];
-            GeneratedLayoutApplyObjectDefinition catalog = GeneratedLayoutApplyCatalog.PhysicalObjects.FirstOrDefault(
+            GeneratedLayoutApplyObjectDefinition definition = GeneratedLayoutApplyCatalog.PhysicalObjects.FirstOrDefault(
                 candidate => string.Equals(candidate.LayoutObjectId, operation.LayoutObjectId, StringComparison.Ordinal)
                     && string.Equals(candidate.GameItemId, operation.GameItemId, StringComparison.Ordinal));
-            if (catalog == null)
+            if (definition == null)
             {
                 return LayoutPreflightResult.Failed("CATALOG_INCOMPATIBLE");
             }
@@ -220,9 +220,9 @@ public static class LayoutPreflight
             // The placement class must agree in three places: the operation, the live item and the
             // catalogue entry. The catalogue stores it as text, so it is matched against the enum
             // name.
-            if (!definitions.TryGetValue(operation.GameItemId, out LayoutLiveItem liveItem)
+            if (!liveItems.TryGetValue(operation.GameItemId, out LayoutLiveItem liveItem)
                 || liveItem.PlacementClass != operation.PlacementClass
-                || !string.Equals(catalog.PlacementClass, operation.PlacementClass.ToString(), StringComparison.OrdinalIgnoreCase))
+                || !string.Equals(definition.PlacementClass, operation.PlacementClass.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 return LayoutPreflightResult.Failed("CATALOG_INCOMPATIBLE");
             }

@@ -189,9 +189,9 @@ public sealed class LayoutApplyCoordinator
             // tests see the state a real crash would leave.
             throw;
         }
-        catch (Exception x)
+        catch (Exception error)
         {
-            return RecoverFailure(job, x);
+            return RecoverFailure(job, error);
         }
         finally
         {
