@@ -154,7 +154,7 @@ namespace DraveVan.PhoneTile
                     // Mixes over 64 ingredients or steps are still returned, but they are flagged
                     // with a reason so that saving them can be disabled.
                     var stepCount = Math.Max(mix.Ingredients.Count, mix.Steps.Count);
-                    if (stepCount > 64)
+                    if (stepCount > PendingMixLimits.MaxChainSteps)
                         mix.SaveDisabledReason = PendingMixLimits.OverLimitReason(stepCount);
                     result.Add(mix);
                 }

@@ -192,9 +192,9 @@ internal sealed class BridgeCommandReader
         if (!IsBoundedString(mix.ProductId)
             || mix.IngredientIds is null
             || mix.IngredientIds.Count == 0
-            || mix.IngredientIds.Count > 64
+            || mix.IngredientIds.Count > PendingMixLimits.MaxChainSteps
             || mix.IngredientIds.Any(id => !IsBoundedString(id))
-            || mix.Name is not null && mix.Name.Length > 64
+            || mix.Name is not null && mix.Name.Length > PendingMixLimits.MaxStringLength
             || !IsIsoTimestamp(mix.CapturedAt)
             || !string.Equals(mix.Source, "inGameTile", StringComparison.Ordinal)
             || mix.Steps is null
@@ -211,7 +211,7 @@ internal sealed class BridgeCommandReader
                 || !string.Equals(step.IngredientId, mix.IngredientIds[index], StringComparison.OrdinalIgnoreCase)
                 || !IsBoundedString(step.OutputProductId)
                 || step.OutputEffects is null
-                || step.OutputEffects.Count > 12
+                || step.OutputEffects.Count > PendingMixLimits.MaxEffectsPerStep
                 || step.OutputEffects.Any(effect => !IsBoundedString(effect)))
             {
                 return false;
@@ -320,7 +320,7 @@ internal sealed class BridgeCommandReader
 
     private static bool IsBoundedString(string? value)
     {
-        return !string.IsNullOrWhiteSpace(value) && value.Length <= 64;
+        return !string.IsNullOrWhiteSpace(value) && value.Length <= PendingMixLimits.MaxStringLength;
     }
 
     private static bool IsIsoTimestamp(string? value)

@@ -108,7 +108,7 @@ public sealed class DraveVanBridgeMod : MelonMod
             // capabilities from the state at that moment.
             var gameAdapter = new GameAdapter(logger, operationalCapabilities.Current, () => _activeSave);
             var settings = BridgeSettingsStore.Create(logger);
-            var bridgeClient = new BridgeClient(DraveVan.BridgeContracts.BackendEndpoints.Resolve("https://bridge-backend.example"), logger);
+            var bridgeClient = new BridgeClient(DraveVan.BridgeContracts.BackendEndpoints.Resolve(BridgeConstants.BackendBaseUrl), logger);
             _runner = new BridgeRunner(gameAdapter, bridgeClient, settings, _overlay, logger, operationalCapabilities);
             // Not awaited. The runner keeps going in the background until _cts is cancelled in
             // OnDeinitializeMelon.

@@ -115,7 +115,7 @@ internal sealed class GameAdapter : IBridgeGameAdapter
         {
             EnvelopeType = "heartbeat",
             SchemaVersion = "1.0.0",
-            ModVersion = "0.4.0",
+            ModVersion = BridgeConstants.ModVersion,
             GameVersion = save.GameVersion,
             MelonLoaderVersion = MelonLoaderVersion(),
             SaveFingerprint = save.Fingerprint,
@@ -152,7 +152,7 @@ internal sealed class GameAdapter : IBridgeGameAdapter
         {
             EnvelopeType = "snapshot",
             SchemaVersion = "1.0.0",
-            ModVersion = "0.4.0",
+            ModVersion = BridgeConstants.ModVersion,
             GameVersion = save.GameVersion,
             MelonLoaderVersion = MelonLoaderVersion(),
             SaveFingerprint = save.Fingerprint,
@@ -417,11 +417,11 @@ internal sealed class GameAdapter : IBridgeGameAdapter
         {
             // Version formatted as major.minor.build; the fixed string is used when the assembly
             // version is absent or cannot be read.
-            return typeof(MelonLoader.MelonMod).Assembly.GetName().Version?.ToString(3) ?? "0.7.3";
+            return typeof(MelonLoader.MelonMod).Assembly.GetName().Version?.ToString(3) ?? BridgeConstants.TargetMelonLoaderVersion;
         }
         catch
         {
-            return "0.7.3";
+            return BridgeConstants.TargetMelonLoaderVersion;
         }
     }
 }

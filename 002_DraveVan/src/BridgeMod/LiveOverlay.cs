@@ -237,7 +237,7 @@ internal static class LiveOverlaySerializer
             if (!CheckExactKeys(root, TopLevelKeys, true, out reason)) return false;
 
             var parsed = new LiveOverlayDocument();
-            if (!TryInt(root, "schemaVersion", 1, 1, out var schema, out reason)) return false;
+            if (!TryInt(root, "schemaVersion", LiveOverlayDocument.SchemaVersionCurrent, LiveOverlayDocument.SchemaVersionCurrent, out var schema, out reason)) return false;
             parsed.SchemaVersion = schema;
 
             var generation = root.GetProperty("playthroughGeneration");

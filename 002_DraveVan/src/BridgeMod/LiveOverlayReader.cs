@@ -23,7 +23,7 @@ internal sealed class LiveOverlayReader
     /// <summary>
     /// A signature length of 0 or above 8192 bytes is rejected before any bytes are read.
     /// </summary>
-    private const long MaxOverlayBytes = 8192;
+    private const long MaxOverlayBytes = LiveOverlayDocument.MaxSerializedBytes;
     private readonly string _path;
     private readonly Func<string> _expectedGeneration;
     private readonly Func<string> _expectedSession;
