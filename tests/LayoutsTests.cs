@@ -231,6 +231,25 @@ public sealed class LayoutsTests : IDisposable
         Assert.Equal("PRIMITIVE_SCOPE_INVALID", LayoutPlacementPlanner.Plan("layout-plan", RuntimeCatalog, scope).FailureCode);
     }
 
+    [Fact]
+    public void SaveFingerprint_OfANegativeSeedIsTheSameUnderEveryRegionalFormat()
+    {
+        var slot = Path.Combine(_root, "account", "SaveGame_1");
+        Directory.CreateDirectory(slot);
+        File.WriteAllText(Path.Combine(slot, "Metadata.json"),
+            """{"CreationDate":{"Year":2026,"Month":1,"Day":2,"Hour":3,"Minute":4,"Second":5}}""");
+        File.WriteAllText(Path.Combine(slot, "Game.json"), """{"Seed":-918273645}""");
+        string Fingerprint(string culture)
+        {
+            var previous = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(culture);
+            try { Assert.True(LayoutSaveFingerprint.TryCreate(slot, out var fingerprint)); return fingerprint; }
+            finally { System.Globalization.CultureInfo.CurrentCulture = previous; }
+        }
+
+        Assert.Equal(Fingerprint("en-US"), Fingerprint("sv-SE"));
+    }
+
     private sealed class Backend(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
     {
         public List<(HttpRequestMessage Request, string? Body)> Seen { get; } = [];

@@ -25,4 +25,21 @@ public sealed class S1ApiHostTests
         Assert.False(card.PrimaryButton.interactable);
         Assert.Equal(RecipeCardPresentation.SavedAction, card.PrimaryLabel!.text);
     }
+
+    [Fact]
+    public void Recipe_card_with_save_and_details_keeps_its_status_above_the_phone_button()
+    {
+        var card = RecipeCardUiFactory.Create(new GameObject("List").transform, "Card", "Sour Kush", true,
+            RecipeCardPresentation.SaveAction, () => { }, () => { }, () => { });
+        card.Status.text = "Saved here - Sent to phone [OK]";
+        card.ShowPhoneAction(true, RecipeCardPresentation.RetryPhoneAction);
+
+        card.RefreshHeight();
+
+        var statusBottom = -card.Status.GetComponent<RectTransform>().anchoredPosition.y + card.Status.preferredHeight;
+        var button = card.RetryRoot!.GetComponent<RectTransform>();
+        var buttonTop = card.Row.GetComponent<UnityEngine.UI.LayoutElement>().preferredHeight
+            - button.anchoredPosition.y - button.sizeDelta.y;
+        Assert.True(statusBottom <= buttonTop, $"status ends at {statusBottom}, the button starts at {buttonTop}");
+    }
 }

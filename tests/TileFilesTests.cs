@@ -341,6 +341,34 @@ public sealed class TileFilesTests : IDisposable
         }
     }
 
+    [Fact]
+    public void Live_mix_detach_retries_an_older_manager_even_when_the_current_one_throws()
+    {
+        var failing = new HashSet<object>();
+        var attached = new Dictionary<object, int>();
+        void Remove(object manager, Action handler)
+        {
+            if (failing.Contains(manager)) throw new InvalidOperationException("busy");
+            attached[manager]--;
+        }
+        using var coordinator = new LiveMixSubscriptionCoordinator<object>(
+            (manager, _) => attached[manager] = attached.GetValueOrDefault(manager) + 1, Remove,
+            (manager, _) => attached[manager] = attached.GetValueOrDefault(manager) + 1, Remove, () => { });
+        object older = new(), current = new();
+
+        coordinator.Arm(older);
+        failing.Add(older);
+        Assert.Throws<InvalidOperationException>(coordinator.Reset);
+        coordinator.Arm(current);
+        failing.Clear();
+        failing.Add(current);
+        Assert.Throws<InvalidOperationException>(coordinator.Reset);
+
+        Assert.Equal(0, attached[older]);
+        Assert.Equal(2, attached[current]);
+        failing.Clear();
+    }
+
     private sealed class FixedFactSource : ILiveFactSource
     {
         public LiveRankReading ReadRank() => new("Hoodlum", 2, 150, 900);

@@ -116,7 +116,8 @@ internal sealed class LiveMixSubscriptionCoordinator<TManager> : System.IDisposa
         }
         // Older pending entries are still retried even when the current manager failed; only the
         // first exception is kept.
-        firstFailure ??= RetryPendingDetaches();
+        var pendingFailure = RetryPendingDetaches();
+        firstFailure ??= pendingFailure;
         if (firstFailure != null)
             throw firstFailure;
     }

@@ -76,12 +76,13 @@ public static class RecipeCardPresentation
 
     public static float RequiredCardHeight(
         float bodyPreferredHeight,
-        float statusPreferredHeight)
+        float statusPreferredHeight,
+        float statusTop = 52f)
         => Math.Max(
             118f,
             Math.Max(
                 bodyPreferredHeight + 28f,
-                statusPreferredHeight + 108f));
+                statusTop + statusPreferredHeight + 56f));
 
     public static bool HasInvalidSteps(LocalMix mix)
     {

@@ -27,7 +27,8 @@ internal sealed class RecipeCardUi
         Canvas.ForceUpdateCanvases();
         var height = RecipeCardPresentation.RequiredCardHeight(
             Body.preferredHeight,
-            Status.preferredHeight);
+            Status.preferredHeight,
+            -Status.GetComponent<RectTransform>().anchoredPosition.y);
         var layout = Row.GetComponent<LayoutElement>() ?? Row.AddComponent<LayoutElement>();
         layout.minHeight = height;
         layout.preferredHeight = height;

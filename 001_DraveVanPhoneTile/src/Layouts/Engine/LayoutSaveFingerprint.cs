@@ -77,7 +77,7 @@ public static class LayoutSaveFingerprint
         {
             if (!document.RootElement.TryGetProperty("Seed", out var seedElement) || !seedElement.TryGetInt64(out var value))
                 return false;
-            seed = value.ToString();
+            seed = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             return true;
         }
     }
