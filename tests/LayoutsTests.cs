@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -241,10 +242,10 @@ public sealed class LayoutsTests : IDisposable
         File.WriteAllText(Path.Combine(slot, "Game.json"), """{"Seed":-918273645}""");
         string Fingerprint(string culture)
         {
-            var previous = System.Globalization.CultureInfo.CurrentCulture;
-            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(culture);
+            var previous = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
             try { Assert.True(LayoutSaveFingerprint.TryCreate(slot, out var fingerprint)); return fingerprint; }
-            finally { System.Globalization.CultureInfo.CurrentCulture = previous; }
+            finally { CultureInfo.CurrentCulture = previous; }
         }
 
         Assert.Equal(Fingerprint("en-US"), Fingerprint("sv-SE"));

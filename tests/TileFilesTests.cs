@@ -346,14 +346,13 @@ public sealed class TileFilesTests : IDisposable
     {
         var failing = new HashSet<object>();
         var attached = new Dictionary<object, int>();
+        void Combine(object manager, Action handler) => attached[manager] = attached.GetValueOrDefault(manager) + 1;
         void Remove(object manager, Action handler)
         {
             if (failing.Contains(manager)) throw new InvalidOperationException("busy");
             attached[manager]--;
         }
-        using var coordinator = new LiveMixSubscriptionCoordinator<object>(
-            (manager, _) => attached[manager] = attached.GetValueOrDefault(manager) + 1, Remove,
-            (manager, _) => attached[manager] = attached.GetValueOrDefault(manager) + 1, Remove, () => { });
+        using var coordinator = new LiveMixSubscriptionCoordinator<object>(Combine, Remove, Combine, Remove, () => { });
         object older = new(), current = new();
 
         coordinator.Arm(older);
