@@ -1,9 +1,13 @@
+extern alias bridge;
+
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using DraveVan.BridgeContracts;
 using DraveVan.PhoneTile;
+using DraveVan.PhoneTile.Layouts;
 using Xunit;
+using B = bridge::DraveVan.BridgeMod;
 
 namespace DraveVan.Tests;
 
@@ -48,6 +52,58 @@ public sealed class BackendTests
         finally
         {
             Environment.SetEnvironmentVariable(BackendEndpoints.Variable, previous);
+        }
+    }
+
+    [Fact]
+    public async Task A_backend_that_stalls_after_its_headers_fails_each_client_within_its_timeout()
+    {
+        var stalled = new TcpListener(IPAddress.Loopback, 0);
+        stalled.Start();
+        var held = new List<TcpClient>();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var connection = await stalled.AcceptTcpClientAsync();
+                lock (held) held.Add(connection);
+                var stream = connection.GetStream();
+                _ = await stream.ReadAsync(new byte[16384]);
+                await stream.WriteAsync(Encoding.ASCII.GetBytes(
+                    "HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 64\r\n\r\n{"));
+            }
+        });
+        string url = $"http://127.0.0.1:{((IPEndPoint)stalled.LocalEndpoint).Port}/";
+        string? previous = Environment.GetEnvironmentVariable(BackendEndpoints.Variable);
+        Environment.SetEnvironmentVariable(BackendEndpoints.Variable, url);
+        try
+        {
+            var mix = new LocalMix { Base = "ogkush", Ingredients = { "stalled-body-probe" } };
+            mix.Steps.Add(new LocalMixStep { IngredientId = "stalled-body-probe", OutputEffects = { "Energizing" }, EffectsAvailable = true });
+            RecipeService.BeginFetch();
+            EconomicsService.Enqueue(mix);
+            var layouts = new LayoutBackendClient(url).ListCommunityAsync("", "", CancellationToken.None);
+            using var bridgeClient = new B.BridgeClient(url, new HttpClientHandler());
+            var latest = bridgeClient.GetLatestStateAsync("token", CancellationToken.None);
+
+            var deadline = DateTime.UtcNow.AddSeconds(25);
+            string? fetchError = null;
+            while (!RecipeService.TryTakeResult(out _, out fetchError) && DateTime.UtcNow < deadline)
+                await Task.Delay(50);
+            EconomicsResult? price = null;
+            while (!EconomicsService.TryGetCached(EconomicsService.CacheKey(mix), out price) && DateTime.UtcNow < deadline)
+                await Task.Delay(50);
+
+            Assert.NotNull(fetchError);
+            Assert.False(price!.Available);
+            Assert.Equal(LayoutSyncOutcome.Retryable, (await layouts.WaitAsync(TimeSpan.FromSeconds(5))).Outcome);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => latest.WaitAsync(TimeSpan.FromSeconds(20)));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(BackendEndpoints.Variable, previous);
+            stalled.Stop();
+            lock (held) held.ForEach(connection => connection.Dispose());
         }
     }
 }

@@ -150,13 +150,15 @@ internal static class EconomicsService
             {
                 Content = new StringContent(requestBody, Encoding.UTF8, "application/json")
             };
+            // The client's timeout stops at the headers, so the body read gets its own.
+            using CancellationTokenSource timeout = new(Http.Timeout);
             using System.Net.Http.HttpResponseMessage response = await Http
-                .SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead)
+                .SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead, timeout.Token)
                 .ConfigureAwait(false);
             // Reads at most MaxResponseBytes of the body so an oversized response cannot be
             // buffered whole.
             byte[] responseBody = await BoundedHttpResponse.ReadBytesAsync(
-                response, MaxResponseBytes, CancellationToken.None).ConfigureAwait(false);
+                response, MaxResponseBytes, timeout.Token).ConfigureAwait(false);
             string body = Encoding.UTF8.GetString(responseBody);
             result = response.IsSuccessStatusCode ? ParseResult(request.Key, body) : Unavailable(request.Key);
             // A 2xx reply whose body cannot be parsed into a result is retried after the cooldown,

@@ -67,14 +67,16 @@ internal static class RecipeService
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, DraveVan.BridgeContracts.BackendEndpoints.Resolve(Url));
+            // The client's timeout stops at the headers, so the body read gets its own.
+            using var timeout = new CancellationTokenSource(Http.Timeout);
             // ResponseHeadersRead lets the body be read with a byte cap instead of being buffered
             // whole first.
             using var response = await Http.SendAsync(
-                request, HttpCompletionOption.ResponseHeadersRead, CancellationToken.None)
+                request, HttpCompletionOption.ResponseHeadersRead, timeout.Token)
                 .ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             byte[] body = await BoundedHttpResponse.ReadBytesAsync(
-                response, MaxResponseBytes, CancellationToken.None).ConfigureAwait(false);
+                response, MaxResponseBytes, timeout.Token).ConfigureAwait(false);
             var json = Encoding.UTF8.GetString(body);
             _result = Parse(json);
         }

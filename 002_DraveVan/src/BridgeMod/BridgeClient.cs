@@ -120,6 +120,10 @@ internal sealed class BridgeClient : IDisposable
                 JsonSerializer.Serialize(body, body.GetType(), JsonOptions), Encoding.UTF8, "application/json");
         }
 
+        // The client's timeout stops at the headers, so the body read gets its own.
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeout.CancelAfter(_http.Timeout);
+        ct = timeout.Token;
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct)
             .ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
